@@ -1,0 +1,58 @@
+namespace FE3HAccess.Game;
+
+/// <summary>A combat ability a unit carries: its four values and whether it applies when the unit initiates.</summary>
+internal readonly record struct CombatAbility(int C1, int C2, int M0, int M1, bool Initiating);
+
+/// <summary>
+/// A unit's stats, its combat numbers and their bonuses, and the combat abilities behind them.
+/// Filled for a battle unit or from a roster record.
+/// </summary>
+internal sealed class Numbers
+{
+    /// <summary>
+    /// One entry per stat. A null entry means that stat could not be read.
+    /// </summary>
+    internal required IReadOnlyList<int?> Stats { get; init; }
+    /// <summary>
+    /// Empty when no bonuses were filled, so indexing must check the count.
+    /// </summary>
+    internal IReadOnlyList<int?> StatBonus { get; init; } = [];
+    internal int? MaxHp { get; init; }
+    internal int? Atk { get; init; }
+    internal int? Hit { get; init; }
+    internal int? Crit { get; init; }
+    internal int? Avo { get; init; }
+    internal int? MagicAvo { get; init; }
+    internal int? As { get; init; }
+    internal int? AtkBonus { get; init; }
+    internal int? HitBonus { get; init; }
+    internal int? CritBonus { get; init; }
+    internal int? AsBonus { get; init; }
+    internal int? AvoBonus { get; init; }
+    internal int? PrtBonus { get; init; }
+    internal int? RslBonus { get; init; }
+    internal int? Prt { get; init; }
+    internal int? Rsl { get; init; }
+
+    // The unit's combat abilities, whether it has any, and whether any apply when it does not initiate.
+    internal IReadOnlyList<CombatAbility> CombatAbilities { get; init; } = [];
+    /// <summary>
+    /// True if the unit has any combat ability, whether or not it applies when initiating.
+    /// </summary>
+    internal bool CombatTimeAbility => CombatAbilities.Count > 0;
+    /// <summary>
+    /// True when at least one ability applies without initiating, meaning on defence.
+    /// </summary>
+    internal bool DefenceCombatAbility => CombatAbilities.Any(a => !a.Initiating);
+    internal int? WeaponType { get; init; }
+    /// <summary>
+    /// Zero unless it was set when the numbers were filled.
+    /// </summary>
+    internal int Effective { get; init; }
+    internal bool Brave { get; init; }
+
+    // Range, flags, and whether the attack is magic.
+    internal (int min, int max)? Range { get; init; }
+    internal int? Flags { get; init; }
+    internal bool Magic { get; init; }
+}
