@@ -17,13 +17,3 @@ internal interface IProcessMemory : IDisposable
     /// </summary>
     IEnumerable<MemoryRegion> Regions();
 }
-
-internal enum LocateKind
-{
-    /// <summary>
-    /// Whether the game was found in the emulator's memory.
-    /// </summary>
-    NoGame,
-    WrongGame,
-    Found,
-}
