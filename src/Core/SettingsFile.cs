@@ -8,7 +8,7 @@ internal static class SettingsFile
     /// The file written when none exists yet. The first save's changes are applied to it, and its
     /// \r\n line ends set the new file's line ends.
     /// </summary>
-    private const string Sample =
+    internal const string Sample =
         "# FE3H Access settings. Lines starting with # are comments. The mod menu (F1 in Eden) changes most of them and saves them\r\n" +
         "# here.\r\n" +
         "# How many times per second the game is checked (10 to 60).\r\n" +
@@ -176,7 +176,7 @@ internal static class SettingsFile
     }
 
     // The key a line sets, null when the line sets none.
-    private static string? KeyOf(string line)
+    internal static string? KeyOf(string line)
     {
         // Spaces before the key and before a # are ignored, so an indented comment is still a
         // comment.

@@ -33,6 +33,12 @@ sealed class BattleLayout {
 	internal (int First, int Count)? AdjutantSlots { get; init; }
 	/// <summary>Unit-history menu: the object chain, node field offsets and text rows.</summary>
 	internal HistoryRule? History { get; init; }
+	/// <summary>The area-byte bit that marks a square showing its changed (alternate) terrain, or null.</summary>
+	internal int? ChangedBit { get; init; }
+	/// <summary>The terrains that are doors, open once their square is changed.</summary>
+	internal IReadOnlySet<int> DoorTerrains { get; init; } = new HashSet<int>();
+	/// <summary>The name of each siege action, by its item number.</summary>
+	internal IReadOnlyDictionary<int, MsgRef> SiegeNames { get; init; } = new Dictionary<int, MsgRef>();
 
 	/// <summary>
 	/// Byte width of a field type, used to check that a field ends within its stride. Anything not
@@ -116,6 +122,20 @@ sealed class BattleLayout {
 			Strikes = b.TryGetProperty("strikes", out var ey)
 				? StrikesRule.Parse(ey, Chain(Obj(ey, "count", "battle.strikes"), "battle.strikes.count"),
 					Chain(Obj(ey, "list", "battle.strikes"), "battle.strikes.list")) : null,
+			// Like pathfinder.targetBit: absent means none, present must be a bit of the area byte.
+			ChangedBit = !b.TryGetProperty("changedBit", out var cb) ? null
+				: cb.TryGetInt32(out var cbit) && cbit is > 0 and < 256 ? cbit
+				: throw new FormatException("layout: battle needs 'changedBit' as a bit of the area byte"),
+			DoorTerrains = b.TryGetProperty("doorTerrains", out var dt) && dt.ValueKind == JsonValueKind.Array
+				? dt.EnumerateArray().Select(x => x.TryGetInt32(out var v) && v >= 0 ? v
+					: throw new FormatException("layout: battle.doorTerrains must be a list of terrain numbers")).ToHashSet()
+				: new HashSet<int>(),
+			SiegeNames = b.TryGetProperty("siegeNames", out var sn) && sn.ValueKind == JsonValueKind.Object
+				? sn.EnumerateObject().ToDictionary(
+					p => int.TryParse(p.Name, System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out var id) ? id
+						: throw new FormatException("layout: battle.siegeNames." + p.Name + " must be an item number"),
+					p => Ref(p.Value, "battle.siegeNames." + p.Name))
+				: new Dictionary<int, MsgRef>(),
 		};
 		return l;
 	}

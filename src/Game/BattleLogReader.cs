@@ -71,7 +71,7 @@ internal sealed class BattleLogReader
                 return;
             // A null link, an unreadable node or a record from another turn ends this turn's
             // chain.
-            if (node == 0 || !ctx.Mem.TryRead(node, rec) || BitConverter.ToInt16(rec, h.Turn) != _turn)
+            if (node == 0 || !ctx.Mem.TryRead(node, rec) || BitConverter.ToInt16(rec, (int)h.Turn) != _turn)
             {
                 // This turn's chain has ended - off to the next one.
                 if (_turn >= latest) return;
@@ -102,8 +102,8 @@ internal sealed class BattleLogReader
         foreach (var u in units) bySlot[u.Slot] = u;
 
         string? line = PulseHistory.Word(ctx, h, bySlot, null,
-            BitConverter.ToInt16(rec, h.Turn), BitConverter.ToInt16(rec, h.Seq),
-            phase, type, actor, rec[h.Id], target, BitConverter.ToUInt16(rec, h.Value));
+            BitConverter.ToInt16(rec, (int)h.Turn), BitConverter.ToInt16(rec, (int)h.Seq),
+            phase, type, actor, rec[h.Id], target, BitConverter.ToUInt16(rec, (int)h.Value));
         if (line != null) _say(line);
     }
 }

@@ -16,6 +16,12 @@ internal static class BattleReader
     /// <summary>The phase value that is live outside a fight.</summary>
     internal const int OutsideBattlePhase = 5;
 
+    /// <summary>The units' team numbers: the player's army, the enemy, allies and the third army.</summary>
+    internal const int TeamPlayer = 0, TeamEnemy = 1, TeamAlly = 2, TeamNeutral = 3;
+
+    /// <summary>Flag bit 0: the unit counts in its army; without 0x2 it is not yet on the map (a reinforcement).</summary>
+    internal const int FlagHiddenCounted = 0x1;
+
     private const int LeftOutBit = 1 << 2;
 
     /// <summary>x64 pages.</summary>
@@ -543,11 +549,7 @@ internal static class BattleReader
         BattleSquare square = l.Marks is not { } marks
             ? new BattleSquare((int)terrain.Value, (int)range.Value, danger.Value != 0, false)
             : new BattleSquare((int)terrain.Value, (int)range.Value, (danger.Value & marks.DangerBit) != 0, (danger.Value & marks.MarkedBit) != 0);
-        square.Target = target;
-        square.OutOfSight = outOfSight;
-        square.OpenDoor = openDoor;
-        square.SiegeUses = siegeUses;
-        return square;
+        return square with { Target = target, OutOfSight = outOfSight, OpenDoor = openDoor, SiegeUses = siegeUses };
     }
 
     internal static byte[] RangeBytes(GuestMemory mem, ulong main, BattleLayout l, BattleSnapshot s)

@@ -43,11 +43,17 @@ internal readonly record struct BattleUnit(int Slot, int Team, int X, int Y, int
 }
 
 /// <summary>One tile of the decoded map: its terrain, its range value, and whether it threatens the player.</summary>
-internal readonly record struct BattleSquare(int Terrain, int Range, bool Danger, bool Marked = false)
+internal record struct BattleSquare(int Terrain, int Range, bool Danger, bool Marked = false)
 {
     /// <summary>A valid attack target for the selected unit.</summary>
-    internal bool Target { get; init; }
+    internal bool Target { get; set; }
 
     /// <summary>The square is occupied by a unit the game does not currently draw on its map.</summary>
-    internal bool OutOfSight { get; init; }
+    internal bool OutOfSight { get; set; }
+
+    /// <summary>A door terrain that has been opened: the square shows its changed terrain.</summary>
+    internal bool OpenDoor { get; set; }
+
+    /// <summary>The uses left of a siege weapon standing here; null on other squares.</summary>
+    internal int? SiegeUses { get; set; }
 }

@@ -40,7 +40,7 @@ internal sealed class BufferCursor
         if (_buffer >= buffers)
             _buffer = buffers - 1;
 
-        if (key is BufferKey.Next or BufferKey.Previous)
+        if (key is BufferKey.Next or BufferKey.Prev)
         {
             // From cold, Next opens on the first buffer and Previous on the last; the buffer is read
             // heading and items together.

@@ -321,9 +321,12 @@ internal static class CalendarView
     private static int Extra(MenuContext ctx, CalendarRule r, Day d)
     {
         Fields f = r.F;
+        // A day has passed when it comes earlier in the school year, which counts from April:
+        // April is 0, March is 11, so a January day comes after a December one.
+        static int School(int m) => m >= 4 ? m - 4 : m + 8;
         return d.Record is not 0
-            && MonasteryDate.Read(ctx) is (_, int today, _)
-            && today > d.DayOfMonth
+            && MonasteryDate.Read(ctx) is (int month, int today, _)
+            && (School(month), today).CompareTo((School(d.Month), d.DayOfMonth)) > 0
             && ctx.U8(d.Record + f["recordDayType"]) is byte dt
                 ? dt == f.Int("freeDay")
                   && ctx.U8(d.Record + f["recordFlags"]) is byte fl && (fl & 0xf) != 0xf

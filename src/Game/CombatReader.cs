@@ -80,6 +80,8 @@ internal sealed class CombatReader
     /// Inventory records of the attacker and the defender, as the strike list names them.
     /// </summary>
     private ulong _atkKey, _defKey;
+    /// <summary>The forecast's might for each side, for a killing strike's damage.</summary>
+    private int? _atkMt, _defMt;
     /// <summary>
     /// The defender's first counter has been said.
     /// </summary>
@@ -862,6 +864,8 @@ internal sealed class CombatReader
         var units = BattleReader.AllUnits(ctx.Mem, ctx.Main, ctx.Layout);
         var aHp = BattleReader.ScalarOrNull(ctx.Mem, ctx.Main, ctx.Layout, "atkHp");
         var dHp = BattleReader.ScalarOrNull(ctx.Mem, ctx.Main, ctx.Layout, "defHp");
+        _atkMt = BattleReader.ScalarOrNull(ctx.Mem, ctx.Main, ctx.Layout, "atkMt") is { } mt ? (int)mt : null;
+        _defMt = BattleReader.ScalarOrNull(ctx.Mem, ctx.Main, ctx.Layout, "defMt") is { } mf ? (int)mf : null;
         string? aName = ctx.UnitName(_atk.Unit), dName = ctx.UnitName(_def.Unit);
         if (aName == null || dName == null) return;
         // Two units with one name are told apart by the forecast's labels.
@@ -1024,8 +1028,8 @@ internal sealed class CombatReader
             return MenuView.Join(new[] { aid,
                 counter ? striker.Name + " counters and misses" + target : striker.Name + " misses" + target,
                 Regained(striker, k) });
-        // Negative damage counts as 0.
-        int damage = Math.Max(0, k.Damage);
+        // A killing strike's recorded damage is replaced by KillDamage. Negative damage counts as 0.
+        int damage = Math.Max(0, k.Kill ? KillDamage(k, struck.Hp) : k.Damage);
         // HP is tracked so that recovery and bar losses later in the list start from the right
         // value.
         struck.Hp = Math.Max(0, struck.Hp - damage);
@@ -1048,6 +1052,17 @@ internal sealed class CombatReader
                 Regained(striker, k) });
         }
         return MenuView.Join(new[] { aid, hit, struck.Name + " defeated", Regained(striker, k) });
+    }
+
+    /// <summary>What a killing strike dealt: the forecast's might (tripled on a critical), else what was left.</summary>
+    private int KillDamage(Strike k, int targetHp)
+    {
+        int? mt = k.Striker == _atkKey ? _atkMt : k.Striker == _defKey ? _defMt : null;
+        // The forecast's might when positive, tripled on a critical. For example, might 12 on a
+        // critical gives 36.
+        if (mt is { } m && m > 0) return m * (k.Crit ? 3 : 1);
+        // Otherwise the recorded damage, capped at the HP left when any remains.
+        return targetHp <= 0 ? k.Damage : Math.Min(k.Damage, targetHp);
     }
 
     /// <summary>The name of the adjutant riding with an inventory record.</summary>

@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using System.Linq;
+using FE3HAccess.Memory;
 
 namespace FE3HAccess.Game;
 
@@ -38,7 +39,7 @@ internal static class ConvoyView
 
         // An empty list has no rows to read.
         if (count == 0)
-            return new MenuView(place, title, "Empty", PortraitBox: null) { Page = page };   // Empty is an answer, not a failure.
+            return new MenuView(place, title, "Empty", Detail: null) { Page = page };   // Empty is an answer, not a failure.
 
         // A cursor outside the list would read a row that isn't there.
         if (cursor < 0 || cursor >= count

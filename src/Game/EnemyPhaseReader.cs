@@ -51,7 +51,7 @@ internal sealed class EnemyPhaseReader
         _last = cur;
         // The current units are stored before the phase check, so the first computer-phase poll
         // compares against the units as they stood at the end of the player's phase.
-        if (prev is null || s.Phase is not (BattleStore.EnemyPhase or BattleStore.AllyThinking or BattleStore.AllyPhase))
+        if (prev is null || s.Phase is not (1 or 2 or 3))
             return; // first snapshot, or not a computer phase: nothing to announce
 
         var inv = System.Globalization.CultureInfo.InvariantCulture;
@@ -69,7 +69,7 @@ internal sealed class EnemyPhaseReader
             bool moved = p.OnMap && (p.X != u.X || p.Y != u.Y);
             if (!appeared && !moved) continue;
 
-            string? name = UnitLabel.Of(ctx, u, friendly, u.X, u.Y, labelGeneric: false);
+            string? name = UnitLabel.Of(ctx, u, friendly, u.X, u.Y, withSquare: false);
             if (name is null) continue; // not enough to label well — stay quiet rather than guess
 
             if (u.Hidden)

@@ -70,7 +70,7 @@ internal static class FacultyTraining
 
         buffers.Add(InfoBuffers.Of(Title(ctx, c),
                     people.Select(k => SkillLine(ctx, bc, c, rec, k)!).ToArray()));
-        if (PrepGrid.Buffers(ctx, w, person, growthView: false) is { } grid)
+        if (PrepGrid.Buffers(ctx, w, person, false) is { } grid)
             buffers.AddRange(grid.Buffers);
         return InfoBuffers.PanelOf(
             $"facultyTraining:{w.Address:X}:{person}:{skill}", buffers.ToArray());

@@ -70,6 +70,35 @@ internal static class GameText
 
     private static uint U32(byte[] b, int at) => BinaryPrimitives.ReadUInt32LittleEndian(b.AsSpan(at));
 
+    // --- message tables: a text file held in memory (the UI text, the tutorial text, a script's
+    // text) is a list of tables. At tableBase: [u32 tableCount], then tableCount u32 offsets from
+    // tableBase, one per table. A table: [u32 rows][u32 columns], then rows*columns u32 offsets
+    // from the table's own start, each to a NUL-terminated UTF-8 string (0 = no string); row r's
+    // column k is cell r*columns + k. A reference names the table and the row (its entry); a
+    // column picks one string of that row, and column -1 reads the entry as a cell index
+    // straight, which for the one-column tables most references name is the row itself. ------
+
+    // Caps against a misread header, so a bad base cannot send the lookup far afield.
+    private const uint MaxTables = 4096, MaxCells = 1 << 20;
+
+    /// <summary>The raw text of a table's entry (its control codes left in), or null when the
+    /// table, entry or column lies outside the file or the text cannot be read.</summary>
+    internal static string? Msg(GuestMemory mem, ulong tableBase, int table, int entry, int column = -1)
+    {
+        if (table < 0 || entry < 0 || !mem.TryReadU32(tableBase, out uint tables)
+            || tables > MaxTables || (uint)table >= tables
+            || !mem.TryReadU32(tableBase + 4 + (ulong)table * 4, out uint at) || at == 0) return null;
+        ulong t = tableBase + at;
+        if (!mem.TryReadU32(t, out uint rows) || !mem.TryReadU32(t + 4, out uint columns)
+            || columns == 0 || (ulong)rows * columns > MaxCells) return null;
+        // With a column the entry is a row and the column must lie inside it; without one the
+        // entry counts cells, so entry 5 of a two-column table is row 2, column 1.
+        ulong cell = column < 0 ? (ulong)entry : (ulong)entry * columns + (ulong)column;
+        if ((column >= 0 && ((uint)column >= columns || (uint)entry >= rows)) || cell >= (ulong)rows * columns
+            || !mem.TryReadU32(t + 8 + cell * 4, out uint text) || text == 0) return null;
+        return mem.TryReadCString(t + text, MaxText, TextEncoding.Utf8);
+    }
+
     // Control codes the engine draws itself: the gender forms EK00/EL00/EM00, the
     // %s/%d prompts, and the single-letter color/field codes.
     private static readonly Regex Gender = new(@"\u001BEK00(.*?)\u001BEL00(.*?)\u001BEM00", RegexOptions.Singleline | RegexOptions.CultureInvariant);

@@ -71,8 +71,8 @@ internal static class HireView
         var f = c.Fields;
         // Row pointers are 8 bytes apart in the list widget named by ownRows; a null list, pointer
         // or record means the row has no record yet.
-        if (!f.Has("ownRows") || ctx.Widgets.FirstOrDefault(o => o.Class == f["ownRows"]) is not { } list
-            || list.Address == 0 || !ctx.Mem.TryReadPointer(list.Address + f["ownRowsAt"] + (ulong)row * 8, out ulong sub)
+        var list = f.Has("ownRows") ? ctx.Widgets.FirstOrDefault(o => o.Class == f["ownRows"]) : default;
+        if (list.Address == 0 || !ctx.Mem.TryReadPointer(list.Address + f["ownRowsAt"] + (ulong)row * 8, out ulong sub)
             || sub == 0 || BattalionsView.ReadOwned(ctx, r, sub) is not { } own)
             return null;
 

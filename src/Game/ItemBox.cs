@@ -1,5 +1,4 @@
 using System.Globalization;
-using FE3HAccess.Battle;
 
 namespace FE3HAccess.Game;
 

@@ -52,7 +52,8 @@ internal sealed class MapPlaces
         // Cells are laid out x-major. For example, with cell 10 and size 64, the point (25, 7)
         // gives cx 2.5 and cz 0.7, so the index is 2*64+0 = 128.
         int i = ((int)cx * _size) + (int)cz;
-        return i < _areas.Length ? _areas[i] : NoArea;
+        // A z index of exactly size would land on the next row's first cell, so it is no area.
+        return (int)cz < _size && i < _areas.Length ? _areas[i] : NoArea;
     }
 
     /// The place the game would walk you to, or null where there is none.

@@ -38,7 +38,7 @@ internal sealed class MarkReader
         // The baseline updates in every phase, so changes outside player phase are absorbed
         // without being announced.
         _last = set;
-        if (last is null || s.Phase != Page.PlayerPhase || set.SetEquals(last))
+        if (last is null || s.Phase != Phase.Player || set.SetEquals(last))
         {
             return; // only a change in player phase is news
         }

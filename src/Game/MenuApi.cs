@@ -4,7 +4,7 @@ using FE3HAccess.Memory;
 
 namespace FE3HAccess.Game;
 
-internal sealed record MenuView(string Key, string Title, string Item, string Detail)
+internal sealed record MenuView(string Key, string? Title, string? Item = null, string? Detail = null)
 {
     internal string? Source { get; init; }
 

@@ -176,7 +176,8 @@ internal sealed record MenuLayout {
       throw new FormatException($"layout: menus needs 'options' for the Options screen");
     if (r.Forge is null && r.Classes.Any(c => c.Kind == WidgetKind.Forge))
       throw new FormatException($"layout: menus needs 'forge' for the Forge and Repair Selection");
-    if (r.Calendar is null && r.Classes.Any(c => c.Kind is WidgetKind.Style or WidgetKind.Personal))
+    if (r.Calendar is null && r.Classes.Any(c => c.Kind is WidgetKind.CalendarDay or WidgetKind.CalendarEvents
+        || (c.Kind == WidgetKind.List && c.Fields.Has("calendarPanel"))))
       throw new FormatException($"layout: menus needs 'calendar' for the calendar's schedule");
     // Reclass screens need the 'reclass' part of 'prep', not only the 'prep' section itself.
     if (r.Prep?.Reclass is null && r.Classes.Any(c => c.Kind == WidgetKind.Reclass))
@@ -398,7 +399,7 @@ internal sealed record MenuLayout {
     WidgetKind.Abilities or WidgetKind.CombatArts => ["unit", "unitAt", "side", "left", "right", "box", "boxFlags", "boxShown"],
     WidgetKind.Battalions => ["unit", "unitAt", "side", "left", "right", "box", "boxStruct"],
     WidgetKind.Support => ["side", "unit", "ready"],
-    WidgetKind.Status => ["unitPanel", "unitAt", "recordAt", "tabBar", "tab", "xMode", "statusTab", "skillsTab", "classesTab", "classes2Tab",
+    WidgetKind.Status => ["unitPanel", "unitAt", "recordAt", "tabBar", "tab", "xMode", "statusTab", "skillsTab", "classesTab", "classes2Tab", "notesTab",
       "classPanel", "equipPanel", "itemsPanel", "magicPanel", "classMagicPanel", "battalionPanel", "artsPanel",
       "gambitRow", "noSpell", "skillCount", "skillExp", "certified", "noCrest",
       "strengthValue", "weaknessValue", "tierStart", "tierBeginner", "tierIntermediate", "tierAdvanced", "tierMaster", "tierSpecial", "tierUnique"],
@@ -576,9 +577,9 @@ internal sealed record MenuLayout {
     // 'alt' and 'literal' are only read along with 'map'. A 'literal' that is not an object is
     // ignored rather than refused.
     if (n.TryGetProperty("map", out var mm)) {
-      var r = new NameRule { Map = RefMap(mm, $"{where}.{name}.map") };
+      var map = RefMap(mm, $"{where}.{name}.map");
       // another map of rows, used while the value read at 'when' is the one given
-      r.Alt = n.TryGetProperty("alt", out var alt)
+      var alts = n.TryGetProperty("alt", out var alt)
         ? new NameAlt(Chain(alt, "when"),
             alt.TryGetProperty("value", out var av) && av.TryGetInt32(out var v)
             ? v : throw new FormatException($"layout: {where}.{name}.alt needs 'value'"),
@@ -587,13 +588,13 @@ internal sealed record MenuLayout {
             $"{where}.{name}.alt.map"))
         : null;
       // fixed strings keyed by item number
-      r.Literals = n.TryGetProperty("literal", out var lit) && lit.ValueKind == JsonValueKind.Object
+      var literals = n.TryGetProperty("literal", out var lit) && lit.ValueKind == JsonValueKind.Object
         ? lit.EnumerateObject().ToDictionary(
             p => int.TryParse(p.Name, NumberStyles.None, CultureInfo.InvariantCulture, out var k) ? k
               : throw new FormatException($"layout: {where}.{name}.literal keys must be item numbers"),
             p => p.Value.GetString() ?? throw new FormatException($"layout: {where}.{name}.literal.{p.Name} must be a string"))
         : null;
-      return r;
+      return new NameRule { Map = map, Alt = alts, Literals = literals };
     }
     // An items, details or tabs entry that matches none of the rules is refused instead of being
     // treated as having no names.

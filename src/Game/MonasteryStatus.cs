@@ -2,7 +2,6 @@ using System.Globalization;
 using System.Linq;
 using System.Numerics;
 using FE3HAccess.Memory;
-using static FE3HAccess.Game.UiDataLayout;
 
 namespace FE3HAccess.Game;
 

@@ -6,3 +6,10 @@ internal readonly record struct MsgRef(int Table, int Entry)
     /// <summary>The entry <paramref name="n"/> lines after this one in the same table.</summary>
     internal MsgRef Plus(int n) => this with { Entry = Entry + n };
 }
+
+/// <summary>Message tables named by what they hold.</summary>
+internal static class Label
+{
+    /// <summary>The table of the screens' own words, where title ids are read (3 is the DLC's).</summary>
+    internal const int Normal = 1;
+}

@@ -108,6 +108,8 @@ internal enum WidgetKind
     SaintStatues,
     Sauna,
     SaunaResult,
+    /// <summary>The pause menu: read by nothing, it only marks the game as paused (QuestMarks).</summary>
+    Pause,
 }
 
 /// <summary>

@@ -59,7 +59,7 @@ internal static class PrepGrid
         var (_, profile) = PanelWords(ctx, bc, roster, person);
         return MenuView.Join(new[]
         {
-            profile.FirstOrDefault(), string.Join(", ", profile.Skip(1)), RosterWords.Items(ctx, bc, record, gifts: true),
+            profile.FirstOrDefault(), string.Join(", ", profile.Skip(1)), RosterWords.Items(ctx, bc, record, equipped: true),
         });
     }
 
@@ -125,7 +125,7 @@ internal static class PrepGrid
         {
             InfoBuffers.Of(name, profile.ToArray()),
             InfoBuffers.Of(ctx.Msg(ctx.Layout.Text("itemsLabel")),
-                RosterWords.ItemList(ctx, bc, record, gifts: true).ToArray()),
+                RosterWords.ItemList(ctx, bc, record, equipped: true).ToArray()),
         });
     }
 

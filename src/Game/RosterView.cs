@@ -12,7 +12,7 @@ internal static class RosterView
     // cursor slot's line -- the person's name -- and the words on
     // them.
     private static (int Position, int Count, string Primary, System.Collections.Generic.List<string> Details)? Row(
-        MenuContext ctx, UiWidget w, FE3HAccess.Memory.WidgetClass c)
+        MenuContext ctx, UiWidget w, WidgetClass c)
     {
         var f = c.Fields;
         // The cursor must lie inside a count no greater than the layout's maxCount, so the id read
@@ -41,13 +41,13 @@ internal static class RosterView
         return (index, count, name, details);
     }
 
-    internal static MenuView View(MenuContext ctx, UiWidget w, FE3HAccess.Memory.WidgetClass c)
+    internal static MenuView View(MenuContext ctx, UiWidget w, WidgetClass c)
     {
         if (Row(ctx, w, c) is not var (position, count, name, details)) return null;
-        var help = c.Help == FE3HAccess.Memory.HelpRole.Title ? ctx.HelpText() : null;
+        var help = c.Help == HelpRole.Title ? ctx.HelpText() : null;
         // A title-help screen whose help text is not ready yet gives no view rather than one
         // without its help.
-        if (c.Help == FE3HAccess.Memory.HelpRole.Title && help == null) return null;
+        if (c.Help == HelpRole.Title && help == null) return null;
         var lines = MenuView.Join(ctx.Msg(c.Title), help);
         // The id holds the widget address, so two lists at different addresses never share one
         // view.
@@ -59,7 +59,7 @@ internal static class RosterView
     }
 
     // The same row as an info panel.
-    internal static Panel Panel(MenuContext ctx, UiWidget w, FE3HAccess.Memory.WidgetClass c)
+    internal static Panel Panel(MenuContext ctx, UiWidget w, WidgetClass c)
     {
         if (Row(ctx, w, c) is not var (position, _, name, details)) return null;
         // The panel id adds the cursor slot, so each person gets their own panel.

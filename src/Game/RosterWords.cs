@@ -65,7 +65,7 @@ internal static class RosterWords
 		// A unit known not to have joined, or with no level or experience to read, gives no line;
 		// an unknown joined state still reads.
 		if (level is not { } lv || UnitRecord.Joined(bc, record) == false
-			|| bc.Layout.Tables["units"].Fields["exp"] is not { } field
+			|| !bc.Layout.Tables["units"].Fields.TryGetValue("exp", out var field)
 			|| BattleReader.Read(ctx.Mem, record + field.Offset, field.Type) is not { } exp
 			|| UnitRecord.ExpToNext(bc, lv, (int)exp) is not { } to)
 			return null;

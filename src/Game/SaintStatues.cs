@@ -11,9 +11,9 @@ internal static class SaintStatues
 	/// <summary>The list, or the screen the focused statue reads as.</summary>
 	internal static MenuView? Read(MenuContext ctx, UiWidget w, WidgetClass c)
 	{
-		if (ctx.ListState(w.Address) is not { } l || l.Index < 0 || l.Index >= l.Items.Count)
+		if (ctx.ListState(w.Address) is not { } l || l.Cursor < 0 || l.Cursor >= l.Ids.Count)
 			return null;
-		int statue = l.Items[l.Index];
+		int statue = l.Ids[l.Cursor];
 		if (Name(ctx, c, statue) is not { } name)
 			return null;
 		(int Spent, int Level, int? Next)? info = Statue(ctx, c, statue);
@@ -24,11 +24,11 @@ internal static class SaintStatues
 		if (lists.Address != 0 && ctx.U8(lists.Address + f["focus"]) is { } bit
 			&& (bit & f.Int("focusBits")) == f.Int("focusBits")
 			&& ctx.ListState(lists.Address) is { } inner
-			&& inner.Index >= 0 && inner.Index < inner.Items.Count)
-			return new MenuView($"statueBonuses:{lists.Address:X}:{statue}", name, Row(ctx, c, statue, inner.Items[inner.Index], info),
-				ctx.Layout.Fields is { } fieldsRule ? FieldBox.Help(ctx, fieldsRule)?.Help : null)
+			&& inner.Cursor >= 0 && inner.Cursor < inner.Ids.Count)
+			return new MenuView($"statueBonuses:{lists.Address:X}:{statue}", name, Row(ctx, c, statue, inner.Ids[inner.Cursor], info),
+				ctx.Layout.Fields is { } fieldsRule ? FieldBox.Help(ctx, fieldsRule)?.text : null)
 			{
-				Place = (inner.Index, inner.Items.Count),
+				Place = (inner.Cursor, inner.Ids.Count),
 			};
 		// The spent pool and, below the last level, the next bonus with what it still needs.
 		string? v = info is { } st
@@ -40,15 +40,15 @@ internal static class SaintStatues
 			})
 			: null;
 		// A statue whose level can't be read still reads its name, with no detail line.
-		return new MenuView($"statues:{w.Address:X}", ctx.Msg(c.Title)!, name, v!) { Place = (l.Index, l.Items.Count) };
+		return new MenuView($"statues:{w.Address:X}", ctx.Msg(c.Title)!, name, v!) { Place = (l.Cursor, l.Ids.Count) };
 	}
 
 	/// <summary>The screen the reader gets: the statue, what the pool has spent and each bonus.</summary>
 	internal static Panel? Panel(MenuContext ctx, UiWidget w, WidgetClass c)
 	{
-		if (ctx.ListState(w.Address) is not { } l || l.Index < 0 || l.Index >= l.Items.Count)
+		if (ctx.ListState(w.Address) is not { } l || l.Cursor < 0 || l.Cursor >= l.Ids.Count)
 			return null;
-		int statue = l.Items[l.Index];
+		int statue = l.Ids[l.Cursor];
 		if (Name(ctx, c, statue) is not { } name || Statue(ctx, c, statue) is not { } info)
 			return null;
 		var words = new List<string> { Spent(ctx, c, info.Spent)! };

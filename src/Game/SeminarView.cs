@@ -42,7 +42,7 @@ internal static class SeminarView
         };
         // Prep buffers are added only when PrepGrid returns some; the panel still shows about and
         // focus without them.
-        var prep = PrepGrid.Buffers(ctx, w, person, pointsFirst: false);
+        var prep = PrepGrid.Buffers(ctx, w, person, false);
         if (prep is not null)
             buffers.AddRange(prep.Buffers);
         return InfoBuffers.PanelOf($"seminar:{w.Address:X}:{person}", buffers.ToArray());

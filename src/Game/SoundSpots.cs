@@ -1,17 +1,5 @@
 namespace FE3HAccess.Game;
 
-/// The kinds of sound source on the map.
-internal enum SpotKind
-{
-    /// <summary>
-    /// Kinds of positional sound source on the map.
-    /// </summary>
-    Flowing,
-    Seated,
-    Flag,
-    Aura,
-}
-
 /// One sound source: its kind, key and position.
 internal readonly record struct SoundSpot(SpotKind Kind, int Key,
     double X, double Y, double Z);

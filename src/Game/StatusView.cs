@@ -1,6 +1,5 @@
 using System.Numerics;
 using System.Text.Json;
-using FE3HAccess.Game.Screen;
 
 namespace FE3HAccess.Game;
 
@@ -61,7 +60,7 @@ internal static class StatusView
             }
         }
         // One block per tab, so a tab change is heard as the view rebuilding.
-        return new MenuView($"status:{w.Address:X}:{record:X}:{tab}", text, Detail: field, DetailWords: detailWords) { Position = position };
+        return new MenuView($"status:{w.Address:X}:{record:X}:{tab}", text, field, detailWords) { Position = position };
     }
 
     /// The same window as a segmented panel: the personal-info and stats blocks, then the open
@@ -411,7 +410,7 @@ internal static class StatusView
     {
         if (ctx.Layout.Battalions is not { } layout
             || BattalionsView.Short(ctx, layout, record + layout.Entry["atRecord"],
-                included: true, includedText: true) is not { } own
+                attached: true, uses: true) is not { } own
             || ctx.Msg(ctx.Layout.Text("battalionLabel")) is not { } label)
         {
             return null;

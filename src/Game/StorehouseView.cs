@@ -1,7 +1,6 @@
 namespace FE3HAccess.Game;
 
 using System.Globalization;
-using FE3HAccess.Accessibility;
 
 /// <summary>
 /// The Storehouse grid: its tabs, the box beneath the cursor (name, stars, gold, description), and the

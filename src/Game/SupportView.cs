@@ -175,7 +175,7 @@ internal static class SupportView
         // A cursor outside the id list, for example on an empty list, gives no view rather than an
         // index error.
         var list = ctx.ListState(w.Address);
-        if (list == null || list.Value.cursor < 0 || list.Value.cursor >= list.Value.ids.Count)
+        if (list == null || list.Value.Cursor < 0 || list.Value.Cursor >= list.Value.Ids.Count)
         {
             return null;
         }
@@ -186,7 +186,7 @@ internal static class SupportView
         // side-panel count other than one is not a layout this reads.
         if (sides.Count == 0 && cf.Has("renownPanel"))
         {
-            return RenownRow(ctx, w, c, r, list.Value.cursor, list.Value.ids);
+            return RenownRow(ctx, w, c, r, list.Value.Cursor, list.Value.Ids);
         }
 
         // Person ids are 16-bit in the pair rows, so larger values cannot match any row.
@@ -195,13 +195,13 @@ internal static class SupportView
             return null;
         }
 
-        int other = list.Value.ids[list.Value.cursor];
+        int other = list.Value.Ids[list.Value.Cursor];
 
         if (Pair(ctx, r, a, other) is not (int p, byte flags, byte flags2)
             || !r.Points.TryResolve(ctx.Mem, ctx.MainBase, out ulong ptsBase)
             || ctx.U16(ptsBase + (ulong)p * 2) is not ushort points
             || Thresholds(ctx, r) is not int[] ths
-            || ctx.U8(w.Address + cf["ready"] + (ulong)list.Value.cursor) is not byte ready
+            || ctx.U8(w.Address + cf["ready"] + (ulong)list.Value.Cursor) is not byte ready
             || ctx.PersonName(other) is not string partner)
         {
             return null;
@@ -229,8 +229,8 @@ internal static class SupportView
         return new MenuView(
             $"support:{w.Address:X}:{a}", ctx.PersonName(a), string.Join(", ", parts))
         {
-            Position = list.Value.cursor,
-            Place = (list.Value.cursor, list.Value.ids.Count),
+            Position = list.Value.Cursor,
+            Place = (list.Value.Cursor, list.Value.Ids.Count),
         };
     }
 
@@ -438,65 +438,3 @@ internal static class SupportView
     }
 }
 
-// Announces the moment a support becomes available.
-internal sealed class SupportWatch
-{
-    /// <summary>
-    /// Each notice is keyed by its widget address and person, so the same widget announcing a
-    /// different person is said again.
-    /// </summary>
-    private readonly System.Collections.Generic.HashSet<(ulong, int)> _said = new();
-    private int _gone;
-
-    internal void Reset()
-    {
-        _said.Clear();
-        _gone = 0;
-    }
-
-    internal string Update(MenuContext ctx)
-    {
-        WidgetClass cls = System.Linq.Enumerable.FirstOrDefault(
-            ctx.Layout.Classes, k => k.Kind == WidgetKind.SupportUp);
-        if (cls == null)
-        {
-            return null;
-        }
-
-        var lines = new System.Collections.Generic.List<string>();
-        bool seen = false;
-        foreach (UiWidget w in ctx.Widgets)
-        {
-            if (w.Class != cls.Class)
-            {
-                continue;
-            }
-
-            if (!(ctx.I32(w.Address + cls.Fields["personAt"]) is int at) || at < 0)
-            {
-                continue;
-            }
-
-            seen = true;
-            // The key is recorded even when the name cannot be read, so that notice is not retried
-            // on later polls.
-            if (_said.Add((w.Address, at)) && ctx.PersonName(at) is string name)
-            {
-                lines.Add("Support up: " + name);
-            }
-        }
-
-        if (seen)
-        {
-            // Any visible notice restarts the count of polls with none.
-            _gone = 0;
-        }
-        else if (++_gone >= ctx.Layout.ForgetPolls)
-        {
-            // Forget only after the notices have been gone for several polls, so a brief gap does not repeat a line.
-            _said.Clear();
-        }
-
-        return lines.Count > 0 ? MenuView.Join(lines.ToArray()) : null;
-    }
-}

@@ -1,5 +1,4 @@
 using System.Linq;
-using FE3HAccess.Navigate;
 
 namespace FE3HAccess.Game;
 

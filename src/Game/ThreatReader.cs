@@ -691,7 +691,7 @@ internal sealed class ThreatReader
             {
                 BattleTable p = ctx.Layout.Tables["persons"];
                 if (u.Person < 0 || u.Person >= p.Count || !p.Chain.TryResolve (ctx.Mem, ctx.Main, out ulong head2)
-                    || BattleReader.Read (ctx.Mem, (ulong)((long)head2 + u.Person * (long)p.Stride + p.Fields["typeFlags"].Offset),
+                    || BattleReader.Read (ctx.Mem, (ulong)((long)head2 + u.Person * (long)p.Stride) + p.Fields["typeFlags"].Offset,
                         p.Fields["typeFlags"].Type) is not { } flags)
                 {
                     return null;
@@ -753,14 +753,16 @@ internal sealed class ThreatReader
         }
 
         // Every standing enemy whose threat is set and whose planned target is the cursor's
-        // square, while the mover stands there and the square is fully in range.
+        // square, while the square is fully in range and the mover stands there (after it has
+        // moved) or the square is empty (a square it may move to, as CursorReader.Panel asks).
         private static List<(BattleUnit u, string who, string[]? numbers)> Attackers (BattleContext ctx, BattleSnapshot s,
             IReadOnlyList<BattleUnit> units, BattleUnit mover)
         {
             var a = new List<(BattleUnit u, string who, string[]? numbers)>();
-            // Attackers are looked for only while the mover stands on the cursor's square and both
-            // range bits are set there.
+            // Attackers are looked for only while the mover or no unit stands on the cursor's
+            // square and both range bits are set there.
             if ((mover.X, mover.Y) != (s.CursorX, s.CursorY)
+                    && BattleReader.UnitAt(units, s.CursorX, s.CursorY) is not null
                 || Range(ctx, s, s.CursorX, s.CursorY) != 3)
             {
                 return a;

@@ -59,8 +59,8 @@ internal sealed class TrainingWatch
         }
         // Said once per unit and skill; only a new pairing or a reset speaks again.
         _said = true;
-        (int rankGain, int expGain) = LectureResults.Gain(bc, seen.Rank, seen.Exp, rank, exp);
-        return FacultyTraining.ResultLine(ctx, bc, screen, unit, skill, (rankGain, expGain));
+        int? gain = LectureResults.Gain(bc, seen.Rank, seen.Exp, rank, exp);
+        return FacultyTraining.ResultLine(ctx, bc, screen, unit, skill, gain);
     }
 
     /// <summary>The first reading for the pairing: the unit, the skill, and its fields.</summary>

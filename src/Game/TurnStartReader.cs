@@ -56,7 +56,7 @@ internal sealed class TurnStartReader(Action<string> say)
                 // A changed gauge is said only once its reading has held steady for a few polls.
                 if (u.Hp != obs.Last && streak >= SettlePolls)
                 {
-                    string? label = UnitLabel.Of(ctx, u, units, u.X, u.Y, reach: true);
+                    string? label = UnitLabel.Of(ctx, u, units, u.X, u.Y, withSquare: true);
                     if (label != null)
                     {
                         int change = u.Hp - obs.Last;

@@ -1,5 +1,4 @@
 using System.Globalization;
-using FE3HAccess.Announcements;
 
 namespace FE3HAccess.Game;
 

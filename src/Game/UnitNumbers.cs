@@ -1,5 +1,3 @@
-using FE3HAccess.Data;
-
 namespace FE3HAccess.Game;
 
 /// <summary>

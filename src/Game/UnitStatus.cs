@@ -14,7 +14,7 @@ internal static class UnitStatus {
     internal static IReadOnlyList<int>? Of(BattleContext ctx, int slot) {
         BattleTable? table = ctx.Layout.Tables["units"];
         NumbersRule? numbers = ctx.Layout.Numbers;
-        if (numbers is null || !table.Fields.TryGetValue("status", out BattleField? field)
+        if (numbers is null || !table.Fields.TryGetValue("status", out BattleField field)
             || !table.Chain.TryResolve(ctx.Mem, ctx.Main, out ulong bridges)) {
             return null;
         }

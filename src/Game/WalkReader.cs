@@ -491,7 +491,7 @@ internal sealed partial class WalkReader
     {
         var t = _b.Tables["persons"];
         // Person numbers outside the persons table, or a missing name id field, give no name.
-        if (person < 0 || person >= t.Count || t.Fields["nameId"] is not { } f
+        if (person < 0 || person >= t.Count || !t.Fields.TryGetValue("nameId", out var f)
             || BattleReader.Read(mem, table + (ulong)person * t.Stride + f.Offset, f.Type) is not { } idv) return null;
         long id = idv;
         // A name id of 0 is only accepted for persons the layout lists as animals.
@@ -553,12 +553,12 @@ internal sealed partial class WalkReader
                 || WalkRouter.Nearest(pass, s.Width, s.Height, b * s.Width + a, _l.Snap) is not { } cell) continue;
             var p = new WalkPlace(i, nm.Name, cell) { X = x, Z = z, Y = BitConverter.ToSingle(_head, (int)pp.Position + 4), Kind = WalkKind.Person, Crowd = nm.Crowd };
             // Crowd members get no home section.
-            p.Home = !nm.Crowd && sections is not null && map!.PlaceOf(x, z) is { } place ? PlaceSection(mem, main, s, pass, sections, place) : -1;
+            p = p with { Home = !nm.Crowd && sections is not null && map!.PlaceOf(x, z) is { } place ? PlaceSection(mem, main, s, pass, sections, place) : -1 };
             // A line of 65535 means the person has none.
-            p.Line = pp.Line is { } lo && BitConverter.ToUInt16(_head, (int)lo) is var line && line != 65535 ? line : -1;
-            p.Quest = quest?.Invoke(person) is { } q ? q : Informant(_head, pp) ? InformantWord : null;
+            p = p with { Line = pp.Line is { } lo && BitConverter.ToUInt16(_head, (int)lo) is var line && line != 65535 ? line : -1 };
+            p = p with { Quest = quest?.Invoke(person) is { } q ? q : Informant(_head, pp) ? InformantWord : null };
             // Animals always count as talking.
-            p.Talks = nm.Animal || Talks(mem, pp, person, rec);
+            p = p with { Talks = nm.Animal || Talks(mem, pp, person, rec) };
             l.Add(p);
         }
         return l;

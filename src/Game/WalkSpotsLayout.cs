@@ -1,5 +1,3 @@
-using CommandLine;
-using FE3HAccess.Display;
 using FE3HAccess.Memory;
 using System.Collections.Generic;
 
@@ -10,17 +8,17 @@ namespace FE3HAccess.Game;
 /// offsets, and Stride is the distance between entries in Table.
 /// </summary>
 internal sealed record WalkSpotsLayout(
-    [property: Parse(Name = "table", Required = true)] PointerChain Table,
-    [property: Parse(Name = "count", Required = true)] int Count,
-    [property: Parse(Name = "stride", Required = true)] ulong Stride,
-    [property: Parse(Name = "x", Required = true)] ulong X,
-    [property: Parse(Name = "z", Required = true)] ulong Z,
-    [property: Parse(Name = "chapters", Required = true)] ulong Chapters,
-    [property: Parse(Name = "label", Required = true)] ulong Label,
-    [property: Parse(Name = "warp", Required = true)] ulong Warp,
-    [property: Parse(Name = "routes", Required = true)] ulong Routes,
-    [property: Parse(Name = "labelNames", Required = true)] MsgRef LabelNames,
-    [property: Parse(Name = "chapter", Required = true)] PointerChain Chapter)
+    PointerChain Table,
+    int Count,
+    ulong Stride,
+    ulong X,
+    ulong Z,
+    ulong Chapters,
+    ulong Label,
+    ulong Warp,
+    ulong Routes,
+    MsgRef LabelNames,
+    PointerChain Chapter)
 {
     /// <summary>
     /// Optional offsets stay null unless set, so any reader of them has to handle null.

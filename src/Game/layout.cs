@@ -57,6 +57,8 @@ internal sealed class GameLayout
     public BattleLayout? Battle { get; init; }
     public WalkLayout? Walk { get; init; }
     public MovieLayout? Movies { get; init; }
+    /// <summary>The game's title id, for reading its files through Eden.</summary>
+    public ulong? TitleId { get; init; }
 
     public static GameLayout Load(string path) => Parse(File.ReadAllText(path));
 
@@ -102,6 +104,7 @@ internal sealed class GameLayout
             Battle = root.TryGetProperty("battle", out var b) && b.ValueKind == JsonValueKind.Object ? BattleLayout.Parse(b) : null,
             Walk = root.TryGetProperty("walk", out var w) && w.ValueKind == JsonValueKind.Object ? WalkLayout.Parse(w) : null,
             Movies = root.TryGetProperty("movies", out var mv) && mv.ValueKind == JsonValueKind.Object ? MovieLayout.Parse(mv) : null,
+            TitleId = root.TryGetProperty("titleId", out var t) ? ParseHex(t) : null,
         };
     }
 

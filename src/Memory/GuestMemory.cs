@@ -71,7 +71,7 @@ internal sealed class GuestMemory
 
     /// <summary>A NUL-terminated string, up to maxBytes. Null when no terminator is found
     /// within maxBytes or a read fails.</summary>
-    internal string? TryReadCString(ulong guest, int maxBytes, TextEncoding enc)
+    internal string? TryReadCString(ulong guest, int maxBytes, TextEncoding enc = TextEncoding.Utf8)
     {
         int unit = enc == TextEncoding.Utf16 ? 2 : 1;
         List<byte> data = new(128);

@@ -171,7 +171,7 @@ internal sealed class Sounds : IDisposable
         _reelScale = s.ReelVolume / 100f;
 
         // The 2 and 1.8 factors must stay in step with the gain array in the constructor.
-        _spotGain[(int)SpotKind.Npc] = SpotVoices[0].Length > 0 ? 2f * _npcScale : 0f;
+        _spotGain[(int)SpotKind.Person] = SpotVoices[0].Length > 0 ? 2f * _npcScale : 0f;
         _spotGain[(int)SpotKind.Item] = SpotVoices[1].Length > 0 ? 1.8f * _itemScale : 0f;
     }
 
