@@ -8,6 +8,7 @@ namespace FE3HAccess.Tests.Memory;
 
 /// <summary>The memory reader over a running Eden stand-in (stubs/build/eden, with
 /// LD_LIBRARY_PATH=stubs/build for kernel32.dll.so).</summary>
+[Collection("eden")]
 public class EdenStandInTests
 {
     private const ulong Main = 0x80000000, Heap = 0x200000000;

@@ -1,0 +1,117 @@
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.Runtime.CompilerServices;
+using FE3HAccess.Core;
+using FE3HAccess.Game;
+using FE3HAccess.Input;
+using FE3HAccess.Voice;
+using Xunit;
+
+namespace FE3HAccess.Tests;
+
+// The main loop as Program runs it, over the stand-ins (LD_LIBRARY_PATH=stubs/build): Eden is
+// stubs/build/eden on stubs/eden/start.mem, keys come through the remote.
+[Collection("eden")]
+public sealed class AppTests : IDisposable
+{
+    private const string Code = "FD7BBFA9FD0300911F2003D5000080521F2003D51F2003D5FD7BC1A8C0035FD6";
+
+    private readonly string _dir = Directory.CreateTempSubdirectory("app").FullName;
+    private string Ini => Path.Combine(_dir, "fe3h-access.ini");
+
+    private sealed class Heard : ISpeechOutput
+    {
+        internal readonly ConcurrentQueue<string> Lines = new();
+        public void Output(string text, bool interrupt) => Lines.Enqueue(text);
+    }
+
+    private static string Repo([CallerFilePath] string file = "") =>
+        Path.GetFullPath(Path.Combine(Path.GetDirectoryName(file)!, "..", ".."));
+
+    private static GameLayout Layout(string code) => GameLayout.Parse($$"""
+        { "version": "test",
+          "codeChecks": [ { "textOffset": "0x0", "bytes": "{{code}}" } ],
+          "relocChecks": [ { "offset": "0x1000", "addend": "0x800" }, { "offset": "0x1008", "addend": "0x40" } ] }
+        """);
+
+    public void Dispose() => Directory.Delete(_dir, true);
+
+    // Runs the app until the remote's Ctrl+Shift+Q; act drives it meanwhile.
+    private (List<string> Said, Settings Settings) Run(string edenProcess, GameLayout layout, Action<RemoteControl, Func<string, bool>> act)
+    {
+        var settings = Settings.LoadOrCreate(Ini);
+        settings.Set("eden_process", edenProcess);
+        var heard = new Heard();
+        var remote = new RemoteControl();
+        using (var speech = new Speech(heard))
+        using (var app = new App(settings, layout, speech, remote, Ini, _ => { }))
+        {
+            var run = new Thread(app.Run);
+            run.Start();
+            bool Said(string line) => SpinWait.SpinUntil(() => heard.Lines.Contains(line), 5000);
+            act(remote, Said);
+            remote.Handle("on");
+            foreach (var vk in new[] { "11", "10", "51" }) remote.Handle($"vk {vk} 1");
+            Assert.True(run.Join(5000), "the quit key ends Run");
+            app.ReleaseKeys();
+        }
+        return ([.. heard.Lines], settings);
+    }
+
+    // A key pressed and let go through the remote, each held over a few polls.
+    private static void Press(RemoteControl remote, int vk)
+    {
+        remote.Handle($"vk {vk:X} 1");
+        Thread.Sleep(120);
+        remote.Handle($"vk {vk:X} 0");
+        Thread.Sleep(120);
+    }
+
+    [Fact]
+    public void AttachingSaysFoundMismatchOrNotRunning()
+    {
+        Run("no-such-eden", Layout(Code), (_, said) => Assert.True(said("Eden is not running.")));
+
+        var eden = Process.Start(new ProcessStartInfo(Path.Combine(Repo(), "stubs", "build", "eden"),
+            Path.Combine(Repo(), "stubs", "eden", "start.mem")) { RedirectStandardOutput = true })!;
+        try
+        {
+            eden.StandardOutput.ReadLine();
+            Run("eden", Layout(Code), (_, said) => Assert.True(said("Game found.")));
+            Run("eden", Layout(Code.Replace("FD7B", "0000")), (_, said) =>
+                Assert.True(said("This game build doesn't match the layout test.")));
+        }
+        finally
+        {
+            eden.Kill();
+            eden.Dispose();
+        }
+    }
+
+    [Fact]
+    public void TheModMenuSavesAndAppliesAChange()
+    {
+        var (said, settings) = Run("no-such-eden", Layout(Code), (remote, _) =>
+        {
+            remote.Handle("on");
+            // F1, Enter on the first tab (the sounds), Left on its first row: the beacon 10 lower.
+            foreach (var vk in new[] { 0x70, 0x0D, 0x25 }) Press(remote, vk);
+        });
+        Assert.Equal(90, settings.BeaconVolume);
+        Assert.Contains("beacon_volume = 90", File.ReadAllText(Ini));
+        Assert.Equal(90, Settings.LoadOrCreate(Ini).BeaconVolume);
+    }
+
+    [Fact]
+    public void OTwiceTurnsTheDialogueOffAndSavesIt()
+    {
+        var (_, settings) = Run("no-such-eden", Layout(Code), (remote, _) =>
+        {
+            remote.Handle("on");
+            Press(remote, 'O');
+            Press(remote, 'O');
+        });
+        Assert.False(settings.Dialogue);
+        Assert.False(Settings.LoadOrCreate(Ini).Dialogue);
+    }
+}
