@@ -60,6 +60,7 @@ typedef struct {
   PrismAvailabilityCallback callback;
   void *userdata;
   uint32_t interval_ms;
+  bool was;  /* the screen reader's state at init, the poller's baseline */
   volatile bool stopping;
   pthread_t poller;
   bool polling;
@@ -88,7 +89,7 @@ static void say(const PrismBackend *b, const char *what, const char *text) {
 
 static void *poll_availability(void *arg) {
   PrismContext *ctx = arg;
-  bool was = available(READER);
+  bool was = ctx->was;
   while (!ctx->stopping) {
     usleep(ctx->interval_ms * 1000u);
     bool now = available(READER);
@@ -111,6 +112,7 @@ PrismContext *prism_init(PrismConfig *cfg) {
   ctx->callback = cfg->availability_callback;
   ctx->userdata = cfg->availability_userdata;
   ctx->interval_ms = cfg->availability_poll_interval_ms ? cfg->availability_poll_interval_ms : 100;
+  ctx->was = available(READER);
   ctx->polling = pthread_create(&ctx->poller, NULL, poll_availability, ctx) == 0;
   return ctx;
 }

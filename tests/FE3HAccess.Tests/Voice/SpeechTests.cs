@@ -62,7 +62,7 @@ public sealed class SpeechTests : IDisposable
             prism.SapiFallback = true;
             prism.Output("voice", false);
             File.WriteAllText(Reader, "");
-            Thread.Sleep(1500); // the stand-in polls every 100 ms and reports the screen reader
+            Thread.Sleep(500); // the stand-in polls every 100 ms and reports the screen reader
             prism.Output("reader", true);
             prism.SapiFallback = false;
             prism.Output("still reader", false);
