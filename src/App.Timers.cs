@@ -50,8 +50,10 @@ internal sealed partial class App
     {
         if (_layout.Walk?.Fishing is not { } f) return;
         _cues ??= new FishingCues(f.Bite);
-        if (_cues.Update(widgets.Select(w => w.Class)) == FishingCues.Cue.Bite) Say(FishColour.Word(mem, _main, f.Colour) ?? "Bite.");
-        if (_layout.Menus == null) return;
+        if (_cues.Update(widgets.Select(w => w.Class)) == FishingCues.Cue.Bite)
+            Say((f.Colour is { } colour ? FishColour.Word(mem, _main, colour) : null) ?? "Bite.");
+        // A build whose layout gives no reel has no beats to play.
+        if (_layout.Menus == null || f.Reel == null) return;
         _reel ??= new FishingReel(f.Reel, _layout.Menus.UiText);
         _beats ??= new BeatTrack(_sounds.Output);
         var poll = _reel.Update(mem, _main, now, _settings.ReelLeadMs);
