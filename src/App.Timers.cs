@@ -14,6 +14,7 @@ internal sealed partial class App
     private const string ScenesFolder = "scenes";
 
     private readonly Dictionary<ulong, TeaTimer> _teaTimers = [];
+    private readonly Dictionary<ulong, AdviceTimer> _adviceTimers = [];
     private FishingReel? _reel;
     private FishingCues? _cues;
     private BeatTrack? _beats;
@@ -22,7 +23,7 @@ internal sealed partial class App
     private int _sceneNext;
     private (int Volume, Earcon.Sound Sound)? _tick;
 
-    // Tea time ticks the last seconds at tick_volume.
+    // Tea time ticks the last seconds at tick_volume; the advice box warns once, in words.
     private void PollTimers(GuestMemory mem, IReadOnlyList<UiWidget> widgets)
     {
         if (_layout.Menus == null) return;
@@ -33,6 +34,18 @@ internal sealed partial class App
                 if (!_teaTimers.TryGetValue(c.Class, out var tea)) _teaTimers[c.Class] = tea = new TeaTimer(TickSeconds, c.Fields.Int("timerRate"));
                 var count = TeaTime.Countdown(mem, widgets, c.Fields);
                 if (tea.Update(count?.From, count?.Seconds) != null && _settings.TickVolume > 0) Tick();
+            }
+            else if (c.Kind == WidgetKind.AdviceBox)
+            {
+                if (!_adviceTimers.TryGetValue(c.Class, out var advice))
+                    _adviceTimers[c.Class] = advice = new AdviceTimer(c.Fields.Int("warnAt"), c.Fields.Int("timerRate"));
+                // The timer window counts frames up to its limit.
+                var w = widgets.FirstOrDefault(x => x.Class == c.Fields["timer"]);
+                int? limit = null, count = null;
+                if (w.Address != 0 && mem.TryReadU32(w.Address + c.Fields["timerLimit"], out var l)
+                    && mem.TryReadU32(w.Address + c.Fields["timerCount"], out var n))
+                    (limit, count) = ((int)l, (int)n);
+                if (advice.Update(limit, count) is { } words) Say(words);
             }
         }
     }

@@ -503,21 +503,11 @@ internal static class MonasteryScreens
 
     // ---- advice ------------------------------------------------------------------------------
 
-    /// One countdown warning per advice window, latched so the line holds until the next count.
-    private sealed class Countdown(AdviceTimer timer)
-    {
-        internal AdviceTimer Timer { get; } = timer;
-        internal string? Said { get; set; }
-        internal int Last { get; set; } = -1;
-    }
-
-    private static readonly Dictionary<ulong, Countdown> Timers = new();
-
     /// <summary>
     /// The advice box: the letter behind noteAt, and the answer at the cursor, held in the window
     /// answerStride apart from note. Its timer window (class at timer) counts frames up to its
-    /// limit (i32s at timerLimit and timerCount, timerRate a second); warnAt seconds before the
-    /// end AdviceTimer says so once, and the warning stays the detail until a new count starts.
+    /// limit (i32s at timerLimit and timerCount, timerRate a second); the App's AdviceTimer warns
+    /// from it.
     /// </summary>
     internal static MenuView? AdviceBox(MenuContext ctx, UiWidget w, WidgetClass c)
     {
@@ -527,28 +517,8 @@ internal static class MonasteryScreens
             || ctx.I32(w.Address + l["cursor"]) is not { } cur || ctx.U32(w.Address + l["count"]) is not { } n
             || cur < 0 || cur >= n || n > 16) return null;
         string? answer = ctx.Text(w.Address + f["note"] + (ulong)cur * f["answerStride"], (int)f["answerStride"]);
-        return new MenuView($"advice:{w.Address:X}", MenuView.Join(Title(ctx, c), note), answer, Warning(ctx, w, f))
+        return new MenuView($"advice:{w.Address:X}", MenuView.Join(Title(ctx, c), note), answer)
             { Place = (cur, (int)n) };
-    }
-
-    private static string? Warning(MenuContext ctx, UiWidget w, Fields f)
-    {
-        if (!Timers.TryGetValue(w.Address, out var t))
-        {
-            // Windows gone from the screen leave their timers behind.
-            foreach (var gone in Timers.Keys.Where(a => ctx.Widgets.All(o => o.Address != a)).ToList()) Timers.Remove(gone);
-            Timers[w.Address] = t = new Countdown(new AdviceTimer(f.Int("warnAt"), f.Int("timerRate")));
-        }
-        int? limit = null, count = null;
-        if (ctx.Widgets.FirstOrDefault(o => o.Class == f["timer"]) is { Address: not 0 } timer)
-        {
-            limit = ctx.I32(timer.Address + f["timerLimit"]);
-            count = ctx.I32(timer.Address + f["timerCount"]);
-        }
-        if (count is { } now && now < t.Last) t.Said = null;
-        t.Last = count ?? -1;
-        if (t.Timer.Update(limit, count) is { } words) t.Said = words;
-        return t.Said;
     }
 
     /// The letter and every answer, then the time left.
