@@ -107,7 +107,10 @@ internal sealed partial class App
         }
         _conditionsBefore = conditions;
         _threat.Update(ctx, s);
-        var stick = _remoteMode.On ? _remote?.Pad?.RightX / 32768.0 : _padSource.Read()?.RightX / 32768.0;
+        // The camera stick: the controller's, else Eden's right-stick keys.
+        var keys = _keyMap.RightStick;
+        var stick = _padState?.RightX / 32768.0
+            ?? (_remoteMode.IsDown(keys.Right) ? 1 : _remoteMode.IsDown(keys.Left) ? -1 : null);
         var line = _camera.Update(!_menus?.ViewUp ?? true, true, stick, BattleCamera.Bearing(ctx), BattleCamera.Zoom(ctx), now);
         if (line != null) Say(line);
     }

@@ -52,6 +52,8 @@ internal sealed partial class App : IDisposable
     private LocateKind? _located;
     private long _nextAttach;
     private long _wallKeyAt = long.MinValue;
+    // The controller as this poll read it; null without one.
+    private PadState? _padState;
 
     internal App(Settings settings, GameLayout layout, Speech speech, RemoteControl? remote, string settingsPath,
         Action<bool> setSapiFallback)
@@ -110,7 +112,7 @@ internal sealed partial class App : IDisposable
     private void Poll(long now)
     {
         _remoteMode.Tick();
-        _capture.Update(EdenInFront() || _remoteMode.On, _settings.Buffers, _menu.IsOpen);
+        _capture.Update(EdenInFront(), _settings.Buffers, _menu.IsOpen);
         _hotkeys.Poll();
         PollPad();
         if (_wallKeyAt != long.MinValue && now - _wallKeyAt > DoubleMs) { _wallKeyAt = long.MinValue; WallKey(); }
@@ -163,7 +165,6 @@ internal sealed partial class App : IDisposable
         _proc = null;
         _mem = null;
         _located = null;
-        Say("Eden closed.");
     }
 
     private void ResetGame()
@@ -313,9 +314,9 @@ internal sealed partial class App : IDisposable
     // The controller: passed to Eden as its keys, with the mod's chords taken out.
     private void PollPad()
     {
+        _padState = !_settings.Controller ? null : _remoteMode.On ? _remote?.Pad : _padSource.Read();
         if (!_settings.Controller) return;
-        var state = _remoteMode.On ? _remote?.Pad : _padSource.Read();
-        foreach (var action in _pad.Poll(state, _menu.IsOpen))
+        foreach (var action in _pad.Poll(_padState, _menu.IsOpen))
             switch (action.Kind)
             {
                 case PadActionKind.Key: Act(action.Key); break;
