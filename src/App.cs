@@ -129,10 +129,9 @@ internal sealed partial class App : IDisposable
         _nextAttach = now + AttachRetryMs;
         if (_proc == null)
         {
-            var found = Process.GetProcessesByName(_settings.EdenProcess);
-            if (found.Length == 0) { Tell(LocateKind.NotReady, "Eden is not running."); return; }
-            try { _proc = WindowsProcessMemory.Open(found[0].Id); }
+            try { _proc = WindowsProcessMemory.OpenByName(_settings.EdenProcess); }
             catch (Exception e) { Log.Error("opening Eden failed", e); return; }
+            if (_proc == null) { Tell(LocateKind.NotReady, "Eden is not running."); return; }
         }
         var r = ArenaLocator.Locate(_proc, _layout.CodeChecks, _layout.RelocChecks);
         if (r.Kind == LocateKind.Found)
@@ -192,9 +191,9 @@ internal sealed partial class App : IDisposable
     {
         var s = _settings;
         void Add(string key, Action action) => _hotkeys.Add(Hotkey.Parse(key), action);
-        Add(s.KeyRepeat, _speech.RepeatLast);
-        Add(s.KeyHistoryBack, () => _speech.Step(-1));
-        Add(s.KeyHistoryForward, () => _speech.Step(1));
+        Add(s.KeyRepeat, () => Act(ModKey.Repeat));
+        Add(s.KeyHistoryBack, () => Act(ModKey.HistoryBack));
+        Add(s.KeyHistoryForward, () => Act(ModKey.HistoryForward));
         Add(s.KeyQuit, () => _quit = true);
         Add(s.KeySceneDescriptions, () => Flip("scene_descriptions", !s.SceneDescriptions, "Scene descriptions"));
         foreach (var k in new[] { s.KeyCategoryPrev, s.KeyCategoryPrev2 }) Add(k, () => Act(ModKey.CategoryPrev));
