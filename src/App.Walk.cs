@@ -125,6 +125,7 @@ internal sealed partial class App
         };
     }
 
+    // The screens' context, as MenuReader builds it, over the last poll's widgets.
     private MenuContext MenuCtx(GuestMemory mem) =>
         new(mem, _main, _layout.Menus!, _menus?.Widgets ?? UiLayers.Read(mem, _main, _layout.Menus!), _layout.Dialogue)
         {

@@ -276,11 +276,7 @@ internal sealed partial class App : IDisposable
     private Game.Panel? Panel(GuestMemory mem)
     {
         if (_layout.Menus == null) return null;
-        var ctx = new MenuContext(mem, _main, _layout.Menus, UiLayers.Read(mem, _main, _layout.Menus), _layout.Dialogue)
-        {
-            Battle = _layout.Battle,
-            MapPeople = MapPeople,
-        };
+        var ctx = MenuCtx(mem);
         return MenuScreens.Panel(ctx) ?? _menus?.ResultsPanel() ?? BattlePanel(ctx) ?? WalkPanel(ctx);
     }
 
