@@ -88,6 +88,30 @@ public sealed class AppTests : IDisposable
         }
     }
 
+    // The stand-in's menu images, read through the shipped layout; eden runs under its own name.
+    [Theory]
+    [InlineData("yesno.mem", "Sell the Vulnerary to the merchant for 150 gold? It can't be bought back. No")]
+    [InlineData("board.mem", "Monastery news. Bulletin board. Quests, Expand, 1 of 2")]
+    [InlineData("advice.mem", "Letters. Advice box. I can never find the words when I talk to my classmates. What should I do? Give it time. 2 of 3")]
+    [InlineData("tea.mem", "Tell me about yourself, Teaching, Your favorite food. 2 of 3")]
+    public void AMenuImageSpeaksItsScreen(string image, string line)
+    {
+        var eden = Path.Combine(_dir, "edenmenus");
+        File.Copy(Path.Combine(Repo(), "stubs", "build", "eden"), eden);
+        var p = Process.Start(new ProcessStartInfo(eden, Path.Combine(Repo(), "stubs", "eden", image)) { RedirectStandardOutput = true })!;
+        try
+        {
+            p.StandardOutput.ReadLine();
+            var layout = GameLayout.Load(Path.Combine(AppContext.BaseDirectory, "layouts", "fe3h-1.2.0-us.json"));
+            Run("edenmenus", layout, (_, said) => Assert.True(said(line)));
+        }
+        finally
+        {
+            p.Kill();
+            p.Dispose();
+        }
+    }
+
     [Fact]
     public void TheModMenuSavesAndAppliesAChange()
     {
