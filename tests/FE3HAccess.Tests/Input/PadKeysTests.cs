@@ -62,6 +62,25 @@ public class PadKeysTests
     }
 
     [Fact]
+    public void AFullPushLeftOrDownHoldsItsKey()
+    {
+        _pad.Poll(Pad(lx: short.MinValue), false);
+        _pad.Poll(Pad(ly: short.MinValue), false);
+        Assert.Equal(["+A", "-A", "+S"], _sent);
+    }
+
+    [Fact]
+    public void AButtonTheMenuTookStaysAwayFromEdenUntilLetGo()
+    {
+        Assert.Equal([new PadAction(PadActionKind.Menu, Menu: MenuKey.Toggle)], _pad.Poll(Pad(PadButtons.Start), true));
+        _pad.Poll(Pad(PadButtons.Start), false);
+        _pad.Poll(Pad(), false);
+        Assert.Empty(_sent);
+        _pad.Poll(Pad(PadButtons.Start), false);
+        Assert.Equal(["+M"], _sent);
+    }
+
+    [Fact]
     public void TheWalkersKeysAndThePadsShareAKeyUntilBothLetGo()
     {
         var walker = new EdenStickKeys(_keys, EdenKeyMap.Default);
