@@ -468,7 +468,7 @@ sealed class Navigator(Action<string> say, Action<string> guide, Func<long> cloc
     }
 
     // What a category line reads in full: "Category, count", then the item.
-    string Picked(BattleContext ctx, BattleSnapshot s, Target t) => _category <= 0 ? ItemLine(ctx, s, t) : MenuView.Join(new[] { string.Create(C, $"{Current.Name}, {_items.Count}"), ItemLine(ctx, s, t) });
+    string Picked(BattleContext ctx, BattleSnapshot s, Target t) => _category < 0 ? ItemLine(ctx, s, t) : MenuView.Join(new[] { string.Create(C, $"{Current.Name}, {_items.Count}"), ItemLine(ctx, s, t) });
 
     // What is there, and how far away it is.
     static string ItemLine(BattleContext ctx, BattleSnapshot s, Target t)

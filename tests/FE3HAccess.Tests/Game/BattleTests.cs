@@ -103,7 +103,7 @@ public sealed class BattleReaderTests
         nav.ItemNext(w.Ctx, Map);
         nav.ItemNext(w.Ctx, Map);
         Assert.Equal(2, said.Count);
-        Assert.StartsWith("Bandit, 20 of 25", said[0]);
+        Assert.StartsWith("Enemies, 2. Bandit, 20 of 25", said[0]);
         Assert.EndsWith("3 right", said[0].TrimEnd('.'));
         Assert.StartsWith("Archer", said[1]);
         Assert.EndsWith("5 down, 5 right", said[1].TrimEnd('.'));
