@@ -48,8 +48,8 @@ internal sealed partial class App
     // The danger and move sounds of a cursor step, each by its setting.
     private void StepSound(StepSound step)
     {
-        if (step.HasFlag(Game.StepSound.Danger) && _settings.DangerSound) _danger.Play();
-        if (step.HasFlag(Game.StepSound.Move) && _settings.MoveSound) _move.Play();
+        bool danger = step.HasFlag(Game.StepSound.Danger) && _settings.DangerSound, move = step.HasFlag(Game.StepSound.Move) && _settings.MoveSound;
+        (danger && move ? _dangerMove : danger ? _danger : move ? _move : null)?.Play();
     }
 
     private void ResetBattle()

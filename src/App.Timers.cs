@@ -78,7 +78,7 @@ internal sealed partial class App
     // The scene descriptions: each line of the clip's file at its moment.
     private void PollScenes(GuestMemory mem, long now)
     {
-        if (_layout.Movies == null || !_settings.SceneDescriptions) return;
+        if (_layout.Movies == null) return;
         var movie = MovieReader.Read(mem, _main, _layout.Movies);
         if (movie?.Code != _clip)
         {
@@ -88,8 +88,12 @@ internal sealed partial class App
             _scene = path != null && File.Exists(path) ? SceneScript.Parse(File.ReadAllText(path), Log.Warn) : [];
         }
         if (movie == null) return;
-        // A movie wound back starts its lines over from there.
+        // A movie wound back starts its lines over from there; while they are off, the lines pass unspoken.
         while (_sceneNext > 0 && _scene[_sceneNext - 1].At > movie.Seconds) _sceneNext--;
-        while (_sceneNext < _scene.Count && _scene[_sceneNext].At <= movie.Seconds) Say(_scene[_sceneNext++].Text);
+        while (_sceneNext < _scene.Count && _scene[_sceneNext].At <= movie.Seconds)
+        {
+            var text = _scene[_sceneNext++].Text;
+            if (_settings.SceneDescriptions) Say(text);
+        }
     }
 }

@@ -86,7 +86,7 @@ internal sealed partial class App
             _sounds.Play(SoundName.Bump, now);
         if (_compass.Update(_walk.CameraStick(mem, _main), s.Fx, s.Fz, now) is { } bearing) Say(bearing);
         if (_sectionNames.Update(v.Section, v.Section >= 0 ? v.Sections?.Names[v.Section] : null, now) is { } section) Say(section);
-        var spots = SpotTurns.PeopleOf(v).Concat(v.Items.Select(i => new SoundSpot(SpotKind.Item, i.Record, i.X, i.Y, i.Z))).ToList();
+        var spots = SpotTurns.PeopleOf(v).Concat(SpotTurns.ItemsOf(v)).ToList();
         var turns = _spotTurns.Tick(spots, s.X, s.Y, s.Z, s.Fx, s.Fz, now, _sounds.SpotLengthMs);
         _spotSounds.Apply(turns, _spotTurns.Sounding(now), now);
         if (_settings.WallSounds && v.Fine is { } fine)
@@ -154,7 +154,7 @@ internal sealed partial class App
             case ModKey.Path: _walkNav.FullPath(v); break;
             case ModKey.AutoWalk: _walker!.Toggle(v); break;
             case ModKey.Terrain when _layout.Walk?.Status is { } status && _mem != null:
-                Say(MonasteryStatus.Words(MenuCtx(_mem), status, SectionName(v)));
+                if (MonasteryStatus.Words(MenuCtx(_mem), status, SectionName(v)) is { } words) Say(words);
                 break;
         }
     }

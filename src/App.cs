@@ -33,8 +33,11 @@ internal sealed partial class App : IDisposable
     private readonly Sounds _sounds;
     private readonly SpotSounds _spotSounds;
     private readonly Earcon.Sound _edge = new(Earcon.Tone(300, 200, 60, 0.5));
-    private readonly Earcon.Sound _danger = new(Earcon.Tone(900, 600, 80, 0.4));
-    private readonly Earcon.Sound _move = new(Earcon.Tone(500, 500, 30, 0.3));
+    private static readonly byte[] DangerTone = Earcon.Tone(900, 600, 80, 0.4), MoveTone = Earcon.Tone(500, 500, 30, 0.3);
+    private readonly Earcon.Sound _danger = new(DangerTone);
+    private readonly Earcon.Sound _move = new(MoveTone);
+    // Both at once as one sound: a second PlaySound stops the first.
+    private readonly Earcon.Sound _dangerMove = new(Earcon.Join(DangerTone, MoveTone));
     private readonly EdenKeyMap _keyMap;
     private readonly KeySender _keys;
     private readonly EdenStickKeys _stick;
@@ -50,6 +53,7 @@ internal sealed partial class App : IDisposable
     private GuestMemory? _mem;
     private ulong _main;
     private LocateKind? _located;
+    private string? _told;
     private long _nextAttach;
     private long _wallKeyAt = long.MinValue;
     // The controller as this poll read it; null without one.
@@ -74,7 +78,7 @@ internal sealed partial class App : IDisposable
         _stick = new EdenStickKeys(_keys, _keyMap);
         _pad = new PadKeys(_keys, _keyMap);
         _menu = new ModMenu([
-            new SettingsTab("Sounds", ModRows.Audio(settings, Change, key => () => _sounds.Preview(key, _clock()))),
+            new SettingsTab("Sounds", ModRows.Audio(settings, Change, key => key == "tick_volume" ? Tick : () => _sounds.Preview(key, _clock()))),
             new SettingsTab("Settings", ModRows.General(settings, Change)),
             new ControlsTab("Controls", () => [KeyList.Keyboard(settings, _keyMap), KeyList.Controller()]),
             new RestoreTab("Restore defaults"),
@@ -152,8 +156,9 @@ internal sealed partial class App : IDisposable
     // Each outcome is said once, when it changes.
     private void Tell(LocateKind kind, string line)
     {
-        if (_located == kind) return;
         _located = kind;
+        if (_told == line) return;
+        _told = line;
         Say(line);
     }
 

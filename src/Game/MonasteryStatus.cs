@@ -13,7 +13,7 @@ internal static class MonasteryStatus
 {
     private static readonly CultureInfo C = CultureInfo.InvariantCulture;
 
-    internal static string Words(MenuContext ctx, WalkStatusLayout s, string section)
+    internal static string? Words(MenuContext ctx, WalkStatusLayout s, string section)
     {
         Parts p = Read(ctx, s, section);
         // A part missing either its label or its value is dropped whole, so no bare label is
@@ -38,7 +38,7 @@ internal static class MonasteryStatus
         string[] date = p.Date?.Split(", ", 2, StringSplitOptions.TrimEntries) ?? [];
         InfoBuffer? header = date.Length > 0
             ? InfoBuffers.Of(date[0], date.Length > 1 ? date[1] : null, p.Section)
-            : p.Section is not null ? new InfoBuffer(p.Section, []) : null;
+            : p.Section is { Length: > 0 } ? new InfoBuffer(p.Section, []) : null;
         return InfoBuffers.PanelOf("monastery", header,
             InfoBuffers.Of(p.PointsWord, p.Points),
             InfoBuffers.Of(p.LevelWord, p.Letter, p.Exp, p.ToNext),

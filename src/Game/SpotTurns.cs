@@ -32,6 +32,9 @@ internal sealed class SpotTurns
     internal SpotTurns(Random random) => _random = random;
     internal static IEnumerable<SoundSpot> PeopleOf(WalkView v) =>
         v.People.Where(p => p.Exact && p.Talks).Select(p => new SoundSpot(SpotKind.Person, p.Record, p.X, p.Y, p.Z));
+    // The items on the ground in the player's section.
+    internal static IEnumerable<SoundSpot> ItemsOf(WalkView v) =>
+        WalkNavigator.ItemsHere(v).Select(i => new SoundSpot(SpotKind.Item, i.Record, i.X, i.Y, i.Z));
     internal static (float gain, float pan, float channel) Place(double dx, double dz, double fx, double fz)
     {
         var distance = Math.Sqrt(dx * dx + dz * dz);

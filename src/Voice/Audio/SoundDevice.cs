@@ -141,6 +141,8 @@ internal sealed class Sounds : IDisposable
         }
         // The reel's click.
         AddPreview("reel_volume", BeatTrack.Click(1320), 0.5f, () => _reelScale);
+        // The beats' timing is heard as the same click.
+        _previews["reel_lead_ms"] = _previews["reel_volume"];
 
         // Run last so every shot, scale and spot gain reflects the settings from the start.
         Volumes(settings);

@@ -156,6 +156,13 @@ public class MenuTests
         Assert.Equal(["Item. Vulnerary, 2 stars, Total 3. Price 200 gold. Restores 10 HP."], Poll(p, Parse(Layout())));
     }
 
+    [Fact]
+    public void TheMonasteryStatusWithNothingReadAndNoSectionIsNoPanel()
+    {
+        var ctx = new MenuContext(new GuestMemory(new FakeProcess(), 0), Main, Parse(Layout()), [], null!);
+        Assert.Null(MonasteryStatus.Panel(ctx, new WalkStatusLayout(0, 0, 0, 0, 0, 0, 0, new MsgRef(0, 0)), ""));
+    }
+
     [Theory]
     [InlineData("noData", null, "menus.text needs 'noData'")]
     [InlineData(null, """{"total":[0,26],"price":[0,27]}""", "menus.classes[2].texts needs 'gold'")]

@@ -103,6 +103,21 @@ public class WalkTests
     }
 
     [Fact]
+    public void OnlyTheItemsInYourSectionSound()
+    {
+        var r = Reader();
+        var mem = Memory(5);
+        var s = r.Snapshot(mem, Main)!;
+        // The player at cell 26, in the west half; one item there, one in the east half.
+        var v = new WalkView(s, r.Passable(mem, Main, s)!, [], 100)
+        {
+            Items = [new WalkPlace(1, "Here", 25), new WalkPlace(2, "There", 29)],
+            Sections = new WalkSectionsView([.. Enumerable.Range(0, 64).Select(c => c % 8 / 4)], ["West", "East"]),
+        };
+        Assert.Equal([1], SpotTurns.ItemsOf(v).Select(p => p.Key));
+    }
+
+    [Fact]
     public void TheFineGridStandsTheWallsOfPresentPieces()
     {
         var g = Fine.Value;

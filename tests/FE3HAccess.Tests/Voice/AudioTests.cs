@@ -35,6 +35,14 @@ public class AudioTests
     }
 
     [Fact]
+    public void TheBeatsTimingPreviewsTheReelsClick()
+    {
+        var output = new AudioOut();
+        new Sounds(output, new Settings(), _ => null).Preview("reel_lead_ms", 0);
+        Assert.Contains(Read(output, 2000).l, s => s != 0);
+    }
+
+    [Fact]
     public void ABeaconsPanAndGainFollowSet()
     {
         var output = new AudioOut();
