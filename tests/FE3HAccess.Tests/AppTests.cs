@@ -68,23 +68,32 @@ public sealed class AppTests : IDisposable
     }
 
     [Fact]
-    public void AttachingSaysFoundMismatchOrNotRunning()
+    public void AttachingSaysEachOutcomeOnceAsItChanges()
     {
-        Run("no-such-eden", Layout(Code), (_, said) => Assert.True(said("Eden is not running.")));
-
-        var eden = Process.Start(new ProcessStartInfo(Path.Combine(Repo(), "stubs", "build", "eden"),
-            Path.Combine(Repo(), "stubs", "eden", "start.mem")) { RedirectStandardOutput = true })!;
+        // An Eden of its own name, started on an image without the game, then given the game.
+        var name = $"eden{Environment.ProcessId % 100000}";
+        File.Copy(Path.Combine(Repo(), "stubs", "build", "eden"), Path.Combine(_dir, name));
+        var image = Path.Combine(_dir, "eden.mem");
+        File.WriteAllText(image, "");
+        Process? eden = null;
         try
         {
-            eden.StandardOutput.ReadLine();
-            Run("eden", Layout(Code), (_, said) => Assert.True(said("Game found.")));
-            Run("eden", Layout(Code.Replace("FD7B", "0000")), (_, said) =>
+            var (said, _) = Run(name, Layout(Code), (_, said) =>
+            {
+                Assert.True(said("Eden is not running."));
+                eden = Process.Start(new ProcessStartInfo(Path.Combine(_dir, name), image) { RedirectStandardOutput = true })!;
+                Assert.True(said("The game isn't running yet."));
+                File.Copy(Path.Combine(Repo(), "stubs", "eden", "start.mem"), image, true);
+                Assert.True(said("Game found."));
+            });
+            Assert.Equal(["Eden is not running.", "The game isn't running yet.", "Game found.", "Remote control on."], said);
+            Run(name, Layout(Code.Replace("FD7B", "0000")), (_, said) =>
                 Assert.True(said("This game build doesn't match the layout test.")));
         }
         finally
         {
-            eden.Kill();
-            eden.Dispose();
+            eden?.Kill();
+            eden?.Dispose();
         }
     }
 
