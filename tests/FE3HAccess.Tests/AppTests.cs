@@ -67,12 +67,21 @@ public sealed class AppTests : IDisposable
         Thread.Sleep(120);
     }
 
+    // The Eden stand-in under a name of its own, so that no other Eden on the machine is found.
+    private static readonly string EdenName = $"eden{Environment.ProcessId % 100000}";
+
+    private Process StartEden(string image)
+    {
+        var exe = Path.Combine(_dir, EdenName);
+        if (!File.Exists(exe)) File.Copy(Path.Combine(Repo(), "stubs", "build", "eden"), exe);
+        return Process.Start(new ProcessStartInfo(exe, image) { RedirectStandardOutput = true })!;
+    }
+
     [Fact]
     public void AttachingSaysEachOutcomeOnceAsItChanges()
     {
-        // An Eden of its own name, started on an image without the game, then given the game.
-        var name = $"eden{Environment.ProcessId % 100000}";
-        File.Copy(Path.Combine(Repo(), "stubs", "build", "eden"), Path.Combine(_dir, name));
+        // Eden started on an image without the game, then given the game.
+        var name = EdenName;
         var image = Path.Combine(_dir, "eden.mem");
         File.WriteAllText(image, "");
         Process? eden = null;
@@ -81,7 +90,7 @@ public sealed class AppTests : IDisposable
             var (said, _) = Run(name, Layout(Code), (_, said) =>
             {
                 Assert.True(said("Eden is not running."));
-                eden = Process.Start(new ProcessStartInfo(Path.Combine(_dir, name), image) { RedirectStandardOutput = true })!;
+                eden = StartEden(image);
                 Assert.True(said("The game isn't running yet."));
                 File.Copy(Path.Combine(Repo(), "stubs", "eden", "start.mem"), image, true);
                 Assert.True(said("Game found."));
@@ -95,6 +104,30 @@ public sealed class AppTests : IDisposable
             eden?.Kill();
             eden?.Dispose();
         }
+    }
+
+    [Fact]
+    public void TheStatusKeyOnAWalkWithNothingToSayIsSilent()
+    {
+        var log = Path.Combine(_dir, "log.txt");
+        Log.Init(log);
+        using var eden = StartEden(Path.Combine(Repo(), "stubs", "eden", "walk.mem"));
+        try
+        {
+            Run(EdenName, GameLayout.Load(Path.Combine(Repo(), "layouts", "fe3h-1.2.0-us.json")), (remote, said) =>
+            {
+                Assert.True(said("Game found."));
+                remote.Handle("on");
+                // ', a few times, the walk being up from the poll after the game is found.
+                for (int i = 0; i < 3; i++) Press(remote, 0xDE);
+            });
+        }
+        finally
+        {
+            Log.Init(null);
+            eden.Kill();
+        }
+        Assert.DoesNotContain("poll failed", File.ReadAllText(log));
     }
 
     [Fact]
