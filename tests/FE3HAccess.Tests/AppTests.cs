@@ -28,10 +28,10 @@ public sealed class AppTests : IDisposable
     private static string Repo([CallerFilePath] string file = "") =>
         Path.GetFullPath(Path.Combine(Path.GetDirectoryName(file)!, "..", ".."));
 
-    private static GameLayout Layout(string code) => GameLayout.Parse($$"""
+    private static GameLayout Layout(string code, string more = "") => GameLayout.Parse($$"""
         { "version": "test",
           "codeChecks": [ { "textOffset": "0x0", "bytes": "{{code}}" } ],
-          "relocChecks": [ { "offset": "0x1000", "addend": "0x800" }, { "offset": "0x1008", "addend": "0x40" } ] }
+          "relocChecks": [ { "offset": "0x1000", "addend": "0x800" }, { "offset": "0x1008", "addend": "0x40" } ]{{more}} }
         """);
 
     public void Dispose() => Directory.Delete(_dir, true);
@@ -81,13 +81,12 @@ public sealed class AppTests : IDisposable
     public void AttachingSaysEachOutcomeOnceAsItChanges()
     {
         // Eden started on an image without the game, then given the game.
-        var name = EdenName;
         var image = Path.Combine(_dir, "eden.mem");
         File.WriteAllText(image, "");
         Process? eden = null;
         try
         {
-            var (said, _) = Run(name, Layout(Code), (_, said) =>
+            var (said, _) = Run(EdenName, Layout(Code), (_, said) =>
             {
                 Assert.True(said("Eden is not running."));
                 eden = StartEden(image);
@@ -96,7 +95,7 @@ public sealed class AppTests : IDisposable
                 Assert.True(said("Game found."));
             });
             Assert.Equal(["Eden is not running.", "The game isn't running yet.", "Game found.", "Remote control on."], said);
-            Run(name, Layout(Code.Replace("FD7B", "0000")), (_, said) =>
+            Run(EdenName, Layout(Code.Replace("FD7B", "0000")), (_, said) =>
                 Assert.True(said("This game build doesn't match the layout test.")));
         }
         finally
@@ -128,6 +127,63 @@ public sealed class AppTests : IDisposable
             eden.Kill();
         }
         Assert.DoesNotContain("poll failed", File.ReadAllText(log));
+    }
+
+    private const string Movies = """
+        , "movies": { "player": { "base": "0x20000", "offsets": ["0x0"] }, "id": "0x0", "none": 65535,
+          "path": "0x10", "pathBytes": 64, "playing": "0x8", "clock": "0x60", "clockPerSecond": 1000 }
+        """;
+
+    [Fact]
+    public void SceneLinesThatPassWhileTheyAreOffStayUnspoken()
+    {
+        var scenes = Directory.CreateDirectory(Path.Combine(AppContext.BaseDirectory, "scenes")).FullName;
+        File.WriteAllText(Path.Combine(scenes, "test01.txt"), "00:02.00 Two.\n00:04.00 Four.\n00:06.00 Six.\n00:08.00 Eight.\n");
+        // The clip at a moment: the player object at 0x300000000, playing movies/test01.webm.
+        var image = Path.Combine(_dir, "eden.mem");
+        void At(int ms)
+        {
+            File.WriteAllText(image, File.ReadAllText(Path.Combine(Repo(), "stubs", "eden", "start.mem"))
+                + $"main+0x20000 ptr 0x300000000\n0x300000008 u64 1\n0x300000010 utf8 \"movies/test01.webm\"\n0x300000060 u32 {ms}\n");
+            Thread.Sleep(300);
+        }
+        // Ctrl+Shift+H.
+        void Flip(RemoteControl remote)
+        {
+            remote.Handle("vk 11 1");
+            remote.Handle("vk 10 1");
+            Press(remote, 'H');
+            remote.Handle("vk 10 0");
+            remote.Handle("vk 11 0");
+        }
+        At(3000);
+        var log = Path.Combine(_dir, "log.txt");
+        Log.Init(log);
+        using var eden = StartEden(image);
+        try
+        {
+            // Spoken while the remote holds control: heard in the log.
+            Run(EdenName, Layout(Code, Movies), (remote, said) =>
+            {
+                Assert.True(said("Two."));
+                remote.Handle("on");
+                Flip(remote);
+                At(7200);
+                Flip(remote);
+                At(8500);
+            });
+        }
+        finally
+        {
+            Log.Init(null);
+            eden.Kill();
+            Directory.Delete(scenes, true);
+        }
+        var spoken = File.ReadAllText(log);
+        Assert.Contains("App: Scene descriptions on.", spoken);
+        Assert.Contains("App: Eight.", spoken);
+        Assert.DoesNotContain("Four.", spoken);
+        Assert.DoesNotContain("Six.", spoken);
     }
 
     [Fact]
