@@ -51,7 +51,7 @@ internal sealed class BattleWorld
             "persons": {{Table(Persons, 16, 4, "\"nameId\": [\"0x0\",\"u16\"]")}}
           },
           "grids": { {{string.Join(", ", GridNames.Select((n, i) => $"\"{n}\": {{ {Chain(Grids + (ulong)i * 0x400)}, \"stride\": \"0x1\", \"rowStride\": \"0x20\", \"field\": [\"0x0\",\"u8\"] }}"))}} },
-          "texts": { "person": [0, 0], "class": [0, 60], "terrain": [0, 61], "phase": [0, 62], "turn": [0, 63] },
+          "texts": { "person": [0, 0], "class": [0, 100], "terrain": [0, 200], "phase": [0, 300], "turn": [0, 400] },
           "playerName": { {{Chain(PlayerName)}} },
           "inventory": { "offset": "0x20", "stride": "0x4", "slots": 5, "uses": "0x2" },
           "hudClasses": ["0x1"],
