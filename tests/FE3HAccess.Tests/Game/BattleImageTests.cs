@@ -47,7 +47,9 @@ public sealed class BattleImageTests : IDisposable
     // One of stubs/eden's images, with more lines; Eden re-reads it once a running one sees it change.
     private void Show(string image, string more = "")
     {
-        File.WriteAllText(_image, $"include {Path.Combine(Repo(), "stubs", "eden", image)}\n{more}\n");
+        // Written aside and moved in, so Eden never loads half a file.
+        File.WriteAllText(_image + ".new", $"include {Path.Combine(Repo(), "stubs", "eden", image)}\n{more}\n");
+        File.Move(_image + ".new", _image, true);
         if (_eden != null) Assert.StartsWith("eden: pid", Loaded());
     }
 
