@@ -81,6 +81,15 @@ public class PadKeysTests
     }
 
     [Fact]
+    public void AChordsButtonStaysAwayFromEdenWhenItsTriggerIsLetGoFirst()
+    {
+        _pad.Poll(Pad(zl: 255), false);
+        Assert.Equal([new PadAction(PadActionKind.Key, ModKey.Path)], _pad.Poll(Pad(PadButtons.A, zl: 255), false));
+        _pad.Poll(Pad(PadButtons.A), false);
+        Assert.Empty(_sent);
+    }
+
+    [Fact]
     public void TheWalkersKeysAndThePadsShareAKeyUntilBothLetGo()
     {
         var walker = new EdenStickKeys(_keys, EdenKeyMap.Default);
