@@ -37,7 +37,7 @@ internal static class MonasteryStatus
         // subtitle "B, C". With no date, the section alone heads the window.
         string[] date = p.Date?.Split(", ", 2, StringSplitOptions.TrimEntries) ?? [];
         InfoBuffer? header = date.Length > 0
-            ? InfoBuffers.Of(date[0], date.Length > 1 ? date[1] : null, p.Section)
+            ? InfoBuffers.Of(date[0], date.Length > 1 ? date[1] : null, p.Section) ?? new InfoBuffer(date[0], [])
             : p.Section is { Length: > 0 } ? new InfoBuffer(p.Section, []) : null;
         return InfoBuffers.PanelOf("monastery", header,
             InfoBuffers.Of(p.PointsWord, p.Points),

@@ -85,6 +85,10 @@ public class WalkImageTests
         On("walk.mem", mem => Assert.Contains("7/15", MonasteryStatus.Words(Ctx(mem), Shipped.Walk!.Status!, "")));
 
     [Fact]
+    public void TheWalkPanelOpensOnTheDate() =>
+        On("walk.mem", mem => Assert.Equal("7/15", MonasteryStatus.Panel(Ctx(mem), Shipped.Walk!.Status!, "")!.Buffers[0].Heading));
+
+    [Fact]
     public void ABiteSaysItsFish() =>
         On("fishing.mem", mem => Assert.Equal("Bite: a large red fish.", FishColour.Word(mem, Main, Shipped.Walk!.Fishing!.Colour!)));
 }
