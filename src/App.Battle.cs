@@ -42,7 +42,7 @@ internal sealed partial class App
         _marks = new MarkReader(Say);
         _starts = new StartPositions(Say);
         _battleLog = new BattleLogReader(Say, _combat.Narrated);
-        _nav = new Navigator(Say, Say, _clock, _edge.Play, name => _sounds.Play(name, _clock()));
+        _nav = new Navigator(Say, SayQueued, _clock, _edge.Play, name => _sounds.Play(name, _clock()));
     }
 
     // The danger and move sounds of a cursor step, each by its setting.
@@ -88,9 +88,9 @@ internal sealed partial class App
         _turnStart.Update(ctx, s, _combat.Busy, pulse);
         _battleLog.Update(ctx, s, pulse);
         _dangerArea.Update(ctx, s);
-        _nav.Follow(ctx, s);
         if (s == null)
         {
+            _nav.Follow(ctx, s);
             _cursor.Reset();
             _threat.Reset();
             _conditionsBefore = false;
@@ -107,6 +107,8 @@ internal sealed partial class App
         }
         _conditionsBefore = conditions;
         _threat.Update(ctx, s);
+        // The guide's next leg after the square the cursor moved to, behind its line.
+        _nav.Follow(ctx, s);
         // The camera stick: the controller's, else Eden's right-stick keys.
         var keys = _keyMap.RightStick;
         var stick = _padState?.RightX / 32768.0

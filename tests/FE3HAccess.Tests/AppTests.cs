@@ -211,6 +211,39 @@ public sealed class AppTests : IDisposable
     }
 
     [Fact]
+    public void TheGuideSpeaksBehindTheSquareTheCursorMovesTo()
+    {
+        var image = Path.Combine(_dir, "eden.mem");
+        void Cursor(int x, int y)
+        {
+            File.WriteAllText(image, $"include {Path.Combine(Repo(), "stubs", "eden", "battle.mem")}\n0x200003000 i32 {x}\n0x200003004 i32 {y}\n");
+            Thread.Sleep(300);
+        }
+        Cursor(1, 2);
+        var log = Path.Combine(_dir, "log.txt");
+        Log.Init(log);
+        using var eden = StartEden(image);
+        try
+        {
+            Run(EdenName, GameLayout.Load(Path.Combine(Repo(), "layouts", "fe3h-1.2.0-us.json")), (remote, said) =>
+            {
+                Assert.True(said("Player Phase. Turn 1"));
+                remote.Handle("on");
+                // P twice: guidance toward the Bandit at (6, 3); then the cursor a square down, level with it.
+                Press(remote, 'P');
+                Press(remote, 'P');
+                Cursor(1, 3);
+            });
+        }
+        finally
+        {
+            Log.Init(null);
+            eden.Kill();
+        }
+        Assert.Matches(@"(?s)App: Plain\. 2, 4\n.*App: 5 right  \(queued\)", File.ReadAllText(log));
+    }
+
+    [Fact]
     public void TheModMenuSavesAndAppliesAChange()
     {
         var (said, settings) = Run("no-such-eden", Layout(Code), (remote, _) =>
