@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
-using System.Runtime.CompilerServices;
 using FE3HAccess.Core;
 using FE3HAccess.Game;
 using FE3HAccess.Input;
@@ -24,9 +23,6 @@ public sealed class AppTests : IDisposable
         internal readonly ConcurrentQueue<string> Lines = new();
         public void Output(string text, bool interrupt) => Lines.Enqueue(text);
     }
-
-    private static string Repo([CallerFilePath] string file = "") =>
-        Path.GetFullPath(Path.Combine(Path.GetDirectoryName(file)!, "..", ".."));
 
     private static GameLayout Layout(string code, string more = "") => GameLayout.Parse($$"""
         { "version": "test",
@@ -73,8 +69,8 @@ public sealed class AppTests : IDisposable
     private Process StartEden(string image)
     {
         var exe = Path.Combine(_dir, EdenName);
-        if (!File.Exists(exe)) File.Copy(Path.Combine(Repo(), "stubs", "build", "eden"), exe);
-        return Process.Start(new ProcessStartInfo(exe, image) { RedirectStandardOutput = true })!;
+        if (!File.Exists(exe)) File.Copy(Path.Combine(EdenStandIn.Repo(), "stubs", "build", "eden"), exe);
+        return EdenStandIn.Start(image, exe);
     }
 
     [Fact]
@@ -91,7 +87,7 @@ public sealed class AppTests : IDisposable
                 Assert.True(said("Eden is not running."));
                 eden = StartEden(image);
                 Assert.True(said("The game isn't running yet."));
-                File.Copy(Path.Combine(Repo(), "stubs", "eden", "start.mem"), image, true);
+                File.Copy(Path.Combine(EdenStandIn.Repo(), "stubs", "eden", "start.mem"), image, true);
                 Assert.True(said("Game found."));
             });
             Assert.Equal(["Eden is not running.", "The game isn't running yet.", "Game found.", "Remote control on."], said);
@@ -113,19 +109,15 @@ public sealed class AppTests : IDisposable
     [InlineData("tea.mem", "Tell me about yourself, Teaching, Your favorite food. 2 of 3")]
     public void AMenuImageSpeaksItsScreen(string image, string line)
     {
-        var eden = Path.Combine(_dir, "edenmenus");
-        File.Copy(Path.Combine(Repo(), "stubs", "build", "eden"), eden);
-        var p = Process.Start(new ProcessStartInfo(eden, Path.Combine(Repo(), "stubs", "eden", image)) { RedirectStandardOutput = true })!;
+        using var eden = StartEden(Path.Combine(EdenStandIn.Repo(), "stubs", "eden", image));
         try
         {
-            p.StandardOutput.ReadLine();
-            var layout = GameLayout.Load(Path.Combine(AppContext.BaseDirectory, "layouts", "fe3h-1.2.0-us.json"));
-            Run("edenmenus", layout, (_, said) => Assert.True(said(line)));
+            eden.StandardOutput.ReadLine();
+            Run(EdenName, GameLayout.Load(Path.Combine(EdenStandIn.Repo(), "layouts", "fe3h-1.2.0-us.json")), (_, said) => Assert.True(said(line)));
         }
         finally
         {
-            p.Kill();
-            p.Dispose();
+            eden.Kill();
         }
     }
 
@@ -134,10 +126,10 @@ public sealed class AppTests : IDisposable
     {
         var log = Path.Combine(_dir, "log.txt");
         Log.Init(log);
-        using var eden = StartEden(Path.Combine(Repo(), "stubs", "eden", "walk.mem"));
+        using var eden = StartEden(Path.Combine(EdenStandIn.Repo(), "stubs", "eden", "walk.mem"));
         try
         {
-            Run(EdenName, GameLayout.Load(Path.Combine(Repo(), "layouts", "fe3h-1.2.0-us.json")), (remote, said) =>
+            Run(EdenName, GameLayout.Load(Path.Combine(EdenStandIn.Repo(), "layouts", "fe3h-1.2.0-us.json")), (remote, said) =>
             {
                 Assert.True(said("Game found."));
                 remote.Handle("on");
@@ -167,7 +159,7 @@ public sealed class AppTests : IDisposable
         var image = Path.Combine(_dir, "eden.mem");
         void At(int ms)
         {
-            File.WriteAllText(image, File.ReadAllText(Path.Combine(Repo(), "stubs", "eden", "start.mem"))
+            File.WriteAllText(image, File.ReadAllText(Path.Combine(EdenStandIn.Repo(), "stubs", "eden", "start.mem"))
                 + $"main+0x20000 ptr 0x300000000\n0x300000008 u64 1\n0x300000010 utf8 \"movies/test01.webm\"\n0x300000060 u32 {ms}\n");
             Thread.Sleep(300);
         }
@@ -216,7 +208,7 @@ public sealed class AppTests : IDisposable
         var image = Path.Combine(_dir, "eden.mem");
         void Cursor(int x, int y)
         {
-            File.WriteAllText(image, $"include {Path.Combine(Repo(), "stubs", "eden", "battle.mem")}\n0x200003000 i32 {x}\n0x200003004 i32 {y}\n");
+            File.WriteAllText(image, $"include {Path.Combine(EdenStandIn.Repo(), "stubs", "eden", "battle.mem")}\n0x200003000 i32 {x}\n0x200003004 i32 {y}\n");
             Thread.Sleep(300);
         }
         Cursor(1, 2);
@@ -225,7 +217,7 @@ public sealed class AppTests : IDisposable
         using var eden = StartEden(image);
         try
         {
-            Run(EdenName, GameLayout.Load(Path.Combine(Repo(), "layouts", "fe3h-1.2.0-us.json")), (remote, said) =>
+            Run(EdenName, GameLayout.Load(Path.Combine(EdenStandIn.Repo(), "layouts", "fe3h-1.2.0-us.json")), (remote, said) =>
             {
                 Assert.True(said("Player Phase. Turn 1"));
                 remote.Handle("on");

@@ -1,6 +1,4 @@
 using System.Diagnostics;
-using System.Globalization;
-using System.Runtime.CompilerServices;
 using FE3HAccess.Game;
 using FE3HAccess.Memory;
 using Xunit;
@@ -20,16 +18,11 @@ public sealed class BattleImageTests : IDisposable
     private readonly BattleContext _ctx;
     private readonly List<string> _said = [];
 
-    private static string Repo([CallerFilePath] string file = "") =>
-        Path.GetFullPath(Path.Combine(Path.GetDirectoryName(file)!, "..", "..", ".."));
-
     public BattleImageTests()
     {
         Show("battle.mem");
-        _eden = Process.Start(new ProcessStartInfo(Path.Combine(Repo(), "stubs", "build", "eden"), _image)
-            { RedirectStandardOutput = true })!;
-        // "eden: pid P arena 0xA main 0xM views N"
-        var arena = ulong.Parse(Loaded().Split(' ')[4].AsSpan(2), NumberStyles.HexNumber);
+        _eden = EdenStandIn.Start(_image);
+        var arena = EdenStandIn.Arena(Loaded());
         var shipped = GameLayout.Load(Path.Combine(AppContext.BaseDirectory, "layouts", "fe3h-1.2.0-us.json"));
         _layout = shipped.Battle!;
         _ctx = new BattleContext(new GuestMemory(WindowsProcessMemory.Open(_eden.Id), arena), Main, _layout, shipped.Menus!.UiText);
@@ -48,7 +41,7 @@ public sealed class BattleImageTests : IDisposable
     private void Show(string image, string more = "")
     {
         // Written aside and moved in, so Eden never loads half a file.
-        File.WriteAllText(_image + ".new", $"include {Path.Combine(Repo(), "stubs", "eden", image)}\n{more}\n");
+        File.WriteAllText(_image + ".new", $"include {Path.Combine(EdenStandIn.Repo(), "stubs", "eden", image)}\n{more}\n");
         File.Move(_image + ".new", _image, true);
         if (_eden != null) Assert.StartsWith("eden: pid", Loaded());
     }

@@ -1,6 +1,3 @@
-using System.Diagnostics;
-using System.Globalization;
-using System.Runtime.CompilerServices;
 using FE3HAccess.Game;
 using FE3HAccess.Memory;
 using Xunit;
@@ -15,23 +12,18 @@ public class WalkImageTests
     private const ulong Main = 0x8000_0000;
     private static readonly GameLayout Shipped = GameLayout.Load(Path.Combine(AppContext.BaseDirectory, "layouts", "fe3h-1.2.0-us.json"));
 
-    private static string Repo([CallerFilePath] string file = "") =>
-        Path.GetFullPath(Path.Combine(Path.GetDirectoryName(file)!, "..", "..", ".."));
-
     // The image (with further lines after it) loaded in the stand-in, its memory handed to read.
     private static void On(string image, Action<GuestMemory> read, string more = "")
     {
         var dir = Directory.CreateTempSubdirectory("eden").FullName;
-        foreach (var f in Directory.GetFiles(Path.Combine(Repo(), "stubs", "eden"), "*.mem")) File.Copy(f, Path.Combine(dir, Path.GetFileName(f)));
+        foreach (var f in Directory.GetFiles(Path.Combine(EdenStandIn.Repo(), "stubs", "eden"), "*.mem")) File.Copy(f, Path.Combine(dir, Path.GetFileName(f)));
         File.WriteAllText(Path.Combine(dir, "run.mem"), $"include {image}\n{more}\n");
-        var eden = Process.Start(new ProcessStartInfo(Path.Combine(Repo(), "stubs", "build", "eden"), Path.Combine(dir, "run.mem"))
-            { RedirectStandardOutput = true })!;
+        var eden = EdenStandIn.Start(Path.Combine(dir, "run.mem"));
         try
         {
-            // "eden: pid P arena 0xA main 0xM views N"
-            string[] ready = eden.StandardOutput.ReadLine()!.Split(' ');
+            ulong arena = EdenStandIn.Arena(eden.StandardOutput.ReadLine()!);
             using var proc = WindowsProcessMemory.Open(eden.Id);
-            read(new GuestMemory(proc, ulong.Parse(ready[4].AsSpan(2), NumberStyles.HexNumber)));
+            read(new GuestMemory(proc, arena));
         }
         finally
         {

@@ -1,6 +1,3 @@
-using System.Diagnostics;
-using System.Globalization;
-using System.Runtime.CompilerServices;
 using FE3HAccess.Memory;
 using Xunit;
 
@@ -29,23 +26,17 @@ public class EdenStandInTests
         0x200000040 utf16 "Star \u2606 road"
         """;
 
-    private static string Repo([CallerFilePath] string file = "") =>
-        Path.GetFullPath(Path.Combine(Path.GetDirectoryName(file)!, "..", "..", ".."));
-
     [Fact]
     public void LocatesAndReadsTheStandInThenNotReadyWithoutTheModule()
     {
         string image = Path.GetTempFileName();
         File.WriteAllText(image, Module + "\n" + Data + "\n");
-        var eden = Process.Start(new ProcessStartInfo(Path.Combine(Repo(), "stubs", "build", "eden"), image)
-            { RedirectStandardOutput = true })!;
+        var eden = EdenStandIn.Start(image);
         // Eden prints a line after each load of its image.
         string Loaded() => eden.StandardOutput.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(10)).Result!;
         try
         {
-            // "eden: pid P arena 0xA main 0xM views N"
-            string[] ready = Loaded().Split(' ');
-            ulong arena = ulong.Parse(ready[4].AsSpan(2), NumberStyles.HexNumber);
+            ulong arena = EdenStandIn.Arena(Loaded());
             using var proc = WindowsProcessMemory.Open(eden.Id);
             CodeCheck[] checks = [CodeCheck.Of(0, Convert.FromHexString(Code))];
             RelocCheck[] relocs = [new(0x1000, 0x800), new(0x1008, 0x40)];
