@@ -111,6 +111,8 @@ public sealed class AppTests : IDisposable
     [InlineData("board.mem", "Monastery news. Bulletin board. Quests, Expand, 1 of 2")]
     [InlineData("advice.mem", "Letters. Advice box. I can never find the words when I talk to my classmates. What should I do? Give it time. 2 of 3")]
     [InlineData("tea.mem", "Tell me about yourself, Teaching, Your favorite food. 2 of 3")]
+    [InlineData("icons.mem", "Seteth, Training, 1 of 1")]
+    [InlineData("abilities.mem", "Seteth, Wyvern Lord, level 20. Guidance, Personal, 1 of 10. Adjacent allies gain hit plus 10.")]
     public void AMenuImageSpeaksItsScreen(string image, string line)
     {
         var eden = Path.Combine(_dir, "edenmenus");
