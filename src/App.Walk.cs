@@ -171,7 +171,7 @@ internal sealed partial class App
     private Game.Panel? WalkPanel(MenuContext mc) =>
         _view is { } v && _layout.Walk?.Status is { } status ? MonasteryStatus.Panel(mc, status, SectionName(v)) : null;
 
-    private void StopWalk() => _walker?.Stop();
+    private void StopWalk() => _walker?.Tick(_view, true);
 
     // A move key of Eden's pressed by the player, not held by the program.
     private bool UserMoving()

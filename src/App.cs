@@ -78,7 +78,11 @@ internal sealed partial class App : IDisposable
         _stick = new EdenStickKeys(_keys, _keyMap);
         _pad = new PadKeys(_keys, _keyMap);
         _menu = new ModMenu([
-            new SettingsTab("Sounds", ModRows.Audio(settings, Change, key => key == "tick_volume" ? Tick : () => _sounds.Preview(key, _clock()))),
+            new SettingsTab("Sounds", ModRows.Audio(settings, Change, key => key switch
+            {
+                "tick_volume" => Tick, "danger_sound" => _danger.Play, "move_sound" => _move.Play,
+                _ => () => _sounds.Preview(key, _clock()),
+            })),
             new SettingsTab("Settings", ModRows.General(settings, Change)),
             new ControlsTab("Controls", () => [KeyList.Keyboard(settings, _keyMap), KeyList.Controller()]),
             new RestoreTab("Restore defaults"),

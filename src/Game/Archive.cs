@@ -61,12 +61,9 @@ internal sealed class Archive : IDisposable
             long stored = (long)BinaryPrimitives.ReadUInt64LittleEndian(rec.AsSpan(8));
             long plain = (long)BinaryPrimitives.ReadUInt64LittleEndian(rec.AsSpan(16));
             bool zip = rec[24] != 0;
-            // A compressed entry is read at the uncompressed length field, so the whole section
-            // stream must fit inside it.
-            long take = zip ? plain : stored;
             // Lengths past int.MaxValue cannot make an array, and the entry must end inside DATA1.
-            if (offset < 0 || take < 0 || take > int.MaxValue || offset + take > d1.Length) return null;
-            var chunk = new byte[take];
+            if (offset < 0 || stored < 0 || stored > int.MaxValue || offset + stored > d1.Length) return null;
+            var chunk = new byte[stored];
             if (!d1.Read(offset, chunk)) return null;
             return zip ? Inflate(chunk) : chunk;
         }

@@ -311,7 +311,7 @@ internal sealed class ThreatReader
             }
 
             // With nobody in reach, the segment is titled with CantReach and holds no parts.
-            if (InfoBuffers.Of(names.Count == 0 ? CantReach : "Can reach", Counted(names).ToArray())
+            if ((names.Count == 0 ? new InfoBuffer(CantReach, []) : InfoBuffers.Of("Can reach", Counted(names).ToArray()))
                 is { } reach)
             {
                 yield return reach;

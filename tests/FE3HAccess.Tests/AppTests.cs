@@ -147,6 +147,34 @@ public sealed class AppTests : IDisposable
         Assert.DoesNotContain("poll failed", File.ReadAllText(log));
     }
 
+    [Fact]
+    public void PushingTheStickEndsAnAutoWalk()
+    {
+        var log = Path.Combine(_dir, "log.txt");
+        Log.Init(log);
+        using var eden = StartEden(Path.Combine(EdenStandIn.Repo(), "stubs", "eden", "walk.mem"));
+        try
+        {
+            Run(EdenName, GameLayout.Load(Path.Combine(EdenStandIn.Repo(), "layouts", "fe3h-1.2.0-us.json")), (remote, said) =>
+            {
+                Assert.True(said("Game found."));
+                remote.Handle("on");
+                // ] picks a place, Backspace walks to it; then the left stick pushed up.
+                Thread.Sleep(300);
+                Press(remote, 0xDD);
+                Press(remote, 0x08);
+                remote.Handle("pad 0 0 0 0 32767 0 0");
+                Thread.Sleep(300);
+            });
+        }
+        finally
+        {
+            Log.Init(null);
+            eden.Kill();
+        }
+        Assert.Matches(@"(?s)App: Walking to Marketplace.*App: Walk cancelled\.", File.ReadAllText(log));
+    }
+
     private const string Movies = """
         , "movies": { "player": { "base": "0x20000", "offsets": ["0x0"] }, "id": "0x0", "none": 65535,
           "path": "0x10", "pathBytes": 64, "playing": "0x8", "clock": "0x60", "clockPerSecond": 1000 }

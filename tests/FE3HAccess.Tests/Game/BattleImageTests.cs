@@ -73,6 +73,16 @@ public sealed class BattleImageTests : IDisposable
     }
 
     [Fact]
+    public void AnEnemyThatReachesNobodyHasTheCantReachBuffer()
+    {
+        // The player's square out of the Bandit's range.
+        Show("battle.mem", "0x200007104 u8 0");
+        var units = BattleReader.Units(_ctx.Mem, Main, _layout);
+        var buffers = ThreatReader.EnemyBuffers(_ctx, Map, units, units.Single(u => u.Team == 1), _ => null!);
+        Assert.Equal("Can't reach your units.", buffers.Last().Heading);
+    }
+
+    [Fact]
     public void TheEnemyPhaseAndBothLogRecordsOfItsTurnAreSaid()
     {
         var log = new BattleLogReader(_said.Add, (_, _) => false);
