@@ -65,6 +65,15 @@ public sealed class BattleImageTests : IDisposable
     }
 
     [Fact]
+    public void TheCategoryKeysReachTheTargetDestinationAndTheChest()
+    {
+        var nav = new Navigator(_said.Add, _ => { }, () => 0);
+        nav.CategoryLast(_ctx, Map);
+        nav.CategoryPrev(_ctx, Map);
+        Assert.Equal(["Target destinations, 1. Target destination. 3 down, 2 right", "Chests, 1. Chest. 2 up, 2 right"], _said);
+    }
+
+    [Fact]
     public void ThePlannedAttackSaysItsNumbers()
     {
         var threat = new ThreatReader(_said.Add);
