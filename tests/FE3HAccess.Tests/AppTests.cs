@@ -123,6 +123,31 @@ public sealed class AppTests : IDisposable
         }
     }
 
+    // The chosen bit and the shown text both written: the list is open and Ctrl+Right reads the text.
+    [Fact]
+    public void TheCalendarsChosenEventReadsTheTextItsWindowShows()
+    {
+        var log = Path.Combine(_dir, "log.txt");
+        Log.Init(log);
+        using var eden = StartEden(Path.Combine(EdenStandIn.Repo(), "stubs", "eden", "calendar.mem"));
+        try
+        {
+            Run(EdenName, GameLayout.Load(Path.Combine(EdenStandIn.Repo(), "layouts", "fe3h-1.2.0-us.json")), (remote, said) =>
+            {
+                Assert.True(said("Events. 7/15. Knights' training, 1 of 1"));
+                remote.Handle("on");
+                remote.Handle("vk 11 1");
+                Press(remote, 0x27);
+            });
+        }
+        finally
+        {
+            Log.Init(null);
+            eden.Kill();
+        }
+        Assert.Contains("App: Knights' training. Join the knights at the training grounds", File.ReadAllText(log));
+    }
+
     [Fact]
     public void TheStatusKeyOnAWalkWithNothingToSayIsSilent()
     {
