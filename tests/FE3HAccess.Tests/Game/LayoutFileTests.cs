@@ -32,6 +32,35 @@ public class LayoutFileTests
         Assert.Contains("'logoFlag'", e.Message);
     }
 
+    // Each text base the menus add an index to, with as many entries as the index runs (the bound the
+    // code or the layout puts on it): no other text of the file, nor another base, lies in its room.
+    [Fact]
+    public void TheMenusIndexedTextsEachHaveARoomOfTheirOwn()
+    {
+        static IEnumerable<(string Path, int Table, int Id)> Texts(JsonNode? n, string path) => n switch
+        {
+            JsonArray { Count: 2 } p when p[0] is JsonValue t && t.TryGetValue(out int table) && p[1] is JsonValue i
+                && i.TryGetValue(out int id) => [(path, table, id)],
+            JsonArray a => a.SelectMany((x, k) => Texts(x, path + "." + ((x as JsonObject)?["kind"] ?? k.ToString()))),
+            JsonObject o => o.SelectMany(p => Texts(p.Value, $"{path}.{p.Key}")),
+            JsonValue v when path.EndsWith(".hairBase") => [(path, 1, (int)v)],
+            _ => [],
+        };
+        var texts = Texts(JsonNode.Parse(File.ReadAllText(Shipped)), "").ToList();
+        (string Base, int Count)[] rooms = [("battalions.text.ranks", 256), ("prep.words.tiers", 7), ("notes.years", 64),
+            ("notes.history", 64), ("notes.status", 64), ("notes.interests", 64), ("notes.likes", 64), ("notes.dislikes", 64),
+            ("certification.words.letters", 128), ("calendar.texts.missions", 1000), ("calendar.texts.notices", 1000),
+            ("calendar.texts.events", 256), ("calendar.texts.ongoing", 256), ("Conditions.conditions.texts", 256),
+            ("Replenish.texts.tabs", 64), ("HouseChoice.texts.nations", 16), ("ClassAbilities.texts.classes", 100),
+            ("Appearance.hairBase", 256), ("ChapterBanner.texts.quest", 151), ("StatBonus.texts.classes", 100),
+            ("StatBonus.texts.stats", 10), ("SaintStatues.texts.statues", 4), ("SaintStatues.texts.bonuses", 4 * 0x40)];
+        foreach (var (name, count) in rooms)
+        {
+            var b = texts.Single(x => x.Path.EndsWith("." + name));
+            Assert.DoesNotContain(texts, x => x != b && x.Table == b.Table && x.Id >= b.Id && x.Id < b.Id + count);
+        }
+    }
+
     // The tea choice's countdown as App.Timers joins it: the timer window's frame running up to its
     // frame count, each of the last five seconds once.
     [Fact]
