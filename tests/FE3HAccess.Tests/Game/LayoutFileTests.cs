@@ -32,10 +32,11 @@ public class LayoutFileTests
         Assert.Contains("'logoFlag'", e.Message);
     }
 
-    // Each text base the menus add an index to, with as many entries as the index runs (the bound the
-    // code or the layout puts on it): no other text of the file, nor another base, lies in its room.
+    // Every text of the file (with the ids screens read their titles at) has an id of its own, and each
+    // text base the menus add an index to a room as large as the index runs (the bound the code or the
+    // layout puts on it) where no other text, nor another base, lies.
     [Fact]
-    public void TheMenusIndexedTextsEachHaveARoomOfTheirOwn()
+    public void EveryTextHasAnIdAndEveryIndexedBaseARoomOfItsOwn()
     {
         static IEnumerable<(string Path, int Table, int Id)> Texts(JsonNode? n, string path) => n switch
         {
@@ -43,10 +44,12 @@ public class LayoutFileTests
                 && i.TryGetValue(out int id) => [(path, table, id)],
             JsonArray a => a.SelectMany((x, k) => Texts(x, path + "." + ((x as JsonObject)?["kind"] ?? k.ToString()))),
             JsonObject o => o.SelectMany(p => Texts(p.Value, $"{path}.{p.Key}")),
-            JsonValue v when path.EndsWith(".hairBase") => [(path, 1, (int)v)],
+            JsonValue v when v.TryGetValue(out int id) && new[] { "hairBase", "titleId", "goalsTitleId", "sessionsTitle", "titleA",
+                "titleB", "titleC" }.Any(k => path.EndsWith("." + k)) => [(path, 1, id)],
             _ => [],
         };
-        var texts = Texts(JsonNode.Parse(File.ReadAllText(Shipped)), "").ToList();
+        var texts = Texts(JsonNode.Parse(File.ReadAllText(Shipped)), "").Where(x => x.Table > 0).ToList();
+        Assert.Equal(texts.Count, texts.DistinctBy(x => (x.Table, x.Id)).Count());
         (string Base, int Count)[] rooms = [("battalions.text.ranks", 256), ("prep.words.tiers", 7), ("notes.years", 64),
             ("notes.history", 64), ("notes.status", 64), ("notes.interests", 64), ("notes.likes", 64), ("notes.dislikes", 64),
             ("certification.words.letters", 128), ("calendar.texts.missions", 1000), ("calendar.texts.notices", 1000),
