@@ -73,6 +73,25 @@ public sealed class AppTests : IDisposable
         return EdenStandIn.Start(image, exe);
     }
 
+    // Runs the app through the shipped layout on an image (stubs/eden's, or a path); gives its log,
+    // which holds what is spoken while the remote holds control.
+    private string Logged(string image, Action<RemoteControl, Func<string, bool>> act)
+    {
+        var log = Path.Combine(_dir, "log.txt");
+        Log.Init(log);
+        using var eden = StartEden(Path.Combine(EdenStandIn.Repo(), "stubs", "eden", image));
+        try
+        {
+            Run(EdenName, GameLayout.Load(Path.Combine(EdenStandIn.Repo(), "layouts", "fe3h-1.2.0-us.json")), act);
+        }
+        finally
+        {
+            Log.Init(null);
+            eden.Kill();
+        }
+        return File.ReadAllText(log);
+    }
+
     [Fact]
     public void AttachingSaysEachOutcomeOnceAsItChanges()
     {
@@ -127,77 +146,44 @@ public sealed class AppTests : IDisposable
     [Fact]
     public void TheCalendarsChosenEventReadsTheTextItsWindowShows()
     {
-        var log = Path.Combine(_dir, "log.txt");
-        Log.Init(log);
-        using var eden = StartEden(Path.Combine(EdenStandIn.Repo(), "stubs", "eden", "calendar.mem"));
-        try
+        var log = Logged("calendar.mem", (remote, said) =>
         {
-            Run(EdenName, GameLayout.Load(Path.Combine(EdenStandIn.Repo(), "layouts", "fe3h-1.2.0-us.json")), (remote, said) =>
-            {
-                Assert.True(said("Events. 7/15. Knights' training, 1 of 1"));
-                remote.Handle("on");
-                remote.Handle("vk 11 1");
-                Press(remote, 0x27);
-            });
-        }
-        finally
-        {
-            Log.Init(null);
-            eden.Kill();
-        }
-        Assert.Contains("App: Knights' training. Join the knights at the training grounds", File.ReadAllText(log));
+            Assert.True(said("Events. 7/15. Knights' training, 1 of 1"));
+            remote.Handle("on");
+            remote.Handle("vk 11 1");
+            Press(remote, 0x27);
+        });
+        Assert.Contains("App: Knights' training. Join the knights at the training grounds", log);
     }
 
     [Fact]
     public void TheStatusKeyOnAWalkWithNothingToSayIsSilent()
     {
-        var log = Path.Combine(_dir, "log.txt");
-        Log.Init(log);
-        using var eden = StartEden(Path.Combine(EdenStandIn.Repo(), "stubs", "eden", "walk.mem"));
-        try
+        var log = Logged("walk.mem", (remote, said) =>
         {
-            Run(EdenName, GameLayout.Load(Path.Combine(EdenStandIn.Repo(), "layouts", "fe3h-1.2.0-us.json")), (remote, said) =>
-            {
-                Assert.True(said("Game found."));
-                remote.Handle("on");
-                // ', a few times, the walk being up from the poll after the game is found.
-                for (int i = 0; i < 3; i++) Press(remote, 0xDE);
-            });
-        }
-        finally
-        {
-            Log.Init(null);
-            eden.Kill();
-        }
-        Assert.DoesNotContain("poll failed", File.ReadAllText(log));
+            Assert.True(said("Game found."));
+            remote.Handle("on");
+            // ', a few times, the walk being up from the poll after the game is found.
+            for (int i = 0; i < 3; i++) Press(remote, 0xDE);
+        });
+        Assert.DoesNotContain("poll failed", log);
     }
 
     [Fact]
     public void PushingTheStickEndsAnAutoWalk()
     {
-        var log = Path.Combine(_dir, "log.txt");
-        Log.Init(log);
-        using var eden = StartEden(Path.Combine(EdenStandIn.Repo(), "stubs", "eden", "walk.mem"));
-        try
+        var log = Logged("walk.mem", (remote, said) =>
         {
-            Run(EdenName, GameLayout.Load(Path.Combine(EdenStandIn.Repo(), "layouts", "fe3h-1.2.0-us.json")), (remote, said) =>
-            {
-                Assert.True(said("Game found."));
-                remote.Handle("on");
-                // ] picks a place, Backspace walks to it; then the left stick pushed up.
-                Thread.Sleep(300);
-                Press(remote, 0xDD);
-                Press(remote, 0x08);
-                remote.Handle("pad 0 0 0 0 32767 0 0");
-                Thread.Sleep(300);
-            });
-        }
-        finally
-        {
-            Log.Init(null);
-            eden.Kill();
-        }
-        Assert.Matches(@"(?s)App: Walking to Marketplace.*App: Walk cancelled\.", File.ReadAllText(log));
+            Assert.True(said("Game found."));
+            remote.Handle("on");
+            // ] picks a place, Backspace walks to it; then the left stick pushed up.
+            Thread.Sleep(300);
+            Press(remote, 0xDD);
+            Press(remote, 0x08);
+            remote.Handle("pad 0 0 0 0 32767 0 0");
+            Thread.Sleep(300);
+        });
+        Assert.Matches(@"(?s)App: Walking to Marketplace.*App: Walk cancelled\.", log);
     }
 
     private const string Movies = """
@@ -267,27 +253,16 @@ public sealed class AppTests : IDisposable
             Thread.Sleep(300);
         }
         Cursor(1, 2);
-        var log = Path.Combine(_dir, "log.txt");
-        Log.Init(log);
-        using var eden = StartEden(image);
-        try
+        var log = Logged(image, (remote, said) =>
         {
-            Run(EdenName, GameLayout.Load(Path.Combine(EdenStandIn.Repo(), "layouts", "fe3h-1.2.0-us.json")), (remote, said) =>
-            {
-                Assert.True(said("Player Phase. Turn 1"));
-                remote.Handle("on");
-                // P twice: guidance toward the Bandit at (6, 3); then the cursor a square down, level with it.
-                Press(remote, 'P');
-                Press(remote, 'P');
-                Cursor(1, 3);
-            });
-        }
-        finally
-        {
-            Log.Init(null);
-            eden.Kill();
-        }
-        Assert.Matches(@"(?s)App: Plain\. 2, 4\n.*App: 5 right  \(queued\)", File.ReadAllText(log));
+            Assert.True(said("Player Phase. Turn 1"));
+            remote.Handle("on");
+            // P twice: guidance toward the Bandit at (6, 3); then the cursor a square down, level with it.
+            Press(remote, 'P');
+            Press(remote, 'P');
+            Cursor(1, 3);
+        });
+        Assert.Matches(@"(?s)App: Plain\. 2, 4\n.*App: 5 right  \(queued\)", log);
     }
 
     [Fact]
