@@ -59,7 +59,6 @@ internal sealed class Archive : IDisposable
             if ((index + 1L) * 32 > d0.Length || !d0.Read(index * 32L, rec)) return null;
             long offset = (long)BinaryPrimitives.ReadUInt64LittleEndian(rec);
             long stored = (long)BinaryPrimitives.ReadUInt64LittleEndian(rec.AsSpan(8));
-            long plain = (long)BinaryPrimitives.ReadUInt64LittleEndian(rec.AsSpan(16));
             bool zip = rec[24] != 0;
             // Lengths past int.MaxValue cannot make an array, and the entry must end inside DATA1.
             if (offset < 0 || stored < 0 || stored > int.MaxValue || offset + stored > d1.Length) return null;
