@@ -73,16 +73,16 @@ public sealed class AppTests : IDisposable
         return EdenStandIn.Start(image, exe);
     }
 
-    // Runs the app through the shipped layout on an image (stubs/eden's, or a path); gives its log,
-    // which holds what is spoken while the remote holds control.
-    private string Logged(string image, Action<RemoteControl, Func<string, bool>> act)
+    // Runs the app through the shipped layout, or the one given, on an image (stubs/eden's, or a path);
+    // gives its log, which holds what is spoken while the remote holds control.
+    private string Logged(string image, Action<RemoteControl, Func<string, bool>> act, GameLayout? layout = null)
     {
         var log = Path.Combine(_dir, "log.txt");
         Log.Init(log);
         using var eden = StartEden(Path.Combine(EdenStandIn.Repo(), "stubs", "eden", image));
         try
         {
-            Run(EdenName, GameLayout.Load(Path.Combine(EdenStandIn.Repo(), "layouts", "fe3h-1.2.0-us.json")), act);
+            Run(EdenName, layout ?? GameLayout.Load(Path.Combine(EdenStandIn.Repo(), "layouts", "fe3h-1.2.0-us.json")), act);
         }
         finally
         {
@@ -214,13 +214,11 @@ public sealed class AppTests : IDisposable
             remote.Handle("vk 11 0");
         }
         At(3000);
-        var log = Path.Combine(_dir, "log.txt");
-        Log.Init(log);
-        using var eden = StartEden(image);
+        string spoken;
         try
         {
             // Spoken while the remote holds control: heard in the log.
-            Run(EdenName, Layout(Code, Movies), (remote, said) =>
+            spoken = Logged(image, (remote, said) =>
             {
                 Assert.True(said("Two."));
                 remote.Handle("on");
@@ -228,15 +226,12 @@ public sealed class AppTests : IDisposable
                 At(7200);
                 Flip(remote);
                 At(8500);
-            });
+            }, Layout(Code, Movies));
         }
         finally
         {
-            Log.Init(null);
-            eden.Kill();
             Directory.Delete(scenes, true);
         }
-        var spoken = File.ReadAllText(log);
         Assert.Contains("App: Scene descriptions on.", spoken);
         Assert.Contains("App: Eight.", spoken);
         Assert.DoesNotContain("Four.", spoken);
