@@ -33,7 +33,7 @@ internal sealed partial class App : IDisposable
     private readonly Sounds _sounds;
     private readonly SpotSounds _spotSounds;
     private readonly Earcon.Sound _edge = new(Earcon.Tone(300, 200, 60, 0.5));
-    private static readonly byte[] DangerTone = Earcon.Tone(900, 600, 80, 0.4), MoveTone = Earcon.Tone(500, 500, 30, 0.3);
+    private static readonly byte[] DangerTone = Earcon.Tone(250, 250, 80, 0.4), MoveTone = Earcon.Tone(500, 900, 30, 0.3);
     private readonly Earcon.Sound _danger = new(DangerTone);
     private readonly Earcon.Sound _move = new(MoveTone);
     // Both at once as one sound: a second PlaySound stops the first.

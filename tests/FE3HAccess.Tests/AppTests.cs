@@ -176,11 +176,12 @@ public sealed class AppTests : IDisposable
         {
             Assert.True(said("Game found."));
             remote.Handle("on");
-            // ] picks a place, Backspace walks to it; then the left stick pushed up.
+            // ] picks a place; the left stick held up, then Backspace walks to it.
             Thread.Sleep(300);
             Press(remote, 0xDD);
-            Press(remote, 0x08);
             remote.Handle("pad 0 0 0 0 32767 0 0");
+            Thread.Sleep(300);
+            Press(remote, 0x08);
             Thread.Sleep(300);
         });
         Assert.Matches(@"(?s)App: Walking to Marketplace.*App: Walk cancelled\.", log);

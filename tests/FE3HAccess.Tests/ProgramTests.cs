@@ -42,19 +42,25 @@ public sealed class ProgramTests : IDisposable
         return [.. Enumerable.Range(0, (wav.Length - 44) / 8).Select(i => BinaryPrimitives.ReadSingleLittleEndian(wav.AsSpan(44 + 8 * i)))];
     }
 
-    // How long each sound lasts, in ms: runs of samples apart by more than 10 ms of silence.
-    private static List<int> Sounds(float[] left)
+    // Each sound's first and last sample: runs of samples apart by more than 10 ms of silence.
+    private static List<(int First, int Last)> Sounds(float[] left)
     {
-        var sounds = new List<int>();
+        var sounds = new List<(int, int)>();
         int first = -1, last = -1;
         for (int i = 0; i <= left.Length; i++)
         {
             if (i < left.Length && Math.Abs(left[i]) < 1e-4) continue;
-            if (first >= 0 && (i == left.Length || i - last > 441)) { sounds.Add((last - first + 1) * 1000 / 44100); first = -1; }
+            if (first >= 0 && (i == left.Length || i - last > 441)) { sounds.Add((first, last)); first = -1; }
             if (i < left.Length) { if (first < 0) first = i; last = i; }
         }
         return sounds;
     }
+
+    private static int Ms((int First, int Last) s) => (s.Last - s.First + 1) * 1000 / 44100;
+
+    // The pitch from first to last, in Hz: half the sign changes a second.
+    private static double Hz(float[] left, int first, int last) =>
+        Enumerable.Range(first, last - first).Count(i => left[i] < 0 != left[i + 1] < 0) * 44100.0 / 2 / (last - first);
 
     [Fact]
     public void TurningTheBattleSoundsOnPlaysEachOnesTone()
@@ -64,7 +70,12 @@ public sealed class ProgramTests : IDisposable
         var left = Run(["on", .. keys.SelectMany(k => new[] { $"vk {k} 1", $"vk {k} 0" })]);
         var sounds = Sounds(left);
         Assert.Equal(2, sounds.Count);
-        Assert.InRange(sounds[0], 75, 80);
-        Assert.InRange(sounds[1], 25, 30);
+        // Danger: a short low sound; Move: a short soft rising one.
+        var (danger, move) = (sounds[0], sounds[1]);
+        Assert.InRange(Ms(danger), 75, 80);
+        Assert.InRange(Hz(left, danger.First, danger.Last), 0, 400);
+        Assert.InRange(Ms(move), 25, 30);
+        int middle = (move.First + move.Last) / 2;
+        Assert.True(Hz(left, middle, move.Last) > 1.15 * Hz(left, move.First, middle));
     }
 }

@@ -34,7 +34,7 @@ public class LayoutFileTests
 
     // Every text of the file (with the ids screens read their titles at) has an id of its own, and each
     // text base the menus add an index to a room as large as the index runs (the bound the code or the
-    // layout puts on it) where no other text, nor another base, lies; the battle's gambits too.
+    // layout puts on it) where no other text, nor another base, lies; the battle's weapons and gambits too.
     [Fact]
     public void EveryTextHasAnIdAndEveryIndexedBaseARoomOfItsOwn()
     {
@@ -57,7 +57,7 @@ public class LayoutFileTests
             ("Replenish.texts.tabs", 64), ("HouseChoice.texts.nations", 16), ("ClassAbilities.texts.classes", 100),
             ("Appearance.hairBase", 256), ("ChapterBanner.texts.quest", 151), ("StatBonus.texts.classes", 100),
             ("StatBonus.texts.stats", 10), ("SaintStatues.texts.statues", 4), ("SaintStatues.texts.bonuses", 4 * 0x40),
-            ("battle.texts.gambit", 100), ("battle.texts.gambitDescription", 100)];
+            ("battle.texts.weapon", 400), ("battle.texts.gambit", 100), ("battle.texts.gambitDescription", 100)];
         foreach (var (name, count) in rooms)
         {
             var b = texts.Single(x => x.Path.EndsWith("." + name));

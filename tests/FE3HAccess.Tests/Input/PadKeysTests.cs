@@ -56,7 +56,7 @@ public class PadKeysTests
     public void AStickPushHoldsTheStickKeysAndAHalfPushTheSlowKey()
     {
         Assert.Equal([new PadAction(PadActionKind.StopWalk)], _pad.Poll(Pad(ly: 32767), false));
-        Assert.Empty(_pad.Poll(Pad(ly: 12000), false));
+        Assert.Equal([new PadAction(PadActionKind.StopWalk)], _pad.Poll(Pad(ly: 12000), false));
         _pad.Poll(Pad(), false);
         Assert.Equal(["+W", "+Shift", "-W", "-Shift"], _sent);
     }
