@@ -26,20 +26,26 @@ public sealed class ArchiveTests : IDisposable
         return entry;
     }
 
-    [Fact]
-    public void ASmallCompressedEntryAtDataOnesEndIsReadWhole()
+    // DATA0: 32-byte index records (offset, stored length, plain length, the compressed switch) for two
+    // entries, the second maybe compressed; DATA1: the entries.
+    internal static void WriteTwo(string dir, byte[] first, byte[] second, int secondPlain, bool compressed = false)
     {
-        byte[] first = [1, 2, 3, 4], plain = [.. Enumerable.Range(0, 40).Select(i => (byte)(i % 7))], second = Compressed(plain);
-        // DATA0: offset, stored length, plain length, the compressed switch.
         var index = new byte[64];
         BinaryPrimitives.WriteInt64LittleEndian(index.AsSpan(8), first.Length);
         BinaryPrimitives.WriteInt64LittleEndian(index.AsSpan(16), first.Length);
         BinaryPrimitives.WriteInt64LittleEndian(index.AsSpan(32), first.Length);
         BinaryPrimitives.WriteInt64LittleEndian(index.AsSpan(40), second.Length);
-        BinaryPrimitives.WriteInt64LittleEndian(index.AsSpan(48), plain.Length);
-        index[56] = 1;
-        File.WriteAllBytes(Path.Combine(_dir, "DATA0.bin"), index);
-        File.WriteAllBytes(Path.Combine(_dir, "DATA1.bin"), [.. first, .. second]);
+        BinaryPrimitives.WriteInt64LittleEndian(index.AsSpan(48), secondPlain);
+        index[56] = (byte)(compressed ? 1 : 0);
+        File.WriteAllBytes(Path.Combine(dir, "DATA0.bin"), index);
+        File.WriteAllBytes(Path.Combine(dir, "DATA1.bin"), [.. first, .. second]);
+    }
+
+    [Fact]
+    public void ASmallCompressedEntryAtDataOnesEndIsReadWhole()
+    {
+        byte[] first = [1, 2, 3, 4], plain = [.. Enumerable.Range(0, 40).Select(i => (byte)(i % 7))], second = Compressed(plain);
+        WriteTwo(_dir, first, second, plain.Length, true);
         var archive = new Archive(_dir);
         Assert.Equal(plain, archive.Entry(1));
         Assert.Equal(first, archive.Entry(0));

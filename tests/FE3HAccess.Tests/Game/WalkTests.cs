@@ -163,15 +163,7 @@ public class WalkTests
                 BinaryPrimitives.WriteInt32LittleEndian(placements.AsSpan(8 + 36 * i), (int)pieces[i][0]);
                 for (int k = 1; k < 8; k++) BinaryPrimitives.WriteSingleLittleEndian(placements.AsSpan(4 + 36 * i + 4 + 4 * k), pieces[i][k]);
             }
-            // DATA0: 32-byte index records (offset, stored, plain, compressed); DATA1: the entries.
-            var index = new byte[64];
-            BinaryPrimitives.WriteInt64LittleEndian(index.AsSpan(8), placements.Length);
-            BinaryPrimitives.WriteInt64LittleEndian(index.AsSpan(16), placements.Length);
-            BinaryPrimitives.WriteInt64LittleEndian(index.AsSpan(32), placements.Length);
-            BinaryPrimitives.WriteInt64LittleEndian(index.AsSpan(40), shapes.Length);
-            BinaryPrimitives.WriteInt64LittleEndian(index.AsSpan(48), shapes.Length);
-            File.WriteAllBytes(Path.Combine(dir, "DATA0.bin"), index);
-            File.WriteAllBytes(Path.Combine(dir, "DATA1.bin"), [.. placements, .. shapes]);
+            ArchiveTests.WriteTwo(dir, placements, shapes, shapes.Length);
 
             var r = Reader();
             var mem = Memory(5);
