@@ -119,13 +119,14 @@ internal static class NotesText
 
     private static List<string> History(MenuContext ctx, PrepRule p, int i)
     {
-        // Blank history lines are dropped before pairing with years, while years keep their blank
-        // lines, so the years pair up by position with the remaining texts.
-        var texts = Split(ctx, ctx.RawMsg(p.Notes["history"].Plus(i)));
+        // Blank history lines are dropped only after pairing with years, and years keep their
+        // blank lines, so each year pairs by position with the text on its own line.
+        var texts = (ctx.RawMsg(p.Notes["history"].Plus(i)) ?? "").Split('\n').Select(l => Clean(ctx, l)?.Trim() ?? "").ToList();
         var years = (ctx.RawMsg(p.Notes["years"].Plus(i)) ?? "").Split('\n').Select(y => y.Trim()).ToList();
         var list = new List<string>();
         for (int c = 0; c < texts.Count; c++)
         {
+            if (texts[c].Length == 0) continue;
             // A year made only of '?' reads as "unknown year". A blank or missing year leaves the
             // entry without one. For example, "1180" with "Joined" gives "1180, Joined.".
             string? year = c < years.Count && years[c].Length > 0
