@@ -106,11 +106,11 @@ internal static class TeaTime
     {
         var e = Countdown(ctx.Mem, ctx.Widgets, c.Fields);
         if (e == null) return null;
-        var left = TeaTimer.SecondsLeft(e.Value.Limit, e.Value.Left, c.Fields.Int("timerRate"));
+        var left = TeaTimer.SecondsLeft(e.Value.Limit, e.Value.Count, c.Fields.Int("timerRate"));
         return left == 1 ? "1 second left" : $"{left} seconds left";
     }
 
-    internal static (int Limit, int Left)? Countdown(Memory.GuestMemory mem, IReadOnlyList<UiWidget> widgets, Fields f)
+    internal static (int Limit, int Count)? Countdown(Memory.GuestMemory mem, IReadOnlyList<UiWidget> widgets, Fields f)
     {
         if (!f.Has("timer")) return null;
         var t = widgets.FirstOrDefault(w => w.Class == f["timer"]);
@@ -132,9 +132,9 @@ internal static class TeaTime
         if (float.IsNaN(at) || at < 0 || at > frames) return null;
 
         // Limit 600, 100 frames, frame 25: count = round(600 × 0.75) = 450, so this returns (600,
-        // 150).
+        // 450).
         var count = (int)Math.Round(limit * (1 - at / frames));
-        return ((int)limit, (int)limit - count);
+        return ((int)limit, count);
     }
 
     /// <summary>

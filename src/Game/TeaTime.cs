@@ -143,7 +143,7 @@ internal static class TeaTime
         // With limit 600 and frame 150 of 300 frames, elapsed is 300 and the count returned is
         // 300.
         int elapsed = (int)Math.Round(limit * (1 - frame / frames));
-        return ((int)limit, (int)limit - elapsed);
+        return ((int)limit, elapsed);
     }
 
     private static string? SecondsLeft(MenuContext ctx, WidgetClass c)

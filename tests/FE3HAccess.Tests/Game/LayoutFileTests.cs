@@ -65,8 +65,8 @@ public class LayoutFileTests
         }
     }
 
-    // The tea choice's countdown as App.Timers joins it: the timer window's frame running up to its
-    // frame count, each of the last five seconds once.
+    // The tea choice's countdown as App.Timers joins it: the timer window's frame running down from its
+    // frame count to 0, each of the last five seconds once.
     [Fact]
     public void TheTeaCountdownTicksItsLastFiveSeconds()
     {
@@ -76,7 +76,7 @@ public class LayoutFileTests
             .WritePtr(layout + tea["timerAnim"], anim).WritePtr(anim + tea["animRes"], res).WriteU16(res + tea["resFrames"], 100);
         UiWidget[] widgets = [new(0, timer, tea["timer"])];
         var ticks = new TeaTimer(5, tea.Int("timerRate"));
-        var heard = new[] { 50f, 60, 70, 80, 90, 100 }.Select(frame =>
+        var heard = new[] { 50f, 40, 30, 20, 10, 0 }.Select(frame =>
         {
             p.WriteF32(anim + tea["animFrame"], frame);
             var count = TeaTime.Countdown(new GuestMemory(p, 0), widgets, tea);
