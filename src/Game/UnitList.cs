@@ -130,7 +130,7 @@ internal static class UnitList
             // An unknown spell yields the default entry, so its uses are 0.
             int uses = RosterWords.Spells(ctx, bc, record).FirstOrDefault(s => s.Id == spell).Uses;
             string name = ctx.Msg(ctx.Layout.Text("magicNames").Plus(weapon));
-            return name is null ? null : string.Join(", ", new[] { name, RosterWords.SpellUses(ctx, bc, record, spell, uses) }.Where(p => p is not null));
+            return name is null || itemName is null ? null : string.Join(", ", new[] { name, RosterWords.SpellUses(ctx, bc, record, spell, uses), itemName }.Where(p => p is not null));
         }
         string weaponName = DetailsView.Row(ctx, bc, rec, weapon - 1, false, false);
         // Weapon and item are read together. If either name fails, the whole line is null rather
