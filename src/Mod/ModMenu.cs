@@ -104,6 +104,7 @@ namespace FE3HAccess.Mod
         case 2:
           _depth = 1;
           // Depth 2 is only reached from a controls tab, so this cast holds.
+          _page = Math.Min(_page, ((ControlsTab)_tabs[_tab]).Pages().Count - 1);
           return new MenuAnswer(PageLine((ControlsTab)_tabs[_tab]), MenuSound.None);
         default:
           return Close();
@@ -195,6 +196,7 @@ namespace FE3HAccess.Mod
           return new MenuAnswer(PageLine(c), MenuSound.Category);
 
         case MenuKey.Enter:
+          _page = Math.Min(_page, c.Pages().Count - 1);
           KeyPage page = c.Pages()[_page];
           // An empty page speaks its empty line and stays at depth 1.
           if (page.Sections.Count == 0) return new MenuAnswer(page.EmptyLine, MenuSound.None);
