@@ -62,7 +62,7 @@ internal static class Program
         }
 
         RemoteControl? remote = settings.Remote ? new RemoteControl() : null;
-        RemotePipe? pipe = remote == null ? null : new RemotePipe(remote, "fe3h-access log=" + Log.FilePath, "fe3h-access-remote");
+        RemotePipe? pipe = remote == null ? null : new RemotePipe(remote, "fe3h-access log=" + Log.FilePath, RemotePipe.DefaultName);
         // The pipe is disposed even when App's constructor or Run throws. The app itself is
         // disposed first, at the end of the try.
         try
@@ -127,17 +127,17 @@ internal static class Program
         if (edenGames == null) { Console.WriteLine("not opened: " + openNote); return 1; }
 
         // One stopwatch is restarted for each step, so every printed time covers only that step.
-        var opened = Stopwatch.StartNew();
+        var watch = Stopwatch.StartNew();
         using var archive = edenGames.Archive(titleId, out var note);
-        Console.WriteLine($"title {titleId:X16}: {(archive == null ? "not found: " : "")}{note} ({opened.ElapsedMilliseconds} ms)");
+        Console.WriteLine($"title {titleId:X16}: {(archive == null ? "not found: " : "")}{note} ({watch.ElapsedMilliseconds} ms)");
         if (archive == null) return 1;
 
         foreach (var entry in entries)
         {
-            opened.Restart();
+            watch.Restart();
             // Entries are decimal indexes. Non-numeric text throws here.
             var bytes = archive.Entry(int.Parse(entry, CultureInfo.InvariantCulture));
-            Console.WriteLine($"entry {entry}: {(bytes == null ? "unreadable" : $"{bytes.Length} bytes, sha256 {Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(bytes))}")} ({opened.ElapsedMilliseconds} ms)");
+            Console.WriteLine($"entry {entry}: {(bytes == null ? "unreadable" : $"{bytes.Length} bytes, sha256 {Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(bytes))}")} ({watch.ElapsedMilliseconds} ms)");
         }
         return 0;
     }

@@ -15,15 +15,15 @@ internal static class UnitStatus {
         BattleTable? table = ctx.Layout.Tables["units"];
         NumbersRule? numbers = ctx.Layout.Numbers;
         if (numbers is null || !table.Fields.TryGetValue("status", out BattleField field)
-            || !table.Chain.TryResolve(ctx.Mem, ctx.Main, out ulong bridges)) {
+            || !table.Chain.TryResolve(ctx.Mem, ctx.Main, out ulong tableBase)) {
             return null;
         }
         // The width comes from the layout, so a build with more statuses only needs a bigger
         // count; zero bytes gives an empty list, not null.
         var bytes = new byte[numbers.Int("statusBytes")];
         // The record for a slot sits stride bytes past the previous one, so slot 3 with a stride
-        // of 0x40 and a status offset of 0x10 reads at bridges + 0xD0.
-        if (!ctx.Mem.TryRead(bridges + (ulong)slot * table.Stride + field.Offset, bytes)) {
+        // of 0x40 and a status offset of 0x10 reads at tableBase + 0xD0.
+        if (!ctx.Mem.TryRead(tableBase + (ulong)slot * table.Stride + field.Offset, bytes)) {
             return null;
         }
         var set = new List<int>();

@@ -74,7 +74,7 @@ internal sealed class WalkLayout
     {
         // The whole layout is built in one initializer, so the first missing or malformed required
         // entry throws FormatException and no partial layout is ever returned.
-        var layout = new WalkLayout
+        return new WalkLayout
         {
             Player = Chain(w, "player"),
             Facing = w.TryGetProperty("facing", out _) ? Chain(w, "facing") : null,
@@ -183,8 +183,8 @@ internal sealed class WalkLayout
                 QuestNames = st.TryGetProperty("questNames", out _) ? Ref(st, "questNames") : null,
             } : null,
             Stick = w.TryGetProperty("stick", out var sk) && sk.ValueKind == JsonValueKind.Object ? new WalkStickLayout(Chain(sk, "npad"),
-                sk.TryGetProperty("lifos", out var llb) && llb.ValueKind == JsonValueKind.Array && llb.GetArrayLength() > 0
-                    ? llb.EnumerateArray().Select(GameLayout.ParseHex).ToArray()
+                sk.TryGetProperty("lifos", out var lifos) && lifos.ValueKind == JsonValueKind.Array && lifos.GetArrayLength() > 0
+                    ? lifos.EnumerateArray().Select(GameLayout.ParseHex).ToArray()
                     : throw new FormatException("layout: walk.stick needs 'lifos'"), Hex(sk, "count"), Hex(sk, "latest"), Hex(sk, "entries"),
                 Hex(sk, "entryStride"), Hex(sk, "rightX"))
             {
@@ -236,7 +236,6 @@ internal sealed class WalkLayout
                     : throw new FormatException($"layout: walk.gameTitles.{p.Name} must be a hex string"))
                 : new Dictionary<string, ulong>(),
         };
-        return layout;
     }
 
     /// <summary>One class of cell: the game's own templates (the loaded model per

@@ -249,8 +249,7 @@ internal sealed class WalkNavigator
     // The member keys of the active category, by group, then nearest first.
     List<(int Record, string Name)> Nearest(WalkView v)
     {
-        var members = Members(v).OrderBy(Group).ThenBy(p => Straight(v, p)).Select(Key).ToList();
-        return members;
+        return Members(v).OrderBy(Group).ThenBy(p => Straight(v, p)).Select(Key).ToList();
     }
 
     static int Group(WalkPlace p)
@@ -302,9 +301,8 @@ internal sealed class WalkNavigator
         _items = list;
         // After a removed row the cursor lands on the row that took its place, or on the new last
         // row when the removed row was last.
-        int rest = _items.Count == 0 ? 0 : gone ? Math.Min(removed, _items.Count - 1)
+        _item = _items.Count == 0 ? 0 : gone ? Math.Min(removed, _items.Count - 1)
             : !cur.HasValue ? 0 : _items.IndexOf(cur.Value);
-        _item = rest;
         return (gone, removed, !cur.HasValue);
     }
 
@@ -324,17 +322,17 @@ internal sealed class WalkNavigator
         if (Stale(v)) Fresh(v);
         else
         {
-            var (gone, pos, rest) = Refresh(v);
+            var (gone, pos, unset) = Refresh(v);
             if (_items.Count > 0)
             {
                 // When the current row left, pos already holds its successor: stepping forward
                 // stays on pos and stepping back takes pos - 1, which the clamp below holds at 0.
-                int target = rest ? (dir > 0 ? 0 : _items.Count - 1)
+                int target = unset ? (dir > 0 ? 0 : _items.Count - 1)
                     : gone ? (dir > 0 ? pos : pos - 1)
                     : _item + dir;
                 // Only a plain step past either end beeps; after a removal or with no row set, the
                 // target is clamped instead.
-                if (!gone && !rest && (target < 0 || target >= _items.Count))
+                if (!gone && !unset && (target < 0 || target >= _items.Count))
                 {
                     _edge();
                     return;
@@ -703,18 +701,18 @@ internal sealed class WalkNavigator
         foreach (int i in RealTurns(pts))
         {
             double dx = pts[i].X - prev.X, dz = pts[i].Z - prev.Z;
-            string dirv = Relative.Word(v.S.Fx, v.S.Fz, dx, dz);
+            string dir = Relative.Word(v.S.Fx, v.S.Fz, dx, dz);
             int n = Math.Max(1, (int)Math.Round(Math.Sqrt(dx * dx + dz * dz) / v.CellSize));
             // Two corners in the same spoken direction merge into one leg whose step counts add
             // up.
-            if (legs.Count > 0 && legs[^1].Dir == dirv)
+            if (legs.Count > 0 && legs[^1].Dir == dir)
             {
-                legs[^1] = (legs[^1].Norm + n, dirv);
+                legs[^1] = (legs[^1].Norm + n, dir);
                 idx[^1] = i;
             }
             else
             {
-                legs.Add((n, dirv));
+                legs.Add((n, dir));
                 idx.Add(i);
             }
             prev = pts[i];
@@ -816,7 +814,7 @@ internal sealed class WalkNavigator
     static int SectionOf(WalkView v, WalkSectionsView sv, FineGrid g, int c)
     {
         // Fine cells are 25 units wide, so one map cell of size 100 covers 4 by 4 of them.
-        int per = Math.Max(1, (int)(v.CellSize / 25f));
+        int per = Math.Max(1, (int)(v.CellSize / FineGrid.Cell));
         int x = c % g.W / per, z = c / g.W / per;
         if (x >= v.S.Width || z >= v.S.Height) return -1;
         return sv.At(z * v.S.Width + x);
@@ -824,7 +822,7 @@ internal sealed class WalkNavigator
 
     bool FineBlocked(FineGrid g, int c)
     {
-        double x = (c % g.W + 0.5) * 25, z = (c / g.W + 0.5) * 25;
+        double x = (c % g.W + 0.5) * FineGrid.Cell, z = (c / g.W + 0.5) * FineGrid.Cell;
         foreach (var (bx, bz, half) in _blockedPoints)
             if (Math.Abs(bx - x) <= half && Math.Abs(bz - z) <= half) return true;
         return false;

@@ -205,9 +205,9 @@ internal sealed partial class WalkReader
             if (r.Used) col.Add(r);
         }
         int st = (int)_l.CellStride, region = (int)sl.Region;
-        var region_h = new byte[s.Width * s.Height];
-        for (int i = 0; i < region_h.Length; i++) region_h[i] = raw[i * st + region];
-        return WalkSections.Build(pass, region_h, s.Width, s.Height, col, rules, sl.AreaNames);
+        var regions = new byte[s.Width * s.Height];
+        for (int i = 0; i < regions.Length; i++) regions[i] = raw[i * st + region];
+        return WalkSections.Build(pass, regions, s.Width, s.Height, col, rules, sl.AreaNames);
     }
 
     internal WalkSpots? Spots(GuestMemory mem, ulong main, WalkSnapshot s, Func<int, string?>? itemName = null)
@@ -251,23 +251,23 @@ internal sealed partial class WalkReader
                 ite.Add(new WalkPlace(i, label, cell) { X = wx, Z = wz, Y = ty, Kind = WalkKind.Item, Spot = i, Item = id != sp.NoItem ? id : -1 });
                 continue;
             }
-            int label_h = rec[(int)sp.Label], warp_h = rec[(int)sp.Warp];
+            int labelId = rec[(int)sp.Label], warp = rec[(int)sp.Warp];
             // Labels of 100 and above, and texts starting with "Placeholder", leave the spot
             // unnamed.
-            string? nm = label_h < 100 && ctx.Msg(sp.LabelNames.Plus(label_h)) is { } n && !n.StartsWith("Placeholder", StringComparison.Ordinal) ? n : null;
+            string? nm = labelId < 100 && ctx.Msg(sp.LabelNames.Plus(labelId)) is { } n && !n.StartsWith("Placeholder", StringComparison.Ordinal) ? n : null;
             // A warp byte of 255 means the spot has no warp.
-            if (warp_h != 255)                                // An entrance half: pair it by the warp its record already names.
+            if (warp != 255)                                // An entrance half: pair it by the warp its record already names.
             {
                 // The stair is kept only when its warp index is in range and the warp's far end
                 // lands on a passable cell.
-                if (warp_h < _l.WarpCount && mem.TryRead(warps + (ulong)warp_h * _l.WarpStride, w)
+                if (warp < _l.WarpCount && mem.TryRead(warps + (ulong)warp * _l.WarpStride, w)
                     && Cell(pass, s, BitConverter.ToUInt16(w, (int)_l.WarpX), BitConverter.ToUInt16(w, (int)_l.WarpZ)) is { } wc)
                     st.Add(new WalkStair(i, cell, wc) { X = wx, Z = wz, Name = nm });
                 continue;
             }
-            if (nm is null && label_h == 255 && sp.Book is { } bo && rec[bo] != 255 && sp.BookNames is { } bn2 && ctx.Msg(bn2.Plus(rec[bo])) is { Length: > 0 } bnm)
+            if (nm is null && labelId == 255 && sp.Book is { } bo && rec[bo] != 255 && sp.BookNames is { } bn2 && ctx.Msg(bn2.Plus(rec[bo])) is { Length: > 0 } bnm)
                 nm = bnm;                                      // No label: the book name stands in.
-            if (nm is null && label_h == 255 && sp.Book is { } gb && sp.Graves.Contains(rec[gb]) && sp.GraveName is { } gnm)
+            if (nm is null && labelId == 255 && sp.Book is { } gb && sp.Graves.Contains(rec[gb]) && sp.GraveName is { } gnm)
                 nm = ctx.Msg(gnm);                     // No label: a grave takes the grave name.
             if (nm is not null) o.Add(new WalkPlace(i, nm, cell) { X = wx, Z = wz, Kind = WalkKind.Object, Spot = i });
         }
@@ -310,11 +310,11 @@ internal sealed partial class WalkReader
     internal IReadOnlyList<WalkPlace> RandomItems(GuestMemory mem, ulong main, WalkSnapshot s)
     {
         if (_l.Spots?.Random is not { } rn || Passable(mem, main, s) is not { } pass
-            || !rn.Table.TryResolve(mem, main, out ulong obj) || !rn.Objects.TryResolve(mem, main, out ulong reg))
+            || !rn.Table.TryResolve(mem, main, out ulong spotTable) || !rn.Objects.TryResolve(mem, main, out ulong reg))
             return Array.Empty<WalkPlace>();
         var raw = new byte[rn.Count * (int)rn.Stride];
         var slots = new byte[rn.Slots * 8];
-        if (!mem.TryRead(obj, raw) || !mem.TryRead(reg, slots)) return Array.Empty<WalkPlace>();
+        if (!mem.TryRead(spotTable, raw) || !mem.TryRead(reg, slots)) return Array.Empty<WalkPlace>();
         var l = new List<WalkPlace>();
         var head = new byte[(int)rn.Position + 12];
         for (int i = 0; i < rn.Slots; i++)
@@ -399,9 +399,9 @@ internal sealed partial class WalkReader
             if (mem.TryRead(m + pp.ManagerRecords, raw)) { fromManager = true; var mm = new ulong[pp.ManagerSlots]; for (int i = 0; i < mm.Length; i++) mm[i] = BitConverter.ToUInt64(raw, i * 8); return mm; }
         }
         if (!pp.Table.TryResolve(mem, main, out ulong tbl)) return null;
-        int stride = pp.Slots * (int)pp.Stride;
+        int size = pp.Slots * (int)pp.Stride;
         // The table buffer is kept between calls and reallocated only when the table size changes.
-        if (_peopleTable?.Length != stride) _peopleTable = new byte[stride];
+        if (_peopleTable?.Length != size) _peopleTable = new byte[size];
         if (!mem.TryRead(tbl, _peopleTable)) return null;
         var s = new ulong[pp.Slots];
         for (int i = 0; i < s.Length; i++)
@@ -492,8 +492,7 @@ internal sealed partial class WalkReader
         var t = _b.Tables["persons"];
         // Person numbers outside the persons table, or a missing name id field, give no name.
         if (person < 0 || person >= t.Count || !t.Fields.TryGetValue("nameId", out var f)
-            || BattleReader.Read(mem, table + (ulong)person * t.Stride + f.Offset, f.Type) is not { } idv) return null;
-        long id = idv;
+            || BattleReader.Read(mem, table + (ulong)person * t.Stride + f.Offset, f.Type) is not { } id) return null;
         // A name id of 0 is only accepted for persons the layout lists as animals.
         string? a = id == 0 && pp.Animals.TryGetValue((int)person, out string? an) ? an : null;
         if (id == 0 && a is null) return null;
@@ -581,10 +580,10 @@ internal sealed partial class WalkReader
         {
             if (!mem.TryReadU32(talk + ct.GroupEnds + (ulong)g * 4, out uint end)) return null;
             // A group end of 0 stands for the full record count.
-            if ((long)(end != 0 ? end : nrec) > p.Record) { file = g; break; }
+            if ((end != 0 ? end : nrec) > p.Record) { file = g; break; }
         }
         if (file >= ct.Files || !mem.TryReadU32(msgs + ct.LineCounts + (ulong)file * 4, out uint nl)
-            || p.Line >= (long)nl || !mem.TryReadPointer(msgs + ct.Lines + ct.FileStride * (ulong)file + (ulong)p.Line * 8, out ulong sp) || sp == 0)
+            || p.Line >= nl || !mem.TryReadPointer(msgs + ct.Lines + ct.FileStride * (ulong)file + (ulong)p.Line * 8, out ulong sp) || sp == 0)
             return null;
         return GameText.Clean(mem.TryReadCString(sp, 1024, TextEncoding.Utf8));
     }

@@ -28,8 +28,8 @@ internal sealed class Hotkeys
     internal void Add(Hotkey key, Action action) => _bindings.Add(new(key, action));
 
     /// <summary>Fire the bindings for <paramref name="key"/> — a test seam, since
-    /// the poll loop's key state is the OS's, not the test's to set (unit-tests.md
-    /// §14.4). Exact modifiers, as <see cref="Poll"/> uses: a test
+    /// the poll loop's key state is the OS's, not the test's to set. Exact modifiers,
+    /// as <see cref="Poll"/> uses: a test
     /// should pin that Ctrl+F7 does not fire an F7 binding.</summary>
     internal bool Fire(Hotkey key)
     {
@@ -83,7 +83,7 @@ internal sealed class Hotkeys
 
 /// <summary>A chord of up to three modifiers and one key — "Alt+Shift+5". Parsed
 /// once at startup so a malformed config fails loudly there rather than each
-/// poll (config.md §2). Internal for the GUI's key-capture test.</summary>
+/// poll. Internal for the GUI's key-capture test.</summary>
 internal readonly record struct Hotkey(bool Ctrl, bool Shift, bool Alt, int Vk)
 {
     /// <summary>@brief Parse a chord such as "Alt+Shift+5" into a Hotkey.</summary>

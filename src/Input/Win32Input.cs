@@ -41,20 +41,20 @@ internal static class Win32Input
         nint hwnd = GetForegroundWindow();
         if (hwnd == nint.Zero) return "none";
         GetWindowThreadProcessId(hwnd, out uint pid);
-        string komponent;
+        string processName;
         try
         {
             using Process p = Process.GetProcessById((int)pid);
-            komponent = p.ProcessName;
+            processName = p.ProcessName;
         }
         catch (Exception ex) when (ex is ArgumentException or InvalidOperationException)
         {
-            komponent = "?"; // exited between the lookups
+            processName = "?"; // exited between the lookups
         }
         var title = new StringBuilder(256);
         // The capacity caps the copy, so a longer title is cut to fit 256 characters including the
         // terminator.
         GetWindowTextW(hwnd, title, title.Capacity);
-        return $"{komponent}, pid {pid} ({title})";
+        return $"{processName}, pid {pid} ({title})";
     }
 }

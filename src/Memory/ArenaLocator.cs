@@ -115,8 +115,7 @@ internal static class ArenaLocator
         AddressSpan? cur = null;
         foreach (MemoryRegion r in regions)
         {
-            // MEM_FREE
-            if (r.State == 0x10000) { if (cur != null) { yield return cur; } cur = null; continue; }
+            if (r.State == MemConst.MEM_FREE) { if (cur != null) { yield return cur; } cur = null; continue; }
             // A region that does not start where the run ends starts a new run, even without free
             // memory between them.
             if (cur == null || r.Base != cur.End)
@@ -125,8 +124,7 @@ internal static class ArenaLocator
                 cur = new AddressSpan { Start = r.Base };
             }
             cur.End = r.Base + r.Size;
-            // MEM_MAPPED
-            if (r.Type == 0x40000) { cur.MappedStarts.Add(r.Base); }
+            if (r.Type == MemConst.MEM_MAPPED) { cur.MappedStarts.Add(r.Base); }
         }
         if (cur != null) { yield return cur; }
     }

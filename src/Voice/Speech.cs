@@ -53,7 +53,7 @@ internal sealed class Speech : IDisposable
     internal Speech(ISpeechOutput output, Func<long>? clockMs = null)
     {
         _out = output;
-        _clock = clockMs ?? ((Func<long>)(() => Environment.TickCount64));
+        _clock = clockMs ?? (() => Environment.TickCount64);
         _worker = new Thread(Run) { IsBackground = true, Name = "speech" };
         _worker.Start();
     }

@@ -85,17 +85,17 @@ internal sealed class Sounds : IDisposable
             Shot(Thud(), 0.35f, "bump"),
             Shot(Chime(), 0.3f, "press"),
         ];
-        if (load("thirdEyeBeacon.wav") is { } beacon)
+        if (load("thirdEyeBeacon.wav") is { } turnSound)
         {
-            TurnBeacon = new BeaconVoice(beacon);
+            TurnBeacon = new BeaconVoice(turnSound);
             output.Add(TurnBeacon);
-            AddPreview("turn_beacon_volume", beacon, 1.2f, () => TurnScale);
+            AddPreview("turn_beacon_volume", turnSound, 1.2f, () => TurnScale);
         }
-        if (load("beacon2.wav") is { } item)
+        if (load("beacon2.wav") is { } beacon)
         {
-            Beacon = new BeaconVoice(item);
+            Beacon = new BeaconVoice(beacon);
             output.Add(Beacon);
-            AddPreview("beacon_volume", item, 0.8f, () => BeaconScale);
+            AddPreview("beacon_volume", beacon, 0.8f, () => BeaconScale);
         }
         // The four walls, each with a door voice beside it, both looped seamlessly.
         string[] wall = ["wallNorth.wav", "wallSouth.wav", "wallWest.wav", "wallEast.wav"];
@@ -103,14 +103,14 @@ internal sealed class Sounds : IDisposable
         var wallDoor = load("wallDoor.wav") is { } dw ? SoundBank.Seamless(dw, LoopFade) : null;
         for (int i = 0; i < 4; i++)
         {
-            if (load(wall[i]) is { } seat)
+            if (load(wall[i]) is { } wallSound)
             {
-                var looping = SoundBank.Seamless(seat, LoopFade);
+                var looping = SoundBank.Seamless(wallSound, LoopFade);
                 // Walls are only previewed once, through the north wall's sound.
                 Walls[i] = new BeaconVoice(looping) { Smooth = 15f / 100_000f };
                 output.Add(Walls[i]!);
                 // Only the north wall registers a preview; the four walls share one volume knob.
-                if (i == 0) AddPreview("wall_volume", seat, 0.32f, () => WallScale);
+                if (i == 0) AddPreview("wall_volume", wallSound, 0.32f, () => WallScale);
             }
             if (wallDoor != null)
             {
@@ -140,7 +140,7 @@ internal sealed class Sounds : IDisposable
             AddPreview(spotKeys[k], spot, gain[k], () => kind == 0 ? _npcScale : _itemScale);
         }
         // The reel's click.
-        AddPreview("reel_volume", BeatTrack.Click(1320), 0.5f, () => _reelScale);
+        AddPreview("reel_volume", BeatTrack.Click(BeatTrack.HighHz), BeatTrack.Gain, () => _reelScale);
         // The beats' timing is heard as the same click.
         _previews["reel_lead_ms"] = _previews["reel_volume"];
 
@@ -323,7 +323,7 @@ internal sealed class SpotSounds
             v.Set(gain, c.Pan);
             // A start at zero gain, such as a knob at zero or a missing sound, is ignored. The gap
             // is the same 60 seconds as OneShotGap.
-            if (c.Start && gain > 0) { v.GapFrames = 2646000; v.Playing = true; v.Restart(); }
+            if (c.Start && gain > 0) { v.GapFrames = Sounds.OneShotGap; v.Playing = true; v.Restart(); }
         }
         // The output is told once per batch whether this scene's spot sounds should be heard.
         _sounds.Output.Want(this, sounding, nowMs);
