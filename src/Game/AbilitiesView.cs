@@ -134,13 +134,13 @@ internal static class AbilitiesView
         if (art >= none)
             return new($"combatArts:{w.Address:X}:{s.Record:X}:{s.Mode}", line, Empty, null)
                 { Position = s.Row, Place = (s.Row, s.Count) };
-        var art_ = r.Art;
-        var stride = art_.Int("stride");
+        var artFields = r.Art;
+        var stride = artFields.Int("stride");
         if (!r.Arts.TryResolve(ctx.Mem, ctx.MainBase, out var list)
             || ctx.Bytes(list + (ulong)(art * stride), stride) is not { } rec
             || ctx.Msg(r.Text("artNames").Plus(art)) is not { } name)
             return null;
-        var cost = ctx.Msg(r.Text("cost")) is { } cw ? FormattableString.Invariant($"{cw} {rec[art_.Int("cost")]}") : null;
+        var cost = ctx.Msg(r.Text("cost")) is { } cw ? FormattableString.Invariant($"{cw} {rec[artFields.Int("cost")]}") : null;
         var weapon = ArtWeapon(ctx, art);
         var info = string.Join(", ", new[] { name, weapon, tag, cost }.Where(p => p != null));
         var box = s.Box

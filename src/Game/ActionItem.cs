@@ -56,8 +56,8 @@ internal static class ActionItem
         // The spell's row counts from spellFrom and must fall within the magic table; with
         // spellFrom 100, item 103 reads spell text 3.
         if (item is not {} i || ctx.Layout.Numbers is not {} nr || ctx.Layout.History is not {} hr
-            || !ctx.Layout.Tables.TryGetValue("magic", out var magid)
-            || i < nr.Int("spellFrom") || i - nr.Int("spellFrom") >= magid.Count)
+            || !ctx.Layout.Tables.TryGetValue("magic", out var magic)
+            || i < nr.Int("spellFrom") || i - nr.Int("spellFrom") >= magic.Count)
             return null;
         return ctx.Msg(hr.Names["spells"].Plus(i - nr.Int("spellFrom")));
     }

@@ -116,10 +116,10 @@ internal static class AdjutantBonus
         }
         // Without a pair row, the host's personal row applies; a missing table, no row or a row
         // past the count reads as unknown.
-        return ctx.Layout.Tables.TryGetValue("adjutantBonus", out var role)
-            && PersonRow(ctx, r, host) is {} row && row < role.Count
-            && role.Chain.TryResolve(ctx.Mem, ctx.Main, out var rb)
-                ? Row(ctx, role, rb + (ulong)row * role.Stride, level)
+        return ctx.Layout.Tables.TryGetValue("adjutantBonus", out var personal)
+            && PersonRow(ctx, r, host) is {} row && row < personal.Count
+            && personal.Chain.TryResolve(ctx.Mem, ctx.Main, out var rb)
+                ? Row(ctx, personal, rb + (ulong)row * personal.Stride, level)
                 : default;
     }
 

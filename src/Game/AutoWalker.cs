@@ -158,9 +158,8 @@ internal sealed class AutoWalker
             return;
         }
 
-        double ax, az;
         // With no point ahead on the route, nothing is held until one appears.
-        if (_nav.Aim(AimAhead) is (var x, var z)) { ax = x; az = z; } else { _keys.ReleaseAll(); return; }
+        if (_nav.Aim(AimAhead) is not (var ax, var az)) { _keys.ReleaseAll(); return; }
         double dx = ax - v.S.X, dz = az - v.S.Z;
         // A zero-length direction has no sign to steer by: release and wait.
         if (dx * dx + dz * dz < 1.0) { _keys.ReleaseAll(); return; }

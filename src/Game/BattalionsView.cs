@@ -32,9 +32,9 @@ internal static class BattalionsView
         // On the barracks side the record is the one the box points to.
         if (side == 1)
         {
-            var sides = ctx.Widgets.Where(o => o.Class == c.Fields["box"]).ToList();
+            var boxWidgets = ctx.Widgets.Where(o => o.Class == c.Fields["box"]).ToList();
             // A failed pointer read returns before the overwritten record address is used.
-            if (sides.Count != 1 || !ctx.Mem.TryReadPointer(sides[0].Address + c.Fields["boxStruct"], out rec))
+            if (boxWidgets.Count != 1 || !ctx.Mem.TryReadPointer(boxWidgets[0].Address + c.Fields["boxStruct"], out rec))
                 return null;
         }
         if (ctx.U16(rec + entry["owner"]) is not { } owner || ctx.U16(rec + entry["exp"]) is not { } exp
@@ -52,45 +52,45 @@ internal static class BattalionsView
         if (b == entry.Int("none"))
             return side != 0 ? null : new MenuView(key, line,
                 ctx.Msg(r.Text("names").Plus(b)) ?? Empty, null) { Position = cursor, Place = (cursor, count) };
-        var line2 = r.Battalion;
-        var stride = line2.Int("stride");
+        var fields = r.Battalion;
+        var stride = fields.Int("stride");
         // The index is checked against the table's count before its stride-sized entry is read.
-        if (b >= line2.Int("count") || !r.Data.TryResolve(ctx.Mem, ctx.MainBase, out var list)
+        if (b >= fields.Int("count") || !r.Data.TryResolve(ctx.Mem, ctx.MainBase, out var list)
             || ctx.Bytes(list + (ulong)(b * stride), stride) is not { } data
             || ctx.Msg(r.Text("names").Plus(b)) is not { } name)
             return null;
         var ic = CultureInfo.InvariantCulture;
-        var exact = entry.Int("expPerLevel");
+        var perLevel = entry.Int("expPerLevel");
         var cap = entry.Int("maxLevel");
         // The level is the experience over the per-level amount plus one, capped at the maximum.
         // With 100 per level, 250 experience gives level 3, or the cap if that is lower. The
         // per-level amount must not be zero, or the division throws.
-        var level = Math.Min(cap, exp / exact + 1);
+        var level = Math.Min(cap, exp / perLevel + 1);
         // This is the experience gathered within the current level, not what is still needed. With
         // 100 per level, 250 reads as 50. At the cap it becomes the "max" text, and if that text
         // is null the label drops out.
-        var tnl = level != cap ? (exp % exact).ToString(ic) : ctx.Msg(r.Text("max"));
+        var tnl = level != cap ? (exp % perLevel).ToString(ic) : ctx.Msg(r.Text("max"));
         // Full endurance is two little-endian bytes in the battalion's data. Bytes 0x2C then 0x01
         // give 300.
-        var full = data[line2.Int("endurance")] | data[line2.Int("endurance") + 1] << 8;
-        var list2 = new List<string?> { name, TypeWord(ctx, r, data) };
+        var full = data[fields.Int("endurance")] | data[fields.Int("endurance") + 1] << 8;
+        var parts = new List<string?> { name, TypeWord(ctx, r, data) };
         // A battalion whose authority the unit lacks is marked; a unit whose ranks cannot be read says nothing.
         if (side == 1 && TooLow(ctx, r, data, unitAt) is true && r.Texts.TryGetValue("unavailable", out var barred))
-            list2.Add(ctx.Msg(barred));
-        list2.Add(Labeled(ctx, r, "endurance", string.Create(ic, $"{wear} of {full}")));
-        list2.Add(Labeled(ctx, r, side == 0 ? "battalionLevel" : "lv", level.ToString(ic)));
-        list2.Add(Labeled(ctx, r, "exp", tnl));
+            parts.Add(ctx.Msg(barred));
+        parts.Add(Labeled(ctx, r, "endurance", string.Create(ic, $"{wear} of {full}")));
+        parts.Add(Labeled(ctx, r, side == 0 ? "battalionLevel" : "lv", level.ToString(ic)));
+        parts.Add(Labeled(ctx, r, "exp", tnl));
         if (side == 1)
         {
-            list2.Add(Labeled(ctx, r, "authority", ctx.Msg(r.Text("ranks").Plus(data[line2.Int("rank")]))));
+            parts.Add(Labeled(ctx, r, "authority", ctx.Msg(r.Text("ranks").Plus(data[fields.Int("rank")]))));
             if (owner != entry.Int("noOwner") && ctx.PersonName(owner) is { } ownerName
                 && ctx.Msg(r.Text("assigned")) is { } noun)
-                list2.Add(noun + ": " + ownerName);
+                parts.Add(noun + ": " + ownerName);
         }
-        var head = string.Join(", ", list2.Where(x => x != null));
+        var head = string.Join(", ", parts.Where(x => x != null));
         // On the barracks side the bonuses are compared with the battalion the unit already has.
-        var own = side == 1 && ReadOwned(ctx, r, unitAt + entry["atRecord"]) is { } pair
-            ? Values(r, pair.Data, pair.Level) : null;
+        var own = side == 1 && ReadOwned(ctx, r, unitAt + entry["atRecord"]) is { } owned
+            ? Values(r, owned.Data, owned.Level) : null;
         var box = MenuView.Join([ctx.Msg(r.Text("descriptions").Plus(b)),
             Bonuses(ctx, r, data, level, own), GambitBox(ctx, r, gambit)]);
         return new MenuView(key, line, head, box) { Position = cursor, Place = (cursor, count) };
@@ -133,15 +133,15 @@ internal static class BattalionsView
             || ctx.Msg(r.Text("names").Plus(battalion)) is not { } name)
             return null;
         var ic = CultureInfo.InvariantCulture;
-        var exact = f.Int("expPerLevel");
+        var perLevel = f.Int("expPerLevel");
         var cap = f.Int("maxLevel");
-        var level = Math.Min(cap, exp / exact + 1);
-        var tnl = level != cap ? (exp % exact).ToString(ic) : ctx.Msg(r.Text("max"));
+        var level = Math.Min(cap, exp / perLevel + 1);
+        var tnl = level != cap ? (exp % perLevel).ToString(ic) : ctx.Msg(r.Text("max"));
         var full = data[b.Int("endurance")] | data[b.Int("endurance") + 1] << 8;
-        string?[] list2 = [name, Labeled(ctx, r, "endurance", string.Create(ic, $"{wear} of {full}")),
+        string?[] parts = [name, Labeled(ctx, r, "endurance", string.Create(ic, $"{wear} of {full}")),
             Labeled(ctx, r, "battalionLevel", level.ToString(ic)),
             withExp ? Labeled(ctx, r, "exp", tnl) : null];
-        return (string.Join(", ", list2.Where(x => x != null)), Gambit(ctx, r, gambit));
+        return (string.Join(", ", parts.Where(x => x != null)), Gambit(ctx, r, gambit));
     }
     // A short battalion line: the name, the gambit (with its uses when asked) and the endurance.
     internal static string? Short(MenuContext ctx, BattalionRule r, ulong entry, bool attached, bool uses = false)
@@ -174,10 +174,10 @@ internal static class BattalionsView
         if (ctx.U16(entry + f["exp"]) is not { } exp || ctx.U8(entry + f["battalion"]) is not { } b
             || b == f.Int("none")) return null;
         var ic = CultureInfo.InvariantCulture;
-        var exact = f.Int("expPerLevel");
+        var perLevel = f.Int("expPerLevel");
         var cap = f.Int("maxLevel");
-        var level = Math.Min(cap, exp / exact + 1);
-        var tnl = level != cap ? (exp % exact).ToString(ic) : ctx.Msg(r.Text("max"));
+        var level = Math.Min(cap, exp / perLevel + 1);
+        var tnl = level != cap ? (exp % perLevel).ToString(ic) : ctx.Msg(r.Text("max"));
         string?[] list = [Labeled(ctx, r, "battalionLevel", level.ToString(ic)),
             Labeled(ctx, r, "exp", tnl)];
         // The result is null only when neither label resolves.
@@ -206,10 +206,10 @@ internal static class BattalionsView
             || ctx.Msg(r.Text("names").Plus(battalion)) is not { } name)
             return null;
         var ic = CultureInfo.InvariantCulture;
-        var exact = f.Int("expPerLevel");
+        var perLevel = f.Int("expPerLevel");
         var cap = f.Int("maxLevel");
-        var level = Math.Min(cap, exp / exact + 1);
-        var tnl = level != cap ? (exp % exact).ToString(ic) : ctx.Msg(r.Text("max"));
+        var level = Math.Min(cap, exp / perLevel + 1);
+        var tnl = level != cap ? (exp % perLevel).ToString(ic) : ctx.Msg(r.Text("max"));
         return new Owned(name, battalion, level, tnl, wear,
             data[b.Int("endurance")] | data[b.Int("endurance") + 1] << 8, data, gambit, owner);
     }
@@ -236,7 +236,7 @@ internal static class BattalionsView
     private static string Signed(int v) => string.Create(CultureInfo.InvariantCulture, $"{(v < 0 ? "-" : "+")}{Math.Abs(v)}");
     // The words for a gambit's area type; an unknown type says nothing.
     internal static string? AreaWords(int type)
-        => Areas.TryGetValue(type, out var when) ? when : null;
+        => Areas.TryGetValue(type, out var words) ? words : null;
     // The level-up dialog: the battalion's name, its new level and the stats that changed from the level before.
     internal static MenuView? LevelUp(MenuContext ctx, UiWidget w, WidgetClass c)
     {
@@ -251,19 +251,19 @@ internal static class BattalionsView
             return null;
         var before = unit - f["unitAt"] + r.Entry["atRecord"];
         // Below level 2 there is no earlier level to compare with.
-        if (ReadOwned(ctx, r, before) is not { } o2 || o2.Level < 2) return null;
+        if (ReadOwned(ctx, r, before) is not { } owned || owned.Level < 2) return null;
         // The record already holds the new level, so the previous bonuses are recomputed from the
         // same data one level lower.
-        var prev = Values(r, o2.Data, o2.Level - 1);
-        var cur = Values(r, o2.Data, o2.Level);
+        var prev = Values(r, owned.Data, owned.Level - 1);
+        var cur = Values(r, owned.Data, owned.Level);
         var changes = new List<string>();
         for (var i = 0; i < BoxStats.Length; i++)
             if (cur[i] != prev[i] && ctx.Msg(r.Text(BoxStats[i])) is { } label)
                 changes.Add($"{label} {Signed(prev[i])} to {Signed(cur[i])}");
         // The level is part of the key, so each new level is announced as a new view.
-        var key = string.Create(CultureInfo.InvariantCulture, $"battalionUp:{before:X}:{o2.Level}");
-        var gain1 = ctx.Msg(c.Texts["level"]) is { } word ? string.Create(CultureInfo.InvariantCulture, $"{word} {o2.Level}") : null;
-        var body = MenuView.Join([o2.Name, gain1, changes.Count > 0 ? string.Join(", ", changes) : null]);
+        var key = string.Create(CultureInfo.InvariantCulture, $"battalionUp:{before:X}:{owned.Level}");
+        var levelLine = ctx.Msg(c.Texts["level"]) is { } word ? string.Create(CultureInfo.InvariantCulture, $"{word} {owned.Level}") : null;
+        var body = MenuView.Join([owned.Name, levelLine, changes.Count > 0 ? string.Join(", ", changes) : null]);
         return new MenuView(key, ctx.Msg(c.Title), body, null);
     }
     // The gambit's page: its line, its description and its area.
@@ -285,9 +285,9 @@ internal static class BattalionsView
         var list = new List<string> { name };
         if (r.Uses.TryResolve(ctx.Mem, ctx.MainBase, out var uses) && ctx.U8(uses + (ulong)gambit * r.Use["stride"] + r.Use["uses"]) is { } n)
             list.Add(n == 1 ? "1 use" : string.Create(ic, $"{n} uses"));
-        if (r.Gambits.TryResolve(ctx.Mem, ctx.MainBase, out var list2))
+        if (r.Gambits.TryResolve(ctx.Mem, ctx.MainBase, out var gambits))
         {
-            var at = list2 + (ulong)gambit * r.Gambit["stride"];
+            var at = gambits + (ulong)gambit * r.Gambit["stride"];
             // White magic gambits label their might as healing.
             var wm = ctx.U8(at + r.Gambit["weaponType"]) is { } wt && wt == r.Gambit.Int("whiteMagic");
             // A might of zero is left out. Might and hit are read as signed bytes.

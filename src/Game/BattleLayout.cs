@@ -76,7 +76,7 @@ sealed class BattleLayout {
 		// Rules that take the units table, the scalars or the grids are built after those are
 		// parsed and required. Optional sections are parsed only when their key is present, and
 		// once present they throw on any malformed part rather than dropping to null.
-		var l = new BattleLayout {
+		return new BattleLayout {
 			Scalars = sc, Tables = tb, Grids = gr, Texts = tx,
 			PlayerName = Chain(Obj(b, "playerName", "battle"), "battle.playerName"),
 			Inventory = ParseInventory(Obj(b, "inventory", "battle")),
@@ -137,7 +137,6 @@ sealed class BattleLayout {
 					p => Ref(p.Value, "battle.siegeNames." + p.Name))
 				: new Dictionary<int, MsgRef>(),
 		};
-		return l;
 	}
 
 	internal IReadOnlyList<ulong> QuietClasses { get; init; } = [];
@@ -217,7 +216,7 @@ sealed class BattleLayout {
 			throw new FormatException("layout: " + what + " needs 'none' as a list");
 		// GetInt32 throws InvalidOperationException on a non-number item instead of a layout
 		// message, and duplicate entries collapse into the set.
-		var none2 = none.EnumerateArray().Select(x => x.GetInt32()).ToHashSet();
+		var noneIds = none.EnumerateArray().Select(x => x.GetInt32()).ToHashSet();
 		var words = new Dictionary<string, MsgRef>();
 		foreach (var f in Obj(m, "words", "battle.monsters").EnumerateObject())
 			words[f.Name] = Ref(f.Value, "battle.monsters.words." + f.Name);
@@ -227,7 +226,7 @@ sealed class BattleLayout {
 		return new(Chain(Obj(m, "manager", what), what + ".manager"), Hex(m, "count", what), Hex(m, "entries", what),
 			Hex(m, "stride", what), Hex(m, "record", what), Int("max"), Hex(m, "bars", what),
 			Hex(m, "latent", what), Hex(m, "latentNeed", what), Int("latentCount"),
-			Hex(m, "barrierAbilities", what), Int("barrierAbilityCount"), none2,
+			Hex(m, "barrierAbilities", what), Int("barrierAbilityCount"), noneIds,
 			Ref(m.GetProperty("abilityNames"), what + ".abilityNames"),
 			Ref(m.GetProperty("barrierNames"), what + ".barrierNames"), words) {
 			HpPercents = Hex(m, "hpPercents", what), PercentCount = Int("percentCount"),
@@ -248,7 +247,7 @@ sealed class BattleLayout {
 			? count : throw new FormatException("layout: battle.inventory needs a positive 'slots'");
 		var uses = Hex(iv, "uses", "battle.inventory");
 		return new(off, stride, slots, uses) {
-			Flags = iv.TryGetProperty("flags", out _) ? (ulong)Hex(iv, "flags", "battle.inventory") : 0,
+			Flags = iv.TryGetProperty("flags", out _) ? Hex(iv, "flags", "battle.inventory") : 0,
 			DropBit = iv.TryGetProperty("dropBit", out var db) && db.TryGetInt32(out var b) ? b : 0,
 		};
 	}

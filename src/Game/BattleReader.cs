@@ -102,7 +102,7 @@ internal static class BattleReader
             return Array.Empty<(int, int)>();
         }
         return Slots(mem, main, l)
-            .Where(u => u.Team == 0 && u.Person == roster.NoPerson)
+            .Where(u => u.Team == TeamPlayer && u.Person == roster.NoPerson)
             .Select(u => (u.X, u.Y))
             .ToList();
     }
@@ -116,7 +116,7 @@ internal static class BattleReader
         var starts = new List<StartSquare>();
         foreach (BattleUnit u in Slots(mem, main, l))
         {
-            if (u.Team != 0)
+            if (u.Team != TeamPlayer)
             {
                 continue;
             }
@@ -138,7 +138,7 @@ internal static class BattleReader
         {
             // Needs flag bits 0 and 1 both set and 0x20 clear. Adjutants are excluded when prep
             // flags can be read.
-            if (u.Team != 0 || (u.Flags & 3) != 3 || (u.Flags & 0x20) != 0)
+            if (u.Team != TeamPlayer || (u.Flags & 3) != 3 || (u.Flags & 0x20) != 0)
             {
                 return false;
             }
@@ -155,7 +155,7 @@ internal static class BattleReader
     /// </summary>
     internal static bool IsFixed(GuestMemory mem, ulong main, BattleLayout l, BattleUnit u)
     {
-        return u.Team == 0
+        return u.Team == TeamPlayer
             && l.Roster is { } roster
             && u.Person != roster.NoPerson
             && DeployBitSet(mem, main, l, u.Slot) == false;
@@ -206,8 +206,7 @@ internal static class BattleReader
             List<(int Start, int End)> holes = ReadByPage(mem, at, buf);
             for (int i = 0; i < t.Count; i++)
             {
-                int index = i;
-                if (holes.Exists(h => h.Start < (index + 1) * stride && h.End > index * stride))
+                if (holes.Exists(h => h.Start < (i + 1) * stride && h.End > i * stride))
                 {
                     unreadable.Add(i);
                 }
@@ -298,7 +297,7 @@ internal static class BattleReader
                 continue;
             }
             hash.Add(u.Team);
-            if (u.Team == 0)
+            if (u.Team == TeamPlayer)
             {
                 hash.Add(u.Person);
             }
@@ -564,7 +563,7 @@ internal static class BattleReader
         // whole block is read at once.
         if (s.MapWidth <= 0
             || s.MapHeight <= 0
-            || s.MapHeight > 64
+            || s.MapHeight > BattleMap.MaxMapSide
             || (ulong)(s.MapWidth * (long)g.Stride) > g.RowStride
             || !g.Chain.TryResolve(mem, main, out ulong at))
         {

@@ -104,8 +104,8 @@ internal static class CalendarView
     {
         if (index < 0 || index > r.F.Int("tableLimit")
             || !table.TryResolve(ctx.Mem, ctx.MainBase, out ulong it)
-            || !ctx.Mem.TryReadPointer(it + r.F["tableCount"], out ulong insns)
-            || ctx.I32(insns + 4) is not int n)
+            || !ctx.Mem.TryReadPointer(it + r.F["tableCount"], out ulong list)
+            || ctx.I32(list + 4) is not int n)
             return null;
         // An index past the list's count reads the first row, and a row with no record
         // falls back to the first row's record.
@@ -177,13 +177,11 @@ internal static class CalendarView
         // different text from the title, and no title is no event this reader names.
         (string Name, string? Description)? Text(MsgRef name, MsgRef? description)
         {
-            if (ctxText(name) is not string n)
+            if (ctx.Msg(name) is not string n)
                 return null;
             // A description that points at the same text as the title is dropped so the same words
             // are not read twice.
-            return (n, description is MsgRef desc && desc != name ? ctxText(desc) : null);
-
-            string? ctxText(MsgRef x) => ctx.Msg(x);
+            return (n, description is MsgRef desc && desc != name ? ctx.Msg(desc) : null);
         }
     }
 

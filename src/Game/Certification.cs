@@ -110,10 +110,10 @@ internal static class Certification
         // unknown.
         if (tier < f.Int("tierFrom") || tier > f.Int("tierTo")) return 0;
         // A skill past the end of the unit's rank list counts as short by the full rank.
-        var short_ = exam.Tests.Select(t => t.Skill < ranks.Count ? Math.Max(0, t.Rank - ranks[t.Skill]) : t.Rank).ToList();
+        var shortfalls = exam.Tests.Select(t => t.Skill < ranks.Count ? Math.Max(0, t.Rank - ranks[t.Skill]) : t.Rank).ToList();
         // For the anyTier tier only the closest test counts (shortfalls 2 and 0 give 0); otherwise
         // shortfalls add up (2 and 1 give 3).
-        int total = short_.Count == 0 ? 0 : tier == f.Int("anyTier") ? short_.Min() : short_.Sum();
+        int total = shortfalls.Count == 0 ? 0 : tier == f.Int("anyTier") ? shortfalls.Min() : shortfalls.Sum();
         // With 3 ranks short, penalty 10, b 20 and h 50, this is 100 - 30 + 10 = 80, held to 0
         // through 100.
         return (int)Math.Clamp(Math.Round(100 - total * exam.Penalty + b * h / 100.0, MidpointRounding.AwayFromZero), 0, 100);

@@ -28,13 +28,13 @@ internal static class ChapterBanner
         if (ctx.I32(g + f["chapterAt"]) is not { } ch || ch < 0
             || ctx.U8(g + f["houseAt"]) is not { } house || ctx.U8(g + f["scenarioAt"]) is not { } scenario)
             return null;
-        var (_, chapter, number, house_) = SaveSlots.ChapterParts(ctx, house, ch, scenario);
-        if (chapter is null || house_ is null) return null;
+        var (_, chapter, number, houseName) = SaveSlots.ChapterParts(ctx, house, ch, scenario);
+        if (chapter is null || houseName is null) return null;
         // Chapter 0 takes the prologue wording.
         var line = ctx.RawMsg(c.Texts[ch == 0 ? "prologueLine" : "line"]);
         // The escape codes are placeholders in the raw message, filled before cleaning so the
         // cleaner does not see them.
         return line is null ? null : GameText.Clean(
-            line.Replace("\x1b%s1", chapter).Replace("\x1b%d1", number.ToString(System.Globalization.CultureInfo.InvariantCulture)).Replace("\x1b%s2", house_));
+            line.Replace("\x1b%s1", chapter).Replace("\x1b%d1", number.ToString(System.Globalization.CultureInfo.InvariantCulture)).Replace("\x1b%s2", houseName));
     }
 }

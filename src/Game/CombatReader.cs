@@ -520,10 +520,10 @@ internal sealed class CombatReader
             }
             // A unit an art hurt gets one line with its HP and its status changes, instead of
             // being grouped.
-            if (HpLost(ctx, u) is { } lost_hp)
+            if (HpLost(ctx, u) is { } hpLine)
             {
                 falls.Add(string.Join(", ",
-                    new[] { $"{who} {lost_hp}", gained.Count > 0 ? "gains " + Named(gained) : null,
+                    new[] { $"{who} {hpLine}", gained.Count > 0 ? "gains " + Named(gained) : null,
                             lost.Count > 0 ? "loses " + Named(lost) : null }
                     .Where(s => s != null)));
                 continue;
@@ -870,12 +870,11 @@ internal sealed class CombatReader
         if (aName == null || dName == null) return;
         // Two units with one name are told apart by the forecast's labels.
         if (aName == dName) { aName = _atk.Name ?? aName; dName = _def.Name ?? dName; }
-        var forecast = new Dictionary<ulong, Who>
+        var parts = new Dictionary<ulong, Who>
         {
             [atkInv] = Who.Of(ctx, aName, (int)(aHp ?? _atk.Unit.Hp), _atk.Unit, _atk.Bars),
             [defInv] = Who.Of(ctx, dName, (int)(dHp ?? _def.Unit.Hp), _def.Unit, _def.Bars)
         };
-        Dictionary<ulong, Who>? parts = forecast;
         foreach (Strike k in all)
             foreach (ulong ck in new[] { k.Striker, k.Struck })
                 if (!parts.ContainsKey(ck))
@@ -934,8 +933,7 @@ internal sealed class CombatReader
             // A table slot with no labelled unit gives null, which makes TakeStrikes try again.
             return null;
         }
-        int? memberSlot = BattleReader.AdjutantSlot(ctx.Mem, ctx.Main, ctx.Layout, key);
-        ulong? record = memberSlot is { } adjutantSlot
+        ulong? record = BattleReader.AdjutantSlot(ctx.Mem, ctx.Main, ctx.Layout, key) is { } adjutantSlot
             ? BattleReader.RecordOfSlot(ctx.Mem, ctx.Main, ctx.Layout, adjutantSlot)
             : Roster.RecordOfInventory(ctx, key);
         if (record is not { } memberRecord
