@@ -115,7 +115,7 @@ internal static class Conditions
         }
         var lines = new List<string>();
         // Active needs a readable phase other than 5. The turn and untapped lines depend on it.
-        var active = BattleReader.Scalar(ctx.Mem, ctx.MainBase, b, "phase") is { } p && p != 5;
+        var active = BattleReader.Scalar(ctx.Mem, ctx.MainBase, b, "phase") is { } p && p != BattleReader.OutsideBattlePhase;
         // Out of a battle there is no turn to count.
         if (!c.Fields.Has("brief") && active &&
             BattleReader.Scalar(ctx.Mem, ctx.MainBase, b, "turn") is { } t)
@@ -135,7 +135,7 @@ internal static class Conditions
             }
             // Untapped counts team 0 units whose flag value 4 is clear.
             if (active)
-                lines.Add(string.Create(inv, $"{ctx.Msg(r.Words["untapped"])} {units.Count(u => u.Team == 0 && (u.Flags & 4) == 0)}"));
+                lines.Add(string.Create(inv, $"{ctx.Msg(r.Words["untapped"])} {units.Count(u => u.Team == BattleReader.TeamPlayer && (u.Flags & 4) == 0)}"));
         }
         var s = MenuView.Join(lines.ToArray());
         if (s == null) return null;
@@ -169,7 +169,7 @@ internal static class Conditions
     /// <summary>
     /// Team numbers match Unit.Team. The array order is the order the armies are spoken in.
     /// </summary>
-    static readonly (string Id, int Team)[] ArmyWords = { ("yourUnits", 0), ("enemyUnits", 1), ("allyUnits", 2), ("thirdArmy", 3) };
+    static readonly (string Id, int Team)[] ArmyWords = { ("yourUnits", BattleReader.TeamPlayer), ("enemyUnits", BattleReader.TeamEnemy), ("allyUnits", BattleReader.TeamAlly), ("thirdArmy", BattleReader.TeamNeutral) };
 
     /// A heading and its text, or nothing when there is no text.
     static string? Line(MenuContext ctx, ConditionsRule r, string word, string? text) => text != null ? $"{ctx.Msg(r.Words[word])}: {text}" : null;

@@ -13,11 +13,10 @@ internal static class CountPrompt
         Fields f = c.Fields;
         string? text = ctx.Mem.TryReadPointer(w.Address + f["questionAt"], out ulong question) && question != 0
             ? ctx.Text(question) : null;
-        int count;
         // A count outside 0 to 999 or a missing focus field makes the box unreadable, and the
         // caller gets null.
-        if (text is null || ctx.I32(w.Address + f["countAt"]) is not { } parsed
-            || (count = parsed) < 0 || count > 999
+        if (text is null || ctx.I32(w.Address + f["countAt"]) is not { } count
+            || count < 0 || count > 999
             || ctx.I32(w.Address + f["focusAt"]) is not { } focus)
             return null!;
 

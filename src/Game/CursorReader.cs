@@ -34,7 +34,7 @@ internal sealed class CursorReader
     {
         if (s is null) { Reset(); return; }
         _last = ((s.CursorX, s.CursorY), s.DangerShown);
-        _lastWasPlayer = s.Phase == 0;
+        _lastWasPlayer = s.Phase == Phase.Map;
     }
 
     internal void Update(BattleContext ctx, BattleSnapshot s)
@@ -44,9 +44,9 @@ internal sealed class CursorReader
         bool shown = s.DangerShown;
         // With no earlier place, the first update counts as a move.
         bool moved = _last is not { } l || l.place != place;
-        bool isPlayer = s.Phase == 0;
+        bool isPlayer = s.Phase == Phase.Map;
         // Turning to the player phase reads the square again even though the cursor did not move.
-        bool enteredIsland = isPlayer && !_lastWasPlayer;
+        bool enteredPlayerPhase = isPlayer && !_lastWasPlayer;
         bool shownChanged = _last is { } lp && lp.shown != shown;
         // The last place and phase are stored before the early return, so updates during the enemy
         // phase still keep them current.
@@ -58,7 +58,7 @@ internal sealed class CursorReader
         _lastSelected = isPlayer ? BattleReader.SelectedSlot(ctx.Mem, ctx.Main, ctx.Layout) : null;
         // Nothing is spoken outside the player phase, or when neither the place, the phase nor the
         // danger display changed.
-        if (!isPlayer || !(moved || enteredIsland || shownChanged)) return;
+        if (!isPlayer || !(moved || enteredPlayerPhase || shownChanged)) return;
 
         var units = BattleReader.Units(ctx.Mem, ctx.Main, ctx.Layout);
         var unit = BattleReader.UnitAt(units, s.CursorX, s.CursorY);
@@ -125,7 +125,7 @@ internal sealed class CursorReader
         bool impassable = square is { } given && !given.OutOfSight
             && BattleMap.Passable(ctx, given.Terrain, kind) == false;
         // Teams 1 and 3 count as enemies here.
-        bool enemyInRange = own is not null && unit is { Team: 1 or 3 };
+        bool enemyInRange = own is not null && unit is { Team: BattleReader.TeamEnemy or BattleReader.TeamNeutral };
         string? marked = square is { Marked: true } && InSight(square)
             ? MarkedReach.Line(ctx, s, units, s.CursorX, s.CursorY) : null;
         return (impassable, enemyInRange, marked);
@@ -148,7 +148,7 @@ internal sealed class CursorReader
         var (team, health, terrain, start, movement, danger, effects)
             = Words(ctx, s, unit, square, impassable, enemyInRange, marked,
                 StartWords(ctx, s, unit));
-        string? personal = unit.Team == 0 && Roster.Record(ctx, unit.Person) is { } record
+        string? personal = unit.Team == BattleReader.TeamPlayer && Roster.Record(ctx, unit.Person) is { } record
             ? Roster.PairWords(ctx, record) : null;
         var statusLines = new List<string?> { team, health };
         statusLines.AddRange(UnitStatus.Described(ctx, unit.Slot));
@@ -160,7 +160,7 @@ internal sealed class CursorReader
         ];
         statusLines.AddRange(lines);
         // Enemy threat buffers are added only while no unit is selected.
-        IEnumerable<InfoBuffer> companions = unit.Team is 1 or 3
+        IEnumerable<InfoBuffer> companions = unit.Team is BattleReader.TeamEnemy or BattleReader.TeamNeutral
             && BattleReader.SelectedSlot(ctx.Mem, ctx.Main, ctx.Layout) is null
             ? ThreatReader.EnemyBuffers(ctx, s, units, unit, u => Weapon(ctx, mc, u))
             : Enumerable.Empty<InfoBuffer>();
@@ -198,7 +198,7 @@ internal sealed class CursorReader
             // A fixed unit is reported before its team or start square is checked.
             if (BattleReader.IsFixed(mem, ctx.Main, ctx.Layout, u))
                 return "Fixed starting position";
-            return u.Team == 0
+            return u.Team == BattleReader.TeamPlayer
                 && BattleReader.StartSquares(mem, ctx.Main, ctx.Layout)
                     .Any(q => q.Slot == u.Slot)
                 ? "Starting position" : null;
@@ -229,22 +229,22 @@ internal sealed class CursorReader
         BattleSquare? square, bool impassable = false, bool enemyInRange = false,
         string? marked = null, string? start = null)
     {
-        string? level = null, classAndLevel = null, record = null;
+        string? unitWords = null, className = null, pairWords = null;
         var (team, health, squareWord, startWord, movement, danger, effects) =
             Words(ctx, s, unit, square, impassable, enemyInRange, marked, start);
         if (unit is { } u)
         {
-            record = u.Team == 0 && Roster.Record(ctx, u.Person) is { } id
-                ? Roster.PairWords(ctx, id) : null;
-            classAndLevel = ctx.ClassName(u);
-            level = string.Join(", ", new[] { ctx.UnitName(u), team, health }
+            pairWords = u.Team == BattleReader.TeamPlayer && Roster.Record(ctx, u.Person) is { } rec
+                ? Roster.PairWords(ctx, rec) : null;
+            className = ctx.ClassName(u);
+            unitWords = string.Join(", ", new[] { ctx.UnitName(u), team, health }
                 .Concat(UnitStatus.Names(ctx, u.Slot))
                 .Append(BarrierWord(ctx, s, u))
                 .Where(x => !string.IsNullOrEmpty(x)));
         }
         string? targetWord = square is { Target: true } ? TargetWord : null;
-        return MenuView.Join(level, squareWord, Where(s), startWord, targetWord,
-            movement, danger, effects, classAndLevel, record);
+        return MenuView.Join(unitWords, squareWord, Where(s), startWord, targetWord,
+            movement, danger, effects, className, pairWords);
     }
 
     /// <summary>The barrier word when the unit has a barrier on the cursor’s
@@ -308,7 +308,7 @@ internal sealed class CursorReader
             { } slot)
             return null;
         foreach (var u in units)
-            if (u.Slot == slot && u.OnMap && u.Team == 0)
+            if (u.Slot == slot && u.OnMap && u.Team == BattleReader.TeamPlayer)
                 return u;
         return null;
     }

@@ -85,17 +85,12 @@ internal sealed class DialogueReader
     private (int Seq, string Text)? ReadNewest(GuestMemory mem, ulong mainBase, out string? problem)
     {
         problem = null;
-        (uint Count, int Next) state;
-        if (DialogueLog.State(mem, mainBase, _l) is { } read)
-        {
-            state = read;
-        }
-        else { problem = "log counter unreadable"; return null; }
+        if (DialogueLog.State(mem, mainBase, _l) is not { } state) { problem = "log counter unreadable"; return null; }
         // Clearing _lastSpoken on an empty log lets the first line of a fresh log speak even when
         // it matches the last line spoken, sequence and all.
-        if (state.Count == 0) { _lastSpoken = null; problem = "log empty"; return null; }
+        if (state.Total == 0) { _lastSpoken = null; problem = "log empty"; return null; }
 
-        var entry = DialogueLog.EntryAt(mainBase, _l, state.Next);
+        var entry = DialogueLog.EntryAt(mainBase, _l, state.Newest);
 
         var raw = mem.TryReadCString(entry + _l.TextOffset, _l.TextMaxBytes, _l.TextEncoding);
         if (raw is null) { problem = $"no terminated text in log entry at 0x{entry:X}"; return null; }
@@ -106,7 +101,7 @@ internal sealed class DialogueReader
         // A missing or rejected speaker is not a failure: the line then speaks as the text alone.
         var speaker = Clean(mem.TryReadCString(entry + _l.SpeakerOffset, _l.SpeakerMaxBytes,
                                                _l.TextEncoding));
-        return (state.Next, speaker is null ? text : speaker + ": " + text);
+        return (state.Newest, speaker is null ? text : speaker + ": " + text);
     }
 
 

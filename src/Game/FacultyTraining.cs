@@ -18,7 +18,7 @@ internal static class FacultyTraining
     {
         // A selection outside the list, for example -1 with nothing highlighted, gives no view at
         // all.
-        if (ctx.ListState(w.Address) is not var (selected, people) || selected < 0 || selected >= people.Count)
+        if (ctx.ListState(w.Address) is not var (selected, skills) || selected < 0 || selected >= skills.Count)
             return null;
         if (ctx.BattleCtx() is not { } bc) return null;
         if (PanelOf(ctx, c) is not { } panel || Unit(ctx, bc, c, panel) is not var (rec, person))
@@ -28,7 +28,7 @@ internal static class FacultyTraining
         // the one highlighted.
         if (c.Fields.Has("lessonRow")
             && ctx.Widgets.Any(x => x.Class == c.Fields["lessonRow"])) return null;
-        int skill = people[selected];
+        int skill = skills[selected];
         // An unreadable skillAt does not block the view; only a readable value that differs from
         // the highlighted skill does.
         if (ctx.I32(panel + c.Fields["skillAt"]) is { } shown && shown != skill) return null;
@@ -44,7 +44,7 @@ internal static class FacultyTraining
         return new MenuView(
             $"facultyTraining:{w.Address:X}:{person}",
             MenuView.Join([Title(ctx, c), ctx.PersonName(person), Sessions(ctx, c, rec)]),
-            line, detail) { Place = (selected, people.Count) };
+            line, detail) { Place = (selected, skills.Count) };
     }
 
     /// <summary>
@@ -53,13 +53,13 @@ internal static class FacultyTraining
     /// </summary>
     internal static Panel? Panel(MenuContext ctx, UiWidget w, WidgetClass c)
     {
-        if (ctx.ListState(w.Address) is not var (selected, people)
-            || selected < 0 || selected >= people.Count) return null;
+        if (ctx.ListState(w.Address) is not var (selected, skills)
+            || selected < 0 || selected >= skills.Count) return null;
         if (ctx.BattleCtx() is not { } bc) return null;
         if (PanelOf(ctx, c) is not { } panel || Unit(ctx, bc, c, panel) is not (var rec, var person))
             return null;
 
-        int skill = people[selected];
+        int skill = skills[selected];
         var buffers = new List<InfoBuffer>();
 
         // The highlighted skill's details go first, under the skill's name.
@@ -69,7 +69,7 @@ internal static class FacultyTraining
                         [skillName, .. detail]));
 
         buffers.Add(InfoBuffers.Of(Title(ctx, c),
-                    people.Select(k => SkillLine(ctx, bc, c, rec, k)!).ToArray()));
+                    skills.Select(k => SkillLine(ctx, bc, c, rec, k)!).ToArray()));
         if (PrepGrid.Buffers(ctx, w, person, false) is { } grid)
             buffers.AddRange(grid.Buffers);
         return InfoBuffers.PanelOf(

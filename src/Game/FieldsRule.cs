@@ -66,7 +66,7 @@ internal sealed record FieldsRule(
                     : throw new FormatException($"layout: {"menus.fields"}.maps.{p.Name} rows must be lists")
                 ).ToArray();
         }
-        var r = new FieldsRule(
+        return new FieldsRule(
             f["helpBox"], f["helpFlags"], f.Int("helpShown"), f["helpTitle"], f["helpText"],
             f["itemBox"], f["itemFlags"], f.Int("itemShown"), f["item"], f["uses"], f["panelFlags"],
             f.Int("selected"), f["cursor"], f["column"], f.Int("spellFrom"),
@@ -83,6 +83,5 @@ internal sealed record FieldsRule(
                         p => msg(p.Value, "menus.fields.bonusLabels." + p.Name))
                 : new Dictionary<int, MsgRef>()
         };
-        return r;
     }
 }

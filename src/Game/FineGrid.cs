@@ -240,8 +240,8 @@ internal sealed class FineGrid
                 float l2 = ex * ex + ez * ez;
                 float u = l2 <= 0 ? 0 : Math.Clamp(((px - ax) * ex + (pz - az) * ez) / l2, 0f, 1f);
                 float qx = ax + ex * u, qz = az + ez * u;
-                float dx = (qx - px) * (qx - px) + (qz - pz) * (qz - pz);
-                if (dx < best) { best = dx; bPx = qx; bPz = qz; }
+                float dist2 = (qx - px) * (qx - px) + (qz - pz) * (qz - pz);
+                if (dist2 < best) { best = dist2; bPx = qx; bPz = qz; }
             }
             // A centre inside the hull was already missed by every triangle, so it stands over a
             // hole; only outside centres within half a cell are rim cases.
@@ -421,7 +421,7 @@ internal sealed class FineGrid
         var o = new bool[walk.Length];
         var offs = new List<(int dx, int dy)>();
         for (int dy = -Radius; dy <= Radius; dy++) for (int dx = -Radius; dx <= Radius; dx++)
-            if (dx * dx + dy * dy <= 2 * 2) offs.Add((dx, dy));
+            if (dx * dx + dy * dy <= Radius * Radius) offs.Add((dx, dy));
         for (int j = 0; j < h; j++) for (int i = 0; i < w; i++)
         {
             if (!walk[j * w + i]) continue;

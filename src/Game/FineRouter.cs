@@ -28,29 +28,29 @@ internal static class FineRouter
         FineGrid g, double sx, double sz, double gx, double gz,
         Func<int, bool>? blocked = null)
     {
-        // comp and space are filled in only after both snaps, so the snaps use ok alone; inside
-        // and ground are called only after they are set.
-        int comp = 0, space = 0;
+        // startArea and goalArea are filled in only after both snaps, so the snaps use ok alone;
+        // inStartArea and inGoalArea are called only after they are set.
+        int startArea = 0, goalArea = 0;
         bool ok(int c)       => g.OpenCell(c) && blocked?.Invoke(c) != true;
-        bool inside(int c)   => ok(c) && g.Component(c) == comp;
-        bool ground(int c)   => ok(c) && g.Component(c) == space;
+        bool inStartArea(int c)   => ok(c) && g.Component(c) == startArea;
+        bool inGoalArea(int c)   => ok(c) && g.Component(c) == goalArea;
 
         var start = Snap(g, sx, sz, SnapStart, ok);
         if (start is null) return null;
         var goal  = Snap(g, gx, gz, SnapGoal,  ok);
         if (goal is null) return null;
         int s = start.Value, e = goal.Value;
-        comp = g.Component(s);
-        space = g.Component(e);
+        startArea = g.Component(s);
+        goalArea = g.Component(e);
 
         // Start and goal on different components: when one of them is
         // only a small island, step onto the other's component instead.
-        if (comp != space && comp != 65535 && space != 65535)
+        if (startArea != goalArea && startArea != FineGrid.Unknown && goalArea != FineGrid.Unknown)
         {
             // A component of 400 cells or fewer counts as an island; the goal side is tried first,
             // then the start side, and two large components give no route.
-            if (g.ComponentSize(space) <= 400 && Snap(g, gx, gz, SnapGoal, inside) is int onto) e = onto;
-            else if (g.ComponentSize(comp) <= 400 && Snap(g, sx, sz, SnapStart, ground) is int off) s = off;
+            if (g.ComponentSize(goalArea) <= FineGrid.Pocket && Snap(g, gx, gz, SnapGoal, inStartArea) is int onto) e = onto;
+            else if (g.ComponentSize(startArea) <= FineGrid.Pocket && Snap(g, sx, sz, SnapStart, inGoalArea) is int off) s = off;
             else return null;
         }
 
@@ -77,16 +77,15 @@ internal static class FineRouter
         int comp = 0;
         bool ok(int c)      => g.OpenCell(c) && blocked?.Invoke(c) != true;
         bool space(int c)   => ok(c)
-            && g.Component(c) is int k && k != comp && g.ComponentSize(k) > 400;
+            && g.Component(c) is int k && k != comp && g.ComponentSize(k) > FineGrid.Pocket;
 
         var start = Snap(g, sx, sz, SnapStart, ok);
         if (start is null) return null;
         int s = start.Value;
         comp = g.Component(s);
-        if (comp != 65535 && g.ComponentSize(comp) <= 400)
+        if (comp != FineGrid.Unknown && g.ComponentSize(comp) <= FineGrid.Pocket)
         {
-            var off = Snap(g, sx, sz, SnapStart, space);
-            if (off is int n) s = n;
+            if (Snap(g, sx, sz, SnapStart, space) is int n) s = n;
         }
 
         int width = g.W;
@@ -105,10 +104,10 @@ internal static class FineRouter
 
             if (goal(c))
             {
-                var okay = new List<int> { c };
-                while (back.TryGetValue(okay[okay.Count - 1], out int prev)) okay.Add(prev);
-                okay.Reverse();
-                return Pull(g, okay, ok, (sx, sz), Centre(g, c));
+                var path = new List<int> { c };
+                while (back.TryGetValue(path[path.Count - 1], out int prev)) path.Add(prev);
+                path.Reverse();
+                return Pull(g, path, ok, (sx, sz), Centre(g, c));
             }
             // The cap is checked after the goal test, so a goal reached as node MaxNodes + 1 is
             // still returned before the search stops.
@@ -166,7 +165,7 @@ internal static class FineRouter
     /// Cells are 25 units wide; cell 7 on a grid 5 wide has its centre at (62.5, 37.5).
     /// </summary>
     private static (double X, double Z) Centre(FineGrid g, int c)
-        => ((c % g.W + 0.5) * 25.0, (c / g.W + 0.5) * 25.0);
+        => ((c % g.W + 0.5) * FineGrid.Cell, (c / g.W + 0.5) * FineGrid.Cell);
 
     /// <summary>
     /// The nearest accepted cell, searching square rings outward from
@@ -175,7 +174,7 @@ internal static class FineRouter
     private static int? Snap(FineGrid g, double x, double z, int reach, Func<int, bool> ok)
     {
         // Floor, not a cast, so negative coordinates map to the cell below instead of to cell 0.
-        int cx = (int)Math.Floor(x / 25.0), cz = (int)Math.Floor(z / 25.0);
+        int cx = (int)Math.Floor(x / FineGrid.Cell), cz = (int)Math.Floor(z / FineGrid.Cell);
         for (int r = 0; r <= reach; r++)
         {
             int best = -1;

@@ -92,7 +92,7 @@ internal sealed class FishingReel
             // For example, 700 ms from first beat to middle gives 350, clamped to 300, so the
             // beats fall at middle - 600, - 300 and 0.
             double spacing = Math.Clamp((middle - first) / 2, 150, BeatMs);
-            beats = Enumerable.Range(0, 3).Select(i => middle - (2 - i) * spacing).ToArray();
+            beats = Enumerable.Range(0, Beats).Select(i => middle - (Beats - 1 - i) * spacing).ToArray();
         }
 
         return new(position, _timing.Ring, beats, statement, note);

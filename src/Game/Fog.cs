@@ -19,15 +19,15 @@ internal static class Fog
 		BattleGrid g = l.Grids[f.Grid];
 		// All 32 cells of a row must fit in one row stride, or reads would spill into the next
 		// row.
-		if (32UL * g.Stride > g.RowStride || !g.Chain.TryResolve(mem, main, out ulong b))
+		if (FogMap.Side * g.Stride > g.RowStride || !g.Chain.TryResolve(mem, main, out ulong b))
 			return new FogMap(null);
-		byte[] visible = new byte[(int)g.RowStride * 32];
+		byte[] visible = new byte[(int)g.RowStride * FogMap.Side];
 		if (!mem.TryRead(b, visible))
 			return new FogMap(null);
-		bool[] cells = new bool[32 * 32];
-		for (int y = 0; y < 32; y++)
-			for (int x = 0; x < 32; x++)
-				cells[y * 32 + x] = (visible[y * (int)g.RowStride + x * (int)g.Stride + (int)g.Field.Offset] & f.Bit) != 0;
+		bool[] cells = new bool[FogMap.Side * FogMap.Side];
+		for (int y = 0; y < FogMap.Side; y++)
+			for (int x = 0; x < FogMap.Side; x++)
+				cells[y * FogMap.Side + x] = (visible[y * (int)g.RowStride + x * (int)g.Stride + (int)g.Field.Offset] & f.Bit) != 0;
 		return new FogMap(cells);
 	}
 
@@ -38,14 +38,14 @@ internal static class Fog
 	internal static bool Hides(FogMap map, FogRule f, BattleTable t, System.ReadOnlySpan<byte> rec)
 	{
 		int V(string n, System.ReadOnlySpan<byte> r) => (int)BattleReader.Field(r, t.Fields[n]);
-		if (!f.Teams.Contains(V("team", rec)) || (V(f.Shown.Item1, rec) & f.Shown.Item2) != 0)
+		if (!f.Teams.Contains(V("team", rec)) || (V(f.Shown.Field, rec) & f.Shown.Bit) != 0)
 			return false;
 		int x = V("x", rec), y = V("y", rec);
-		if ((V(f.Large.Item1, rec) & f.Large.Item2) == 0)
+		if ((V(f.Large.Field, rec) & f.Large.Bit) == 0)
 			return map.OutOfSight(x, y);
-		if ((V(f.LargeShown.Item1, rec) & f.LargeShown.Item2) != 0)
+		if ((V(f.LargeShown.Field, rec) & f.LargeShown.Bit) != 0)
 			return false;
-		if ((V(f.LargeOne.Item1, rec) & f.LargeOne.Item2) != 0)
+		if ((V(f.LargeOne.Field, rec) & f.LargeOne.Bit) != 0)
 			return map.OutOfSight(x, y);
 		return map.OutOfSight(x, y) && map.OutOfSight(x + 1, y) && map.OutOfSight(x, y + 1) && map.OutOfSight(x + 1, y + 1);
 	}

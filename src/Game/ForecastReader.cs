@@ -198,28 +198,28 @@ internal sealed class ForecastReader
         string defName = target is { } d ? ctx.UnitName(d) : null;
         if (atkName == null || defName == null) return null;
         // The target's name and square, counted from one.
-        string movement = $"{defName}, {def.X + 1}, {def.Y + 1}";
+        string targetWhere = $"{defName}, {def.X + 1}, {def.Y + 1}";
         // A dance forecast is this word and the target, nothing else.
         if (BattleReader.ScalarOrNull(ctx.Mem, ctx.Main, ctx.Layout, "atkDance") == 1
             && ctx.Layout.Texts.TryGetValue("danceWord", out var word) &&
             ctx.Msg(word) is { } dance)
-            return MenuView.Join([movement, dance]);
+            return MenuView.Join([targetWhere, dance]);
         // `target` is non-null here because `defName` was found.
         if (heal > 0 && HealingSpell(ctx, item)) return HealLine(ctx, target.Value, defName, def.Hp, heal);
         // A spell with no might and no hit, cast on one's own side, is named rather than fought.
         if (atk.Mt == 0 && atk.Hit == 0
-            && attacker is { } cast && target is { } cursed && SameSide(cast, cursed)
-            && ActionItem.SpellName(ctx, item) is { } canto)
-            return MenuView.Join([movement, canto]);
+            && attacker is { } caster && target is { } other && SameSide(caster, other)
+            && ActionItem.SpellName(ctx, item) is { } spell)
+            return MenuView.Join([targetWhere, spell]);
         // A support gambit fights nobody: its name, boosts and who it affects.
         if (SupportGambit(ctx, item, attacker, target))
             return MenuView.Join([
-                movement,
+                targetWhere,
                 Gambit(ctx, attacker, item), Boost(ctx, units, item), Affects(ctx, units, attacker.Value, target.Value, def),
                 describe ? GambitDescription(ctx, item) : null
             ]);
         return MenuView.Join([
-            movement,
+            targetWhere,
             Gambit(ctx, attacker, item), Boost(ctx, units, item),
             SideText(atkName, atk, def, ctx.BarsWords(attacker.Value)),
             SideText(defName, def, atk, ctx.BarsWords(target.Value))
@@ -260,8 +260,7 @@ internal sealed class ForecastReader
     /// A support gambit's name, or null for another weapon.
     internal static string GambitName(BattleContext ctx, int? item)
     {
-        var gambit = GambitOf(ctx, item);
-        return gambit is not { } g || !ctx.Layout.Texts.TryGetValue("gambit", out var label) ? null
+        return GambitOf(ctx, item) is not { } g || !ctx.Layout.Texts.TryGetValue("gambit", out var label) ? null
             : ctx.Msg(label.Plus(g));
     }
 
@@ -269,8 +268,7 @@ internal sealed class ForecastReader
     /// description or just "-".
     internal static string GambitDescription(BattleContext ctx, int? item)
     {
-        var gambit = GambitOf(ctx, item);
-        return gambit is not { } g || !ctx.Layout.Texts.TryGetValue("gambitDescription", out var label)
+        return GambitOf(ctx, item) is not { } g || !ctx.Layout.Texts.TryGetValue("gambitDescription", out var label)
             || ctx.Msg(label.Plus(g)) is not { Length: > 0 } text || text == "-" ? null : text;
     }
 
@@ -294,7 +292,7 @@ internal sealed class ForecastReader
     /// Teams 0 and 2 count as one side; any other team matches only itself.
     /// </summary>
     private static bool SameSide(BattleUnit a, BattleUnit b) =>
-        a.Team == b.Team || (a.Team is 0 or 2 && b.Team is 0 or 2);
+        a.Team == b.Team || (a.Team is BattleReader.TeamPlayer or BattleReader.TeamAlly && b.Team is BattleReader.TeamPlayer or BattleReader.TeamAlly);
 
     /// Whether this pair is a support gambit whose area has no squares to name yet.
     private static bool WaitsForArea(

@@ -19,8 +19,7 @@ internal static class ForgeView
     {
         // The price buffer gains the gold the player holds as its last item, so the total can be
         // weighed against the cost.
-        var r = Read(ctx, w, c);
-        if (r is not { } v) return null;
+        if (Read(ctx, w, c) is not { } v) return null;
         return InfoBuffers.PanelOf($"{v.View.Key}:{v.View.Position}",
             [v.Detail, v.Stats, v.Price is { } p ? p with { Items = p.Items.Append(ShopList.YouHave(ctx)).OfType<string>().ToList() } : null]);
     }
@@ -47,11 +46,11 @@ internal static class ForgeView
 
         var gold = ctx.Msg(data.Gold) ?? "G";
         var mat = ctx.Msg(rule.Cost);
-        var ctx2 = ctx.BattleCtx();
+        var battle = ctx.BattleCtx();
         var target = data.Name(ctx, active);
         var targetStats = target is null ? null : InfoBuffers.Of(target,
             [ItemBox.Uses(data.MaxUses(ctx, active), activeUses),
-                .. InfoBuffers.Split(ctx2 is { } b ? ItemBox.Stats(ctx, b, active) : null)]);
+                .. InfoBuffers.Split(battle is { } b ? ItemBox.Stats(ctx, b, active) : null)]);
         var resources = rule.Resources is { } cr ? ctx.Msg(cr) : null;
 
         // The same item on both sides means a repair, so costs come from the shop record rather
@@ -90,7 +89,7 @@ internal static class ForgeView
             return null;
         // Stats are compared between the forged result and the current item, which needs a battle
         // context.
-        var forgeStats = ctx2 is { } bc ? ItemBox.Stats(ctx, bc, before, active) : null;
+        var forgeStats = battle is { } bc ? ItemBox.Stats(ctx, bc, before, active) : null;
         var head = string.Join(", ", new[] { FormattableString.Invariant($"{beforeMax} uses"), forgeStats }
             .Where(p => p != null));
         var forgePrice = mat is null ? null

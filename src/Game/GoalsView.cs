@@ -34,8 +34,8 @@ internal static class GoalsView
         if (words.Count == 0 && goal is int g && ctx.Msg(c.Texts["names"].Plus(g)) is string one) words.Insert(0, one);
         int? motivation = Motivation(ctx, c, rec);
         // Motivation is clamped into the five words; for example, 2 of 4 reads "half".
-        string invest = motivation is int value ? "Motivation " + MotivationWords[Math.Clamp(value, 0, MotivationWords.Length - 1)] : null;
-        return MenuView.Join(words.Concat(new[] { invest }).ToArray());
+        string motivationLine = motivation is int value ? "Motivation " + MotivationWords[Math.Clamp(value, 0, MotivationWords.Length - 1)] : null;
+        return MenuView.Join(words.Concat(new[] { motivationLine }).ToArray());
     }
 
     internal static Panel ListPanel(MenuContext ctx, UiWidget w, WidgetClass c)
@@ -59,9 +59,9 @@ internal static class GoalsView
             InfoBuffers.Of(ctx.Msg(c.Texts["skillLevel"]),
                 Enumerable.Range(0, c.Fields.Int("skills")).Select(k => SkillWords(ctx, bc, c, rec, person, k)).ToArray()),
         };
-        if (Motivation(ctx, c, rec) is int invest)
+        if (Motivation(ctx, c, rec) is int motivation)
             buffers.Add(InfoBuffers.Of("Motivation",
-                string.Create(C, $"{invest} of {c.Fields.Int("motivationMax")}")));
+                string.Create(C, $"{motivation} of {c.Fields.Int("motivationMax")}")));
         if (PrepGrid.Buffers(ctx, w, person, false) is { } grid) buffers.AddRange(grid.Buffers);
         return buffers;
     }
@@ -137,7 +137,7 @@ internal static class GoalsView
     }
 
     internal static int? Goal(MenuContext ctx, WidgetClass c, ulong rec) =>
-        ctx.U8(rec + c.Fields["goalAt"]) is byte b ? b : (int?)null;
+        ctx.U8(rec + c.Fields["goalAt"]) is byte b ? b : null;
 
     // Focus skills of a goal: the first two bits set in the skill mask of the goal's table entry
     // (the first entry when the goal is out of range). The custom goal has none here.
@@ -155,11 +155,11 @@ internal static class GoalsView
         // each; a null pointer retries the first entry.
         if (!ctx.Mem.TryReadPointer(records + 8 + (ulong)variant * 24 + 8, out ulong pointer) || pointer == 0)
             if (!ctx.Mem.TryReadPointer(records + 8 + 8, out pointer) || pointer == 0) return skills;
-        if (ctx.U16(pointer) is not ushort had) return skills;
+        if (ctx.U16(pointer) is not ushort mask) return skills;
         // At most two focus skills are taken, lowest skill index first; for example, mask 0b10110
         // gives skills 1 and 2.
         for (int s = 0; s < f.Int("skills") && skills.Count < 2; s++)
-            if ((had >> s & 1) != 0) skills.Add(s);
+            if ((mask >> s & 1) != 0) skills.Add(s);
         return skills;
     }
 

@@ -76,14 +76,13 @@ internal static class HireView
             || sub == 0 || BattalionsView.ReadOwned(ctx, r, sub) is not { } own)
             return null;
 
-        var c_ = CultureInfo.InvariantCulture;
         string rank = BattalionsView.Labeled(ctx, r, "authority", ctx.Msg(r.Text("ranks").Plus(own.Data[r.Battalion.Int("rank")])));
         // The noOwner value marks a battalion assigned to nobody, so no name is given.
         string? assigned = own.Owner != r.Entry.Int("noOwner") && ctx.PersonName(own.Owner) is { } who
             && ctx.Msg(r.Text("assigned")) is { } na ? na + ": " + who : null;
         string? refund = ctx.Layout.ItemData?.Gold is { } g && ctx.Msg(g) is { } u
-            ? (Refund(ctx, c, own.Battalion) ?? 0).ToString("N0", c_) + " " + u : null;
-        string text = string.Join(", ", new[] { own.Name, BattalionsView.Labeled(ctx, r, "lv", own.Level.ToString(c_)),
+            ? (Refund(ctx, c, own.Battalion) ?? 0).ToString("N0", C) + " " + u : null;
+        string text = string.Join(", ", new[] { own.Name, BattalionsView.Labeled(ctx, r, "lv", own.Level.ToString(C)),
                                                 BattalionsView.Labeled(ctx, r, "exp", own.Exp), rank, assigned, refund }.Where(s => s != null));
 
         string info = MenuView.Join(new[] { BattalionsView.Labeled(ctx, r, "endurance", $"{own.Endurance} of {own.Max}"),
@@ -102,15 +101,14 @@ internal static class HireView
         if (ctx.ListState(w.Address) is not ({ } row, { } sels) || row < 0 || row >= sels.Count) return null;
         if (ReplenishRow(ctx, w, c, r, row) is not var (own, ticked, need)) return null;
 
-        var c_ = CultureInfo.InvariantCulture;
         string? gold = ctx.Layout.ItemData?.Gold is { } gr ? ctx.Msg(gr) : null;
         string? assigned = own.Owner != r.Entry.Int("noOwner") && ctx.PersonName(own.Owner) is { } who
             && ctx.Msg(r.Text("assigned")) is { } na ? na + ": " + who : null;
         string? cost = need is { } price && gold != null && c.Texts.TryGetValue("cost", out var pk)
-            && ctx.Msg(pk) is { } p ? p + " " + price.ToString("N0", c_) + " " + gold : null;
+            && ctx.Msg(pk) is { } p ? p + " " + price.ToString("N0", C) + " " + gold : null;
         string one = string.Join(", ", new[] { own.Name, ticked ? "checked" : null,
                                                BattalionsView.Labeled(ctx, r, "endurance", $"{own.Endurance} of {own.Max}"),
-                                               BattalionsView.Labeled(ctx, r, "lv", own.Level.ToString(c_)),
+                                               BattalionsView.Labeled(ctx, r, "lv", own.Level.ToString(C)),
                                                BattalionsView.Labeled(ctx, r, "exp", own.Exp),
                                                assigned, cost }.Where(s => s != null));
 
@@ -138,7 +136,7 @@ internal static class HireView
             && ctx.Msg(al) is { } act
             ? MenuView.Join(new[] { act + " " + ticks + " of " + sels.Count,
                 paid && gold != null && c.Texts.TryGetValue("totalCost", out var tc) && ctx.Msg(tc) is { } pay
-                    ? pay + " " + total.ToString("N0", c_) + " " + gold : null })
+                    ? pay + " " + total.ToString("N0", C) + " " + gold : null })
             : null;
         string id = "replenish:" + w.Address.ToString("X") + ":" + tab;
         string info = MenuView.Join(new[] { c.Help == HelpRole.Title ? ctx.HelpText() : null, place });

@@ -31,7 +31,7 @@ internal sealed class StartPositions
     {
         if (s == null || !s.Prep)
         {
-            Reset();//§意 Once preparation has ended the formation is decided: nothing may announce what is no longer chosen.
+            Reset();// Once preparation has ended the formation is decided: nothing may announce what is no longer chosen.
             return;
         }
         var units = BattleReader.Units(ctx.Mem, ctx.Main, ctx.Layout);
@@ -41,22 +41,22 @@ internal sealed class StartPositions
         if (_picked is { } picked)
         {
             (int Person, int X, int Y) where = picked;
-            var mine = Find(units, u => u.Team == 0 && u.Person == where.Person);
+            var mine = Find(units, u => u.Team == BattleReader.TeamPlayer && u.Person == where.Person);
             if (mine is { } unit && (unit.X != where.X || unit.Y != where.Y))
             {
-                var moved = ctx.UnitName(unit);
+                var movedName = ctx.UnitName(unit);
                 // A swap is only counted when the other unit now stands on the old square and was
                 // itself on the unit's new square at pick time.
-                var swapped = Find(units, u => u.Team == 0 && u.Person != where.Person && u.X == where.X && u.Y == where.Y
+                var swapped = Find(units, u => u.Team == BattleReader.TeamPlayer && u.Person != where.Person && u.X == where.X && u.Y == where.Y
                     && _squares.TryGetValue(u.Person, out var held) && held.X == unit.X && held.Y == unit.Y);
                 // Without a swap partner, a move is only counted when the old square is now an
                 // empty start square.
-                bool moval = swapped == null && BattleReader.EmptyStarts(ctx.Mem, ctx.Main, ctx.Layout).Contains((where.X, where.Y));
-                if (swapped != null || moval)
+                bool movedToEmpty = swapped == null && BattleReader.EmptyStarts(ctx.Mem, ctx.Main, ctx.Layout).Contains((where.X, where.Y));
+                if (swapped != null || movedToEmpty)
                 {
-                    if (moved != null)
+                    if (movedName != null)
                     {
-                        _say.Invoke(swapped != null ? $"{moved} swapped with {ctx.UnitName(swapped.Value)}." : $"{moved} moved.");
+                        _say.Invoke(swapped != null ? $"{movedName} swapped with {ctx.UnitName(swapped.Value)}." : $"{movedName} moved.");
                     }
                     // A pick is spoken for once; later changes wait for a new selection.
                     _picked = null;
@@ -66,12 +66,12 @@ internal sealed class StartPositions
         if (selected != _selectedSlot)
         {
             _selectedSlot = selected;
-            if (selected != null && Find(units, u => u.Slot == selected.Value && u.Team == 0) is { } unit)
+            if (selected != null && Find(units, u => u.Slot == selected.Value && u.Team == BattleReader.TeamPlayer) is { } unit)
             {
                 _picked = (unit.Person, unit.X, unit.Y);
                 // Records every player unit's square at pick time; a person listed twice keeps the
                 // first square.
-                _squares = units.Where(u => u.Team == 0).GroupBy(u => u.Person)
+                _squares = units.Where(u => u.Team == BattleReader.TeamPlayer).GroupBy(u => u.Person)
                     .ToDictionary(g => g.Key, g => (g.First().X, g.First().Y));
                 _left = _window;
                 var name = ctx.UnitName(unit);
@@ -150,8 +150,8 @@ internal static class StatBonusView
         var fields = c.Fields;
         var name = ctx.I32(w.Address + fields["personAt"]) is int person and >= 0 ? ctx.PersonName(person) : null;
         // A class index at or above classBelow gives no class name.
-        var work = ctx.I32(w.Address + fields["classAt"]) is int klass and >= 0 && klass < fields.Int("classBelow") ? ctx.Msg(c.Texts["classes"].Plus(klass)) : null;
-        var parts = new[] { name, work }.Where(p => p != null).ToArray() as string[];
+        var className = ctx.I32(w.Address + fields["classAt"]) is int klass and >= 0 && klass < fields.Int("classBelow") ? ctx.Msg(c.Texts["classes"].Plus(klass)) : null;
+        var parts = new[] { name, className }.Where(p => p != null).ToArray();
         return parts.Length == 0 ? null : string.Join(", ", parts!);
     }
     private static List<(string Name, int Before, int After)>? Stats(MenuContext ctx, UiWidget w, WidgetClass c)

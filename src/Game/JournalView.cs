@@ -67,7 +67,7 @@ internal static class JournalView
     // catalogue by its ordinal.
     internal static MenuView? CrestItems(MenuContext ctx, UiWidget w, WidgetClass c)
     {
-        if (ctx.ListState(w.Address) is not ((var focus, var items) and (var at, _)) ||
+        if (ctx.ListState(w.Address) is not (var at, var items) ||
             at < 0 || at >= items.Count || CrestRow(ctx, c, items[at]) is not var (name, state))
         {
             return null;
@@ -90,7 +90,7 @@ internal static class JournalView
         // When the state is missing, Comma still returns the name, so the fallback only guards the
         // type.
         return Row(ctx, w, c, $"crest:{w.Address:X}", ctx.Msg(c.Title), Comma(name, state) ?? name, detail,
-            (at, items.Count), focus);
+            (at, items.Count), at);
     }
 
     private static (string, string?)? CrestRow(MenuContext ctx, WidgetClass c, int id)
@@ -110,19 +110,19 @@ internal static class JournalView
     // The whole description on the panel, not only its first buffer.
     internal static Panel? CrestPanel(MenuContext ctx, UiWidget w, WidgetClass c)
     {
-        if (ctx.ListState(w.Address) is not ((var focus, var items) and (var at, _)) ||
+        if (ctx.ListState(w.Address) is not (var at, var items) ||
             at < 0 || at >= items.Count || CrestRow(ctx, c, items[at]) is not var (name, state))
         {
             return null;
         }
         var desc = ctx.Layout.ItemData?.Description(ctx, c.Fields.Int("itemFrom") + items[at]);
-        return InfoBuffers.PanelOf($"crest:{w.Address:X}:{focus}", InfoBuffers.Of(name, state, desc));
+        return InfoBuffers.PanelOf($"crest:{w.Address:X}:{at}", InfoBuffers.Of(name, state, desc));
     }
 
     // The row gives the state of the focused prep level.
     internal static MenuView? ProfLevel(MenuContext ctx, UiWidget w, WidgetClass c)
     {
-        if (ctx.ListState(w.Address) is not ((var focus, var levels) and (var at, _)) ||
+        if (ctx.ListState(w.Address) is not (var at, var levels) ||
             at < 0 || at >= levels.Count || ctx.Layout.Prep is not { } prep ||
             Professor.Level(ctx, prep) is not { } prof ||
             Game(ctx, c.Fields) is not { } game || ctx.U8(game + c.Fields["capAt"]) is not { } cap)
@@ -137,10 +137,10 @@ internal static class JournalView
         }
         var state = LevelState(ctx, c, n, current, cap);
         // The title names the professor's current level; without it the screen title stands in.
-        var next = UnitRecord.RankName(current) is { } rank && ctx.Msg(c.Texts["level"]) is { } lvl
+        var levelTitle = UnitRecord.RankName(current) is { } rank && ctx.Msg(c.Texts["level"]) is { } lvl
             ? $"{lvl} {rank}" : null;
-        return Row(ctx, w, c, $"proflevel:{w.Address:X}", next ?? ctx.Msg(c.Title), Comma(row, state) ?? row,
-            null, (at, levels.Count), focus);
+        return Row(ctx, w, c, $"proflevel:{w.Address:X}", levelTitle ?? ctx.Msg(c.Title), Comma(row, state) ?? row,
+            null, (at, levels.Count), at);
     }
 
     // Rungs at or below the current level are acquired, those above the cap
@@ -164,7 +164,7 @@ internal static class JournalView
     // focused person's record.
     internal static MenuView? Skills(MenuContext ctx, UiWidget w, WidgetClass c)
     {
-        if (ctx.ListState(w.Address) is not ((var focus, var skills) and (var at, _)) || at < 0 || at >= skills.Count ||
+        if (ctx.ListState(w.Address) is not (var at, var skills) || at < 0 || at >= skills.Count ||
             ctx.I32(w.Address + c.Fields["personAt"]) is not { } person || person < 0 || person > 1200 ||
             ctx.BattleCtx() is not { } b || Roster.Record(b, person) is not { } rec ||
             ctx.Layout.Prep is not { } prep)
@@ -179,7 +179,7 @@ internal static class JournalView
         var rank = GoalsView.RankWords(ctx, b, c, rec, person, s);
         var item = rank is not null ? $"{name} {rank}" : name;
         return Row(ctx, w, c, $"jskills:{w.Address:X}:{person}",
-            MenuView.Join(ctx.Msg(c.Title), ctx.PersonName(person)), item, null, (at, skills.Count), focus);
+            MenuView.Join(ctx.Msg(c.Title), ctx.PersonName(person)), item, null, (at, skills.Count), at);
     }
 
     // On the child screen the rows are the ranks of one skill, read against
@@ -187,8 +187,8 @@ internal static class JournalView
     internal static MenuView? SkillRanks(MenuContext ctx, UiWidget w, WidgetClass c)
     {
         var f = c.Fields;
-        if (ctx.ListState(w.Address) is not ((var at, var skills) and (_, _)) ||
-            at < 0 || at >= skills.Count ||
+        if (ctx.ListState(w.Address) is not (var at, var ranks) ||
+            at < 0 || at >= ranks.Count ||
             ctx.I32(w.Address + f["personAt"]) is not { } person ||
             ctx.I32(w.Address + f["skillAt"]) is not { } skill || skill < 0 || skill >= f.Int("skills") ||
             ctx.BattleCtx() is not { } b || Roster.Record(b, person) is not { } rec ||
@@ -197,18 +197,18 @@ internal static class JournalView
             return null;
         }
         var units = b.Layout.Tables["units"].Fields;
-        var level = skills[at];
+        var level = ranks[at];
         if (UnitRecord.RankName(level) is not { } row ||
             ctx.U8(rec + units["skillRanks"].Offset + (ulong)skill) is not { } r)
         {
             return null;
         }
         // The cap is per person and skill, so without it the row gives the rank name alone.
-        var narrow = SkillCap(ctx, c, person, skill) is { } cap ? LevelState(ctx, c, level, r, cap) : null;
+        var state = SkillCap(ctx, c, person, skill) is { } cap ? LevelState(ctx, c, level, r, cap) : null;
         var detail = MenuView.Join(ctx.Msg(c.Title), ctx.PersonName(person), ctx.Msg(prep.Word("skillNames").Plus(skill))) ?? "";
         // Position here is the list index, not the focus value used elsewhere.
         return Row(ctx, w, c, $"skillranks:{w.Address:X}:{person}:{skill}", detail,
-            Comma(row, narrow) ?? row, null, (at, skills.Count), at);
+            Comma(row, state) ?? row, null, (at, ranks.Count), at);
     }
 
     // DLC characters are first mapped through the character table's dlc index
@@ -245,7 +245,7 @@ internal static class JournalView
         }
         // The cap sits at row p, column skill: with a stride of 12, p = 2 and skill 5 read byte 29
         // past capsAt.
-        return Game(ctx, f) is { } caps_ && ctx.U8(caps_ + f["capsAt"] + (ulong)(p * f.Int("capStride") + skill)) is { } cap
+        return Game(ctx, f) is { } game && ctx.U8(game + f["capsAt"] + (ulong)(p * f.Int("capStride") + skill)) is { } cap
             ? cap : null;
     }
 
@@ -257,7 +257,7 @@ internal static class JournalView
     {
         var f = c.Fields;
         if (ctx.I32(w.Address + f["personAt"]) is not { } person || person < 0 || person > 1200 ||
-            ctx.ListState(w.Address) is not (var at, var st))
+            ctx.ListState(w.Address) is not (var at, var classes))
         {
             return null;
         }
@@ -268,7 +268,7 @@ internal static class JournalView
             return null;
         }
         var name = MenuView.Join(ctx.Msg(c.Title), ctx.PersonName(person));
-        var rows = Enumerable.Range(0, st.Count).Select(i => ClassRow(ctx, c, st[i], person)).ToList();
+        var rows = Enumerable.Range(0, classes.Count).Select(i => ClassRow(ctx, c, classes[i], person)).ToList();
         // With the tier widget focused, the detail lists every ability in the tier; a null row
         // drops out of the join.
         if (Focused(ctx, tw.Address, f))
@@ -276,8 +276,8 @@ internal static class JournalView
             return Row(ctx, w, c, $"classab:{w.Address:X}:{person}",
                 name, tier, MenuView.Join(rows.ToArray()), (tat, tiers.Count), tat);
         }
-        return at >= 0 && at < st.Count && rows[at] is { } state
-            ? Row(ctx, w, c, $"classab:{w.Address:X}:{person}:{tat}", MenuView.Join(name, tier), state, null, (at, st.Count), 100 + at)
+        return at >= 0 && at < classes.Count && rows[at] is { } state
+            ? Row(ctx, w, c, $"classab:{w.Address:X}:{person}:{tat}", MenuView.Join(name, tier), state, null, (at, classes.Count), 100 + at)
             : null;
     }
 
@@ -321,7 +321,7 @@ internal static class JournalView
     internal static MenuView? Appearance(MenuContext ctx, UiWidget w, WidgetClass c)
     {
         var f = c.Fields;
-        if (ctx.ListState(w.Address) is not ((var at, var ids) and (_, _)) || at < 0 || at >= ids.Count ||
+        if (ctx.ListState(w.Address) is not (var at, var ids) || at < 0 || at >= ids.Count ||
             ctx.I32(w.Address + f["personAt"]) is not { } person ||
             ctx.I32(w.Address + f["optionAt"]) is not { } option ||
             ChoiceName(ctx, c, person, option, ids[at]) is not { } id || ctx.Msg(id) is not { } name)
@@ -347,7 +347,7 @@ internal static class JournalView
             case 1:
                 return ctx.U8(rec + f["wornHair"]) is { } hair ? hair : null;
             case 2:
-                return ctx.U8(rec + f["wornAccessory"]) is { } a ? (int)a : null;
+                return ctx.U8(rec + f["wornAccessory"]) is { } a ? a : null;
             case 3:
                 // The in-battle option is a two-row list, so the flag bit maps straight onto row 1
                 // when set and row 0 when clear.
@@ -427,13 +427,13 @@ internal static class JournalView
     // and class as detail.
     internal static MenuView? Units(MenuContext ctx, UiWidget w, WidgetClass c)
     {
-        if (ctx.ListState(w.Address) is not ((var at, var ids) and (_, _)) || at < 0 || at >= ids.Count ||
+        if (ctx.ListState(w.Address) is not (var at, var ids) || at < 0 || at >= ids.Count ||
             ctx.PersonName(ids[at]) is not { } name)
         {
             return null;
         }
         var person = ids[at];
-        string? rank = null;
+        string? detail = null;
         if (ctx.BattleCtx() is { } b && Roster.Record(b, person) is { } rec)
         {
             var t = b.Layout.Tables["units"].Fields;
@@ -441,10 +441,10 @@ internal static class JournalView
             var cls = ctx.U8(rec + t["class"].Offset) is { } k ? (int?)k : null;
             // Level and class each drop out on their own when unreadable; with neither, the row
             // has no detail.
-            rank = Comma(lv is { } n ? string.Create(C, $"level {n}") : null,
+            detail = Comma(lv is { } n ? string.Create(C, $"level {n}") : null,
                 cls is { } jb ? b.Msg(b.Layout.Texts["class"].Plus(jb)) : null);
         }
-        return Row(ctx, w, c, $"junits:{w.Address:X}", Banner(ctx, c), name, rank, (at, ids.Count), at);
+        return Row(ctx, w, c, $"junits:{w.Address:X}", Banner(ctx, c), name, detail, (at, ids.Count), at);
     }
 
     internal static Panel? PersonPanel(MenuContext ctx, UiWidget w, WidgetClass c) =>
@@ -452,7 +452,7 @@ internal static class JournalView
             ? PrepGrid.Buffers(ctx, w, p, false) : null;
 
     internal static Panel? UnitsPanel(MenuContext ctx, UiWidget w, WidgetClass c) =>
-        ctx.ListState(w.Address) is ((var at, var ids) and (_, _)) && at >= 0 && at < ids.Count
+        ctx.ListState(w.Address) is (var at, var ids) && at >= 0 && at < ids.Count
             ? PrepGrid.Buffers(ctx, w, ids[at], false) : null;
 
     // The heading word follows the roster's mode.

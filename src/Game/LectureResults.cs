@@ -41,11 +41,11 @@ namespace FE3HAccess.Game
 
                 // A line is read only when the cursor moves after the last student has been
                 // reached once. Until then the screen's own scroll to the end stays silent.
-                bool moved = _cursor is int c && c != cur, first = _scrolled;
+                bool moved = _cursor is int c && c != cur, reachedEnd = _scrolled;
                 _cursor = cur;
                 if (cur == ord.Count - 1) _scrolled = true;
                 // The first poll only records the cursor. A row that stays put is not read again.
-                if (!moved || !first) return null;
+                if (!moved || !reachedEnd) return null;
 
                 (int p, ulong rec) = ord[cur];
                 WidgetClass? goals = ctx.Layout.Classes.FirstOrDefault(k => k.Kind == WidgetKind.Goals);
@@ -120,7 +120,7 @@ namespace FE3HAccess.Game
                 }
 
                 // One poll can catch a figure midway up its climb. Two polls running on the same figures is the settle.
-                if (!_seen.TryGetValue(p, out var held) || !held.Item2.Same(now))
+                if (!_seen.TryGetValue(p, out var held) || !held.Now.Same(now))
                 {
                     _seen[p] = (rec, now);
                     continue;
@@ -170,9 +170,9 @@ namespace FE3HAccess.Game
         private static List<(int P, ulong Rec)> Students(MenuContext ctx, BattleContext bc, WidgetClass c)
         {
             Fields f = c.Fields;
-            var instructors = new List<(int P, ulong Rec)>();
+            var students = new List<(int P, ulong Rec)>();
             if (bc.Layout.Roster is not { } rule || !rule.Table.TryResolve(bc.Mem, bc.Main, out ulong start))
-                return instructors;
+                return students;
 
             for (int i = 0; i < rule.Count; i++)
             {
@@ -181,11 +181,11 @@ namespace FE3HAccess.Game
                 if (ctx.U16(rec + rule.Person) is not ushort p || p > 1200 || p < f.Int("firstStudent")) continue;
                 if (ctx.U8(rec + f["army"]) is not byte army || (army & f.Int("armyBit")) == 0) continue;
 
-                instructors.Add((p, rec));
+                students.Add((p, rec));
             }
             // OrderBy is stable, so each group keeps its roster order. Students outside
             // wolvesFrom..wolvesTo sort first with key 0.
-            return instructors.OrderBy(s => s.P < f.Int("wolvesFrom") || s.P > f.Int("wolvesTo") ? 0 : 1).ToList();
+            return students.OrderBy(s => s.P < f.Int("wolvesFrom") || s.P > f.Int("wolvesTo") ? 0 : 1).ToList();
         }
 
         private sealed record State(byte[] Ranks, ushort[] Exps, SkillState? Skills)
@@ -240,7 +240,7 @@ namespace FE3HAccess.Game
             }
 
             if (before.Skills is { } a && now.Skills is { } b)
-                parts.AddRange(SkillState.Gains(bc, a, b).Item2);
+                parts.AddRange(SkillState.Gains(bc, a, b).Learned);
 
             // A line is returned only if something besides the name was added.
             return parts.Count > 1 ? MenuView.Join(parts.ToArray()) : null;

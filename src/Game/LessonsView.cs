@@ -315,15 +315,15 @@ internal static class LessonsView
         {
             InfoBuffers.Of(taskName, Description(ctx, c, task), lines?.left, lines?.right),
         };
-        int row = ids[i];
-        if (ctx.I32(w.Address + f["buttonsAt"]) is not 1 && PrepGrid.Buffers(ctx, w, row, false) is { } grid)
+        int person = ids[i];
+        if (ctx.I32(w.Address + f["buttonsAt"]) is not 1 && PrepGrid.Buffers(ctx, w, person, false) is { } grid)
             buffer.AddRange(grid.Buffers);
 
         // buttonsAt is part of the key because the Execute/Cancel window and
         // the person list do not continue each other; at equal cursor rows the
         // key would otherwise keep the first window's panel.
         return InfoBuffers.PanelOf(
-            $"groupPicker:{w.Address:X}:{row}:{ctx.I32(w.Address + f["buttonsAt"])}", buffer.ToArray());
+            $"groupPicker:{w.Address:X}:{person}:{ctx.I32(w.Address + f["buttonsAt"])}", buffer.ToArray());
     }
 
     private static ulong? TaskPanel(MenuContext ctx, WidgetClass c)
@@ -371,14 +371,14 @@ internal static class LessonsView
             : label + " " + now;
         // Both people's tastes must be readable for the star count; a person outside the likes
         // table counts as zero, not as unreadable.
-        if (Taste(ctx, bc, c, a, task) is not { } taste || Taste(ctx, bc, c, b, task) is not { } likes)
+        if (Taste(ctx, bc, c, a, task) is not { } tasteA || Taste(ctx, bc, c, b, task) is not { } tasteB)
             return null;
 
         // Each liking side adds one star and each disliking side takes one away, on a base of one
         // plus half the support rank rounded up from the rank plus one. With before 2 and both
         // liking: 20 + 20 + 20 * (1 + 3 / 2) = 80, so 4 stars. The clamp keeps the count between 0
         // and 5.
-        int stars = Math.Clamp(Math.Sign(taste) * 20 + Math.Sign(likes) * 20
+        int stars = Math.Clamp(Math.Sign(tasteA) * 20 + Math.Sign(tasteB) * 20
             + 20 * (1 + (before + 1) / 2), 0, 100) / 20;
         return (rank, FormattableString.Invariant($"{verb} {stars} of 5 stars"));
     }
@@ -418,10 +418,10 @@ internal static class LessonsView
         // through their saveDataId, and everyone else gets row -1.
         if (person < f.Int("directBelow")) row = person;
         else if (person >= f.Int("wolvesFrom") && person <= f.Int("wolvesTo")
-            && bc.Layout.Tables["persons"] is { Chain: var chain } roster
+            && bc.Layout.Tables["persons"] is { Chain: var chain } persons
             && chain.TryResolve(ctx.Mem, ctx.MainBase, out ulong entry)
-            && BattleReader.Read(ctx.Mem, (ulong)((long)entry + person * (long)roster.Stride)
-                + roster.Fields["saveDataId"].Offset, roster.Fields["saveDataId"].Type) is { } id)
+            && BattleReader.Read(ctx.Mem, (ulong)((long)entry + person * (long)persons.Stride)
+                + persons.Fields["saveDataId"].Offset, persons.Fields["saveDataId"].Type) is { } id)
             row = (int)id;
         else row = -1;
         // A row outside the grid counts as neutral (0), while an unreadable cell gives null.

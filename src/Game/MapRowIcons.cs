@@ -358,22 +358,22 @@ internal static class MapRowIcons
     {
         var f = g.F;
         int index = g.M.U16(g.Root(npc) + f["groups"] + (ulong)j * f["groupStride"] + f["groupIndex"]);
-        var tals = g.M.At(g.R.Talks);
+        var talkManager = g.M.At(g.R.Talks);
         // The count at talkCounts bounds every category's table. The index must be below both it
         // and the category's own count.
-        if (g.M.U32(tals + f["talkCounts"]) <= index)
+        if (g.M.U32(talkManager + f["talkCounts"]) <= index)
         {
             return false;
         }
 
         // The category is capped so it stays within the talkArrays and talkCounts tables.
         var category = Math.Min(Category(g, g.M.U32(npc + f["entry"])), f.Int("maxCategory"));
-        if (g.M.U32(tals + f["talkCounts"] + (ulong)category * 4) <= index)
+        if (g.M.U32(talkManager + f["talkCounts"] + (ulong)category * 4) <= index)
         {
             return false;
         }
 
-        var array = g.M.U64(tals + f["talkArrays"] + (ulong)category * f["talkArrayStride"]);
+        var array = g.M.U64(talkManager + f["talkArrays"] + (ulong)category * f["talkArrayStride"]);
         if (array == 0)
         {
             return false;
