@@ -162,14 +162,14 @@ internal static class MarkedReach
             }
 
             // the class where there is one, else the name; coordinates when that repeats
-            var class_ = Enumerable.Range(0, hits.Count).Count(j => names[j] == names[i] && classes[j] == classes[i]);
-            var vias = classes[i].Length > 0 ? classes[i] : names[i];
+            var sameLabel = Enumerable.Range(0, hits.Count).Count(j => names[j] == names[i] && classes[j] == classes[i]);
+            var label = classes[i].Length > 0 ? classes[i] : names[i];
             // Coordinates are added when the class, or the name standing in for it, is shared or
             // empty. They are one-based, and TrimStart removes the leading space when the label is
             // empty.
-            parts.Add(class_ != 1 || vias.Length <= 0
-                ? string.Create(System.Globalization.CultureInfo.InvariantCulture, $"{vias} at {hits[i].X + 1}, {hits[i].Y + 1}").TrimStart()
-                : vias);
+            parts.Add(sameLabel != 1 || label.Length <= 0
+                ? string.Create(System.Globalization.CultureInfo.InvariantCulture, $"{label} at {hits[i].X + 1}, {hits[i].Y + 1}").TrimStart()
+                : label);
         }
 
         // For example, three parts become "A, B and C".

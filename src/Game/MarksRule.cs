@@ -46,8 +46,8 @@ internal sealed record MarksRule(
 
         // Unlike the other numbers, attack effects may be negative; only a non-integer entry
         // fails.
-        if (!m.TryGetProperty("attackEffects", out var e0) || e0.ValueKind != JsonValueKind.Array ||
-            !e0.EnumerateArray().All(x => x.TryGetInt32(out _)))
+        if (!m.TryGetProperty("attackEffects", out var effects) || effects.ValueKind != JsonValueKind.Array ||
+            !effects.EnumerateArray().All(x => x.TryGetInt32(out _)))
             throw new FormatException("layout: battle.marks needs 'attackEffects' as a list of whole numbers");
 
         // Arguments are evaluated in order, so the first missing field in this list is the one the
@@ -63,7 +63,7 @@ internal sealed record MarksRule(
             Int("markedBit"),
             Int("weaponFrom"),
             Int("weaponBelow"),
-            e0.EnumerateArray().Select(x => x.GetInt32()).ToArray(),
+            effects.EnumerateArray().Select(x => x.GetInt32()).ToArray(),
             Int("rangeCodesFrom"));
     }
 }

@@ -110,8 +110,8 @@ internal sealed class MenuContext
         Dialogue = dialogue;
         // The text table bases are resolved once here; if either fails, every later message lookup
         // from that table returns null for this context.
-        _ui = layout.UiText.TryResolve(mem, mainBase, out ulong ui) ? ui : (ulong?)null;
-        _tutorials = layout.TutorialText.TryResolve(mem, mainBase, out ulong tu) ? tu : (ulong?)null;
+        _ui = layout.UiText.TryResolve(mem, mainBase, out ulong ui) ? ui : null;
+        _tutorials = layout.TutorialText.TryResolve(mem, mainBase, out ulong tu) ? tu : null;
     }
 
     internal GuestMemory Mem { get; }
@@ -193,10 +193,10 @@ internal sealed class MenuContext
             ? raw.Replace("\u001BS0", PersonName(0) ?? "") : raw);
     }
 
-    internal string? Text(ulong address, int max = 1024) => GameText.Clean(Mem.TryReadCString(address, max));
+    internal string? Text(ulong address, int max = GameText.MaxText) => GameText.Clean(Mem.TryReadCString(address, max));
 
-    internal byte? U8(ulong a) { Span<byte> b = stackalloc byte[1]; return Mem.TryRead(a, b) ? b[0] : (byte?)null; }
-    internal ushort? U16(ulong a) { Span<byte> b = stackalloc byte[2]; return Mem.TryRead(a, b) ? System.Buffers.Binary.BinaryPrimitives.ReadUInt16LittleEndian(b) : (ushort?)null; }
+    internal byte? U8(ulong a) { Span<byte> b = stackalloc byte[1]; return Mem.TryRead(a, b) ? b[0] : null; }
+    internal ushort? U16(ulong a) { Span<byte> b = stackalloc byte[2]; return Mem.TryRead(a, b) ? System.Buffers.Binary.BinaryPrimitives.ReadUInt16LittleEndian(b) : null; }
     internal uint? U32(ulong a) => Mem.TryReadU32(a, out uint v) ? v : null;
 
     internal byte[]? Bytes(ulong a, int n)
@@ -349,7 +349,7 @@ internal static class MonasteryDate
 
         // Records store the month zero-based, while callers pass the one-based month from
         // MonthDay.
-        int cnv = month - 1;
+        int storedMonth = month - 1;
         // Tries counters 1 to 31 in order, so the earliest matching record of the month supplies
         // the reference weekday; any record in the same month works because weeks repeat every 7
         // days.
@@ -357,7 +357,7 @@ internal static class MonasteryDate
         {
             foreach ((int m, int d, int w, ulong _) in records)
             {
-                if (m == cnv && d == counter)
+                if (m == storedMonth && d == counter)
                 {
                     // Shifts the record's weekday by the day difference; the double modulo keeps
                     // the result in 0..6 when day is before d, e.g. w=2, d=10, day=3 gives
@@ -406,9 +406,9 @@ internal static class MonasteryDate
         // The part byte picks the table: any value other than 1 uses the first-part address, and 1
         // uses the second-part address for the route, which is read as signed. An unknown route
         // gives no records.
-        ulong? job = two != 1 ? r.DayPartOne
+        ulong? table = two != 1 ? r.DayPartOne
             : r.DayPartTwo.TryGetValue((sbyte)route, out ulong a) ? a : null;
-        if (job is not ulong address || !ctx.Mem.TryReadPointer(ctx.MainBase + address, out ulong s)
+        if (table is not ulong address || !ctx.Mem.TryReadPointer(ctx.MainBase + address, out ulong s)
             || !ctx.Mem.TryReadPointer(s, out ulong p) || !ctx.Mem.TryReadPointer(p + r.F["dayCount"], out ulong arr)
             || ctx.I32(arr + 4) is not int days)
         {

@@ -134,7 +134,7 @@ internal sealed record MenuLayout {
         ? SupportRule.Parse(support, Chain, FieldsOf) : null,
       Fields = m.TryGetProperty("fields", out var fields) ? FieldsRule.Parse(fields, Ref, FieldsOf) : null,
       Prep = m.TryGetProperty("prep", out var prep) ? PrepRule.Parse(prep, Chain, Ref, FieldsOf) : null,
-      Money = m.TryGetProperty("money", out var move) ? MoneyOf(move) : null,
+      Money = m.TryGetProperty("money", out var money) ? MoneyOf(money) : null,
       Options = m.TryGetProperty("options", out var opt) ? OptionsRule.Parse(opt, Chain, Ref, FieldsOf) : null,
       Personal = m.TryGetProperty("personal", out var per) ? PersonalRule.Parse(per, Chain, Ref, FieldsOf) : null,
       MapIcons = m.TryGetProperty("mapIcons", out var icons) ? MapIconRule.Parse(icons, Chain, Ref, FieldsOf) : null,

@@ -358,14 +358,14 @@ internal static partial class MenuScreens
         // and the menu. Both are live flags on the instance, not inferred from the cursor.
         if (ctx.U8(w.Address + f["logoFlag"]) is 1) return new MenuView("title:logo", c.LogoSpeech);
         if (ctx.U8(w.Address + f["menuFlag"]) is not 1) return null;
-        var id = ctx.U16Array(w.Address + f["idCount"], w.Address + f["ids"]);
+        var ids = ctx.U16Array(w.Address + f["idCount"], w.Address + f["ids"]);
         // The cursor must index the id array; an unreadable array or an out-of-range cursor means
         // the menu is not spoken.
-        if (ctx.I32(w.Address + f["cursor"]) is not { } cursor || id is null
-            || cursor < 0 || cursor >= id.Count) return null;
+        if (ctx.I32(w.Address + f["cursor"]) is not { } cursor || ids is null
+            || cursor < 0 || cursor >= ids.Count) return null;
         // A missing message falls back to "Item" plus the raw id.
-        return new MenuView("title:menu", c.Speech, ctx.Msg(c.Items?.For(id[cursor])) ?? $"Item {id[cursor]}")
-            { Place = (cursor, id.Count) };
+        return new MenuView("title:menu", c.Speech, ctx.Msg(c.Items?.For(ids[cursor])) ?? $"Item {ids[cursor]}")
+            { Place = (cursor, ids.Count) };
     }
 
     private static MenuView? YesNo(MenuContext ctx, UiWidget w, WidgetClass c)
@@ -488,8 +488,8 @@ internal static partial class MenuScreens
         if (UnitNumbers.Heal(bc, slot, spell) is { } healed)
         {
             var cu = CultureInfo.InvariantCulture;
-            string label0 = (bc.Layout.Texts.TryGetValue("heal", out var label) ? bc.Msg(label) : null) ?? "Heal";
-            string summary = string.Create(cu, $"{label0} {healed.Item1}");
+            string healWord = (bc.Layout.Texts.TryGetValue("heal", out var label) ? bc.Msg(label) : null) ?? "Heal";
+            string summary = string.Create(cu, $"{healWord} {healed.Item1}");
             // A range speaks both ends only when they differ: (1, 2) reads "word 1 to 2", and (2,
             // 2) reads "word 2".
             string? stretch = healed.Item2 is { } span
@@ -616,10 +616,10 @@ internal static partial class MenuScreens
             && ctx.Widgets.FirstOrDefault(o => o.Class == f["titleFrom"]) is { Address: not 0 } from)
             help = ctx.Text(from.Address + f["titleText"], 1024) ?? help;
         // Only the first panel widget is spoken; every path inside the loop returns.
-        foreach (var waist in ctx.Widgets)
+        foreach (var panel in ctx.Widgets)
         {
-            if (waist.Class != f["panel"]) continue;
-            ulong? inv = ctx.Mem.TryReadPointer(waist.Address + f["inventory"], out var inv0) ? inv0 : null;
+            if (panel.Class != f["panel"]) continue;
+            ulong? inv = ctx.Mem.TryReadPointer(panel.Address + f["inventory"], out var inv0) ? inv0 : null;
             if (f.Has("personAt")
                 && inv is not null
                 && ctx.U16(inv.Value + f["personAt"]) is { } unit)
@@ -645,8 +645,8 @@ internal static partial class MenuScreens
             }
             else
             {
-                if (ctx.U16(waist.Address + f["item"]) is not { } held
-                    || ctx.U16(waist.Address + f["uses"]) is not { } heldUses) return null;
+                if (ctx.U16(panel.Address + f["item"]) is not { } held
+                    || ctx.U16(panel.Address + f["uses"]) is not { } heldUses) return null;
                 item = held;
                 uses = heldUses;
                 // The held item can count as equipped only when it is magic, and then it is
@@ -678,7 +678,7 @@ internal static partial class MenuScreens
                         : null)
                     ?? FormattableString.Invariant($"{uses} uses");
             // Stats and description are spoken only while the item box is shown.
-            bool shown = ItemBox.Shown(ctx, waist);
+            bool shown = ItemBox.Shown(ctx, panel);
             string? stats = shown && ctx.BattleCtx() is { } bc2 ? ItemBox.Stats(ctx, bc2, item) : null;
             string? gauge = useText is null && stats is null
                 ? null : string.Join(", ", new[] { useText, stats }.Where(s => s is not null));
@@ -746,7 +746,7 @@ internal static partial class MenuScreens
         // Row text pointers are 8 bytes apart, one per row. A null pointer counts as having no
         // text.
         string? raw = ctx.Mem.TryReadPointer(w.Address + c.Fields["rowTexts"] + (ulong)row * 8, out var t)
-            && t != 0 ? GameText.Clean(ctx.Mem.TryReadCString(t, 1024)) : null;
+            && t != 0 ? GameText.Clean(ctx.Mem.TryReadCString(t, GameText.MaxText)) : null;
         // With no text, a list without an item table has nothing to speak.
         if (string.IsNullOrWhiteSpace(raw)) return c.Items is not null ? ListView(ctx, w, c, id) : null;
         return ListView(ctx, w, c, id) is { } v ? v with { Item = raw } : null;
@@ -780,14 +780,12 @@ internal static partial class MenuScreens
         {
             // The convoy row names its occupancy.
             if (ctx.Msg(c.Texts["convoy"]) is not { } label) return null;
-            string id2 = $"list:{c.Class:X}:{w.Address:X}";
             string? title2 = TitleOf(ctx, c, help, w);
-            string stock = label;
             string? stored = c.Table is { } table
                 && ConvoyView.Stored(ctx, table, c.Fields.Int("scan")) is { } n
                 && ctx.Msg(c.Texts["stock"]) is { } word
                 ? FormattableString.Invariant($"{word} {n} of {c.Fields.Int("capacity")}") : null;
-            return new MenuView(id2, title2, stock, stored);
+            return new MenuView($"list:{c.Class:X}:{w.Address:X}", title2, label, stored);
         }
         string? name;
         if (c.Items?.Person == true) name = ctx.PersonName(id);
@@ -801,8 +799,7 @@ internal static partial class MenuScreens
         // The Dining menu's dish row carries its dish after the meal name.
         if (c.Fields.Has("dishRow") && id == c.Fields.Int("dishRow")
             && Dish(ctx, c) is { } dish) name += ", " + dish.Name;
-        string ident = $"list:{c.Class:X}:{w.Address:X}";
-        var view = new MenuView(ident, TitleOf(ctx, c, help, w), name, detail);
+        var view = new MenuView($"list:{c.Class:X}:{w.Address:X}", TitleOf(ctx, c, help, w), name, detail);
         // Meal and activity partner lists add their own lines to the finished view.
         if (c.Items?.Person == true && c.Fields.Has("prefRecord"))
             return MonasteryScreens.MealPartner(ctx, c, w, id, view);

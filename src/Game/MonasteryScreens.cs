@@ -103,7 +103,7 @@ internal static class MonasteryScreens
             && ctx.Mem.TryReadPointer(ctx.MainBase + f["activityRecord"], out var table)
             && ctx.U8(table + (ulong)row * f["activityStride"] + f["activityColumn"]) is { } n
             && ctx.Msg(c.Texts["activity"]) is { } word
-            ? string.Create(C, $"{word} {Math.Min((int)n, f.Int("activityMax"))} of {f.Int("activityMax")}") : null;
+            ? string.Create(C, $"{word} {Math.Min(n, f.Int("activityMax"))} of {f.Int("activityMax")}") : null;
         string item = Joined(view.Item, Chosen(ctx, w, c, id) ? "chosen" : null)!;
         return view with { Item = item, Detail = MenuView.Join(times, MotivationLine(ctx, c, bc, id), view.Detail) };
     }
@@ -394,8 +394,8 @@ internal static class MonasteryScreens
             && ctx.U16(table + (ulong)method * 2) is { } it && ItemName(ctx, f.Int("itemFrom") + it) is { } iname ? iname : null;
         (int, int)? place = ctx.Widgets.FirstOrDefault(o => o.Class == f["list"]) is { Address: not 0 } list
             && Row(ctx, list.Address) is var (cur, ids) ? (cur, ids.Count) : null;
-        string? method0 = ctx.Msg(c.Texts["method"]) is { } mw ? $"{mw}: {name}" : name;
-        return new MenuView($"garden:{w.Address:X}", Title(ctx, c), Joined(method0, yields)!, given) { Place = place };
+        string? methodLine = ctx.Msg(c.Texts["method"]) is { } mw ? $"{mw}: {name}" : name;
+        return new MenuView($"garden:{w.Address:X}", Title(ctx, c), Joined(methodLine, yields)!, given) { Place = place };
     }
 
     /// <summary>

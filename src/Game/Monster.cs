@@ -19,13 +19,9 @@ internal static class Monster
         // Without a monster rule in the layout, or with an unreadable number or record, the unit
         // gets no parts at all.
         MonsterRule r = ctx.Layout.Monsters;
-        int monster;
-        ulong record;
-        if (r is null || Number(ctx, r, u) is not { } n1 ||
-            Record(ctx, r, n1) is not { } r0)
+        if (r is null || Number(ctx, r, u) is not { } monster ||
+            Record(ctx, r, monster) is not { } record)
             return [];
-        monster = n1;
-        record = r0;
 
         List<(string, IReadOnlyList<string>, bool)> parts = [];
         string? barrier = Word("barrier");
@@ -53,11 +49,11 @@ internal static class Monster
         {
             // An ability whose need is at or above the trigger can never come on, so it is left
             // out.
-            if (U8(ctx, record + r.Latent + (ulong)i) is not { } y ||
-                r.None.Contains(y) ||
+            if (U8(ctx, record + r.Latent + (ulong)i) is not { } ability ||
+                r.None.Contains(ability) ||
                 U8(ctx, record + r.LatentNeed + (ulong)i) is not { } need ||
                 need >= trigger ||
-                ctx.Msg(r.AbilityNames.Plus(y)) is not { } name)
+                ctx.Msg(r.AbilityNames.Plus(ability)) is not { } name)
                 continue;
             // With a trigger of 5 and a need of 2, the ability starts at 3 bars left.
             int left = trigger - need;

@@ -37,9 +37,9 @@ sealed class Navigator(Action<string> say, Action<string> guide, Func<long> cloc
     // The categories during a battle.
     static readonly Cat[] Battle =
     [
-        new("Enemies", Kind.Units, u => u.Team == 1, Reach.Range),
-        new("Third Army", Kind.Units, u => u.Team == 3, Reach.Range),
-        new("Allies", Kind.Units, u => u.Team is 0 or 2, Reach.Beside),
+        new("Enemies", Kind.Units, u => u.Team == BattleReader.TeamEnemy, Reach.Range),
+        new("Third Army", Kind.Units, u => u.Team == BattleReader.TeamNeutral, Reach.Range),
+        new("Allies", Kind.Units, u => u.Team is BattleReader.TeamPlayer or BattleReader.TeamAlly, Reach.Beside),
         new("Chests", Kind.Chests),
         new("Healing squares", Kind.Healing),
         new("Objects", Kind.Objects),
@@ -105,7 +105,7 @@ sealed class Navigator(Action<string> say, Action<string> guide, Func<long> cloc
     internal void ItemLast(BattleContext ctx, BattleSnapshot s) => Jump(ctx, s, first: false);
 
     // The menu works only in the player's phase.
-    static bool Ready([NotNullWhen(true)] BattleSnapshot? s) => s is { Phase: 0 };
+    static bool Ready([NotNullWhen(true)] BattleSnapshot? s) => s is { Phase: Phase.Map };
 
     bool Enter([NotNullWhen(true)] BattleSnapshot? s)
     {
@@ -393,9 +393,9 @@ sealed class Navigator(Action<string> say, Action<string> guide, Func<long> cloc
         var units = Units(ctx);
         if (_category < 0)
         {
-            if (CurrentItem(ctx, units, s) is { } nothing)
+            if (CurrentItem(ctx, units, s) is { } item)
             {
-                ItemSaid(Picked(ctx, s, nothing));
+                ItemSaid(Picked(ctx, s, item));
             }
             else
             {
@@ -492,7 +492,7 @@ sealed class Navigator(Action<string> say, Action<string> guide, Func<long> cloc
     static string Say(BattleContext ctx, IReadOnlyList<Leg> legs) => Pathfinder.Say(legs, BattleCamera.QuarterOf(ctx));
 
     // Everything within a range of the cursor, nearest first, ties by category then reading order; of the target destinations only the nearest.
-    internal void Scan(BattleContext ctx, BattleSnapshot s, int range = 5)
+    internal void Scan(BattleContext ctx, BattleSnapshot s, int range = ScanRange)
     {
         if (!Enter(s))
         {
@@ -535,7 +535,7 @@ sealed class Navigator(Action<string> say, Action<string> guide, Func<long> cloc
 
     BattleUnit? Selected(BattleContext ctx, IReadOnlyList<BattleUnit> units)
         => !_prep && BattleReader.SelectedSlot(ctx.Mem, ctx.Main, ctx.Layout) is { } slot
-           && UnitIn(units, slot) is { } u && u.Team == 0
+           && UnitIn(units, slot) is { } u && u.Team == BattleReader.TeamPlayer
            ? u : null;
 
     // A single tap reads the item's name and direction. Two taps within the double-tap time turn guidance toward it on or off.
@@ -757,10 +757,10 @@ sealed class Navigator(Action<string> say, Action<string> guide, Func<long> cloc
         {
             return "No route";
         }
-        var mine = unit.Team is 0 or 2;
+        var mine = unit.Team is BattleReader.TeamPlayer or BattleReader.TeamAlly;
         // Only units of the other side can block the way. The target unit itself is left out, so
         // it is never named as standing in the way.
-        var blockers = units.Where(u => u.OnMap && (u.Team is 0 or 2) != mine && (t.Unit is not { } target || target.Slot != u.Slot)).ToList();
+        var blockers = units.Where(u => u.OnMap && (u.Team is BattleReader.TeamPlayer or BattleReader.TeamAlly) != mine && (t.Unit is not { } target || target.Slot != u.Slot)).ToList();
         foreach (var b in blockers)
         {
             for (var dy = 0; dy < b.Size; dy++)

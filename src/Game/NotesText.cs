@@ -39,8 +39,7 @@ internal static class NotesText
     /// </summary>
     private static List<Section>? Sections(MenuContext ctx, PrepRule p, int person)
     {
-        int? i = Index(p, person);
-        if (i is not int index) return null;
+        if (Index(p, person) is not int index) return null;
 
         var list = new List<Section>();
         void S(string label, IReadOnlyList<string> items, string separator, bool lineHeading = true)
@@ -180,14 +179,14 @@ internal static class NotesText
         // null, the "to next" part is left out.
         string? level = W("professorLevel") is { } lv ? (pro.ToNext is int left ? string.Create(C, $"{lv} {rank}, {left} to next") : $"{lv} {rank}") : null;
         // All four words and all three counters must read, or the whole activity line is left out.
-        string? record = W("activityPoints") is { } a && W("explore") is { } ex && W("lesson") is { } le && W("battle") is { } ba
+        string? activity = W("activityPoints") is { } a && W("explore") is { } ex && W("lesson") is { } le && W("battle") is { } ba
             && ctx.U8(pro.Record + d["explore"]) is byte xe && ctx.U8(pro.Record + d["lesson"]) is byte xl && ctx.U8(pro.Record + d["battle"]) is byte xb
             ? string.Create(C, $"{a}: {ex} {xe}, {le} {xl}, {ba} {xb}") : null;
-        string? under = W("adjutants") is { } u && Professor.Adjutants(ctx, p) is int n ? string.Create(C, $"{u} {n}") : null;
+        string? adjutants = W("adjutants") is { } u && Professor.Adjutants(ctx, p) is int n ? string.Create(C, $"{u} {n}") : null;
         string? budget = W("allowance") is { } al && W("gold") is { } g && ctx.U16(pro.Record + d["allowance"]) is ushort wage
             ? string.Create(C, $"{al} {wage}{g}") : null;
         // Lines that couldn't be read are dropped. The order stays level, activity, adjutants,
         // allowance.
-        return new[] { level, record, under, budget }.Where(x => x != null).Select(x => x!).ToList();
+        return new[] { level, activity, adjutants, budget }.Where(x => x != null).Select(x => x!).ToList();
     }
 }

@@ -34,18 +34,18 @@ internal static class PersonalInfo
             ctx.U8(flagAddr) is not { } pt) return null;
         partTwo = pt == 1;
 
-        string an;
-        if (r.Hidden.Contains(person)) an = ctx.Msg(r.Unknown);
-        else if (r.SecretPersons.Contains(person)) an = ctx.Msg(r.Secret);
+        string ageText;
+        if (r.Hidden.Contains(person)) ageText = ctx.Msg(r.Unknown);
+        else if (r.SecretPersons.Contains(person)) ageText = ctx.Msg(r.Secret);
         else if (Age(ctx, r, F("age"), F("birthMonth"), F("birthDay"), partTwo) is { } av)
-            an = av.ToString(C);
-        else an = null;
+            ageText = av.ToString(C);
+        else ageText = null;
         // Height switches field with the part; a zero or negative value is left out rather than
         // said as a height.
         int? h = F(partTwo ? "heightAfter" : "heightBefore");
         string a = string.Join(", ", new[]
         {
-            an != null && ctx.Msg(r.Age) is { } aw ? aw + " " + an : null,
+            ageText != null && ctx.Msg(r.Age) is { } aw ? aw + " " + ageText : null,
             h is { } hv && hv > 0 && ctx.Msg(r.Height) is { } hw && ctx.Msg(r.Cm) is { } cm
                 ? string.Create(C, $"{hw} {hv} {cm}") : null,
         }.Where(x => x != null));

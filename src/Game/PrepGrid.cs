@@ -46,7 +46,7 @@ internal static class PrepGrid
         var units = bc.Layout.Tables["units"];
         BattleUnit? deployed = null;
         foreach (var u in BattleReader.Units(ctx.Mem, ctx.MainBase, bc.Layout))
-            if (u.OnMap && u.Team == 0 && u.Person == person) { deployed = u; break; }
+            if (u.OnMap && u.Team == BattleReader.TeamPlayer && u.Person == person) { deployed = u; break; }
         ulong record = roster;
         // If the unit table cannot be resolved the roster record is read instead and the unit
         // counts as not deployed.
@@ -70,7 +70,7 @@ internal static class PrepGrid
         var units = bc.Layout.Tables["units"];
         BattleUnit? deployed = null;
         foreach (var u in BattleReader.Units(ctx.Mem, ctx.MainBase, bc.Layout))
-            if (u.OnMap && u.Team == 0 && u.Person == person) { deployed = u; break; }
+            if (u.OnMap && u.Team == BattleReader.TeamPlayer && u.Person == person) { deployed = u; break; }
         ulong record = roster;
         if (deployed is { } d && units.Chain.TryResolve(ctx.Mem, ctx.MainBase, out var unitsBase))
             record = unitsBase + (ulong)d.Slot * units.Stride;
@@ -79,8 +79,8 @@ internal static class PrepGrid
         var n = deployed is { } dep
             ? UnitNumbers.Of(bc, dep.Slot)
             : UnitNumbers.OfRoster(bc, roster, null);
-        int? cls = ctx.U8(record + f["class"].Offset) is { } cb ? (int)cb : (int?)null;
-        int? lvl = ctx.U8(record + f["level"].Offset) is { } lb ? (int)lb : (int?)null;
+        int? cls = ctx.U8(record + f["class"].Offset);
+        int? lvl = ctx.U8(record + f["level"].Offset);
         string exp = RosterWords.Exp(ctx, bc, record, lvl) is { } e && ctx.Msg(ctx.Layout.Text("exp")) is { } ew
             ? ew + " " + e : null;
         // The maximum shown is never below current HP, so 45 current against 40 maximum reads "HP
@@ -92,7 +92,7 @@ internal static class PrepGrid
         var profile = new[]
         {
             UnitInfo.Affiliation(bc, person),
-            cls is { } ln ? bc.Msg(bc.Layout.Texts["class"].Plus(ln)) : null,
+            cls is { } classId ? bc.Msg(bc.Layout.Texts["class"].Plus(classId)) : null,
             lvl is { } lv ? $"level {lv}" : null,
             exp, hp, move,
         }.Where(p => !string.IsNullOrEmpty(p)).Select(p => p!).ToList();

@@ -44,11 +44,11 @@ internal static class PulseHistory
                 // A node from another turn ends the whole read and keeps what was gathered so far.
                 if (BitConverter.ToInt16(raw, (int)h.Turn) != turn) return entries.Count > 0 ? entries : null;
                 int seq = BitConverter.ToInt16(raw, (int)h.Seq);
-                int position = raw[h.Phase];
+                int phase = raw[h.Phase];
                 int type = raw[h.Type];
-                string? line = Word(ctx, h, units, itemName, turn, seq, position, type, raw[h.Unit1], raw[h.Id], raw[h.Unit2], BitConverter.ToUInt16(raw, (int)h.Value));
+                string? line = Word(ctx, h, units, itemName, turn, seq, phase, type, raw[h.Unit1], raw[h.Id], raw[h.Unit2], BitConverter.ToUInt16(raw, (int)h.Value));
                 if (line is null) return null; // a torn node, not an empty round
-                entries.Add(new(turn, position, line));
+                entries.Add(new(turn, phase, line));
                 node = BitConverter.ToUInt64(raw, 0);
             }
         }
@@ -117,10 +117,10 @@ internal static class PulseHistory
         if (target == null) return null;
         return outcome switch
         {
-            1 => Team(ctx, units, unit2) == 0
+            1 => Team(ctx, units, unit2) == BattleReader.TeamPlayer
                 ? Said("fell", target, "")
                 : Said("defeated", a, target),
-            2 => Team(ctx, units, unit1) == 0
+            2 => Team(ctx, units, unit1) == BattleReader.TeamPlayer
                 ? Said("fell", a, "")
                 : Said("defeated", target, a),
             3 => Said("dealt", a, target),
