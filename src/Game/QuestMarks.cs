@@ -16,7 +16,7 @@ internal sealed class QuestMarks
     /// <summary>Null when the rule has no marks or the tables cannot be read.</summary>
     internal static QuestMarks? Read(FE3HAccess.Memory.GuestMemory mem, ulong main, QuestRule r)
     {
-        if (r.Marks is not var (needsAt, items, giver, active, receiver) ||
+        if (r.Marks is not var (targetsAt, targetCount, giver, active, receiver) ||
             !r.Status.TryResolve(mem, main, out var status) ||
             !r.Table.TryResolve(mem, main, out var table))
             return null;
@@ -40,10 +40,10 @@ internal sealed class QuestMarks
                     s == receiver ? 0 : 1, s == receiver ? "quest report" : "quest giver");
             else if (s == active)
             {
-                // Active quests mark each person slot at needsAt with rank 2; 0xFFFF slots are
+                // Active quests mark each person slot at targetsAt with rank 2; 0xFFFF slots are
                 // dropped in Mark.
-                for (var i = 0; i < items; i++)
-                    self.Mark(BitConverter.ToUInt16(rec, at + (int)needsAt + i * 2), 2, "quest");
+                for (var i = 0; i < targetCount; i++)
+                    self.Mark(BitConverter.ToUInt16(rec, at + (int)targetsAt + i * 2), 2, "quest");
                 if (r.Needs is var (itemsAt, itemCount))
                     for (var i = 0; i < itemCount; i++)
                     {

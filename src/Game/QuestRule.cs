@@ -60,12 +60,11 @@ internal sealed record QuestRule
                 ? value : throw new FormatException($"layout: {where}.statusWords keys must be numbers"),
             p => p.Value.GetString() ?? throw new FormatException(
                 $"layout: {where}.statusWords.{p.Name} must be a string"));
-        // Despite its name, this holds the item name ranges, which are always required and must be
-        // a list.
-        var completed = Need("itemNames");
-        if (completed.ValueKind != JsonValueKind.Array)
+        // This holds the item name ranges, which are always required and must be a list.
+        var nameRanges = Need("itemNames");
+        if (nameRanges.ValueKind != JsonValueKind.Array)
             throw new FormatException($"layout: {where}.itemNames must be a list");
-        var names = completed.EnumerateArray().Select((r, i) =>
+        var names = nameRanges.EnumerateArray().Select((r, i) =>
         {
             var item = fields(r, $"{where}.itemNames[{i}]");
             var from = item.Int("from");
@@ -103,14 +102,14 @@ internal sealed record QuestRule
             var at = where + ".rewardCounts";
             if (!counts.TryGetProperty("groups", out var groups) || groups.ValueKind != JsonValueKind.Array)
                 throw new FormatException($"layout: {at} needs 'groups'");
-            var spoiled = groups.EnumerateArray().Select((g, i) =>
+            var rewardGroups = groups.EnumerateArray().Select((g, i) =>
             {
                 var group = fields(g, $"{at}.groups[{i}]");
                 // Each group gives an inclusive-looking from/to range with two amounts, kept in
                 // the order from, to, low, high to match the tuple fields First, Last, Item, Good.
                 return (group.Int("from"), group.Int("to"), group["low"], group["high"]);
             }).ToArray();
-            rule = rule with { RewardCounts = spoiled, HighStars = fields(counts, at).Int("highStars") };
+            rule = rule with { RewardCounts = rewardGroups, HighStars = fields(counts, at).Int("highStars") };
         }
         if (q.TryGetProperty("marks", out var marks))
         {

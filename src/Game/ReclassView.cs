@@ -223,8 +223,8 @@ internal static class ReclassView
     {
         // The arrow runs from the current value to the previewed one, so 12 now and 15 previewed
         // reads "(up 3)". Equal or unknown values add nothing.
-        static string Change(int? by, int? cb) =>
-            by is { } a && cb is { } b && a != b ? a <= b ? $" (down {b - a})" : $" (up {a - b})" : "";
+        static string Change(int? next, int? cur) =>
+            next is { } a && cur is { } b && a != b ? a <= b ? $" (down {b - a})" : $" (up {a - b})" : "";
         if (UnitNumbers.OfRoster(bc, rec, cls) is not { } row) return null;
         var now = UnitNumbers.OfRoster(bc, rec);
         var rows = new List<string>();
@@ -257,18 +257,18 @@ internal static class ReclassView
     {
         // Stat 7 is left out of the totals. A total is given only when all eight stats read, so a
         // sum never silently misses one.
-        int[] going = [0, 1, 2, 3, 4, 5, 6, 8];
+        int[] summed = [0, 1, 2, 3, 4, 5, 6, 8];
         if (UnitNumbers.OfRoster(bc, rec, cls) is not { } next ||
-            !going.All(s => next.Stats[s] is not null)
+            !summed.All(s => next.Stats[s] is not null)
             || NumberWords.Label(bc, "total") is not { } total)
             return null;
-        var value = string.Create(C, $"{total} {going.Sum(s => next.Stats[s]!.Value)}");
+        var value = string.Create(C, $"{total} {summed.Sum(s => next.Stats[s]!.Value)}");
 
         // The current-class total is added only off the keep row and only when all eight current
         // stats read.
         return currentRow || UnitNumbers.OfRoster(bc, rec) is not { } now ||
-               !going.All(s => now.Stats[s] is not null)
+               !summed.All(s => now.Stats[s] is not null)
             ? value
-            : string.Create(C, $"{value}, current class {going.Sum(s => now.Stats[s]!.Value)}");
+            : string.Create(C, $"{value}, current class {summed.Sum(s => now.Stats[s]!.Value)}");
     }
 }

@@ -85,8 +85,8 @@ internal sealed class ReelTiming
     internal void End() => _ended = true;
 
     /// The instant the game reached frame `n`, by its linear clock.
-    internal double? TimeOf(double n) => Frames is null ? null : _a + n * FrameMs;
-    private double _a;
+    internal double? TimeOf(double n) => Frames is null ? null : _origin + n * FrameMs;
+    private double _origin;
 
     private void Solve()
     {
@@ -149,7 +149,7 @@ internal sealed class ReelTiming
             at = Math.Max(at, _s[i].T - (_n[i] + 1) * FrameMs);
         }
 
-        _a = (at + al) / 2;
+        _origin = (at + al) / 2;
     }
 
     private static int Whole(double v)

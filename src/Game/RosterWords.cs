@@ -74,7 +74,7 @@ internal static class RosterWords
 
 	/// <summary>The record a roster place shows.</summary>
 	internal static ulong? RecordOfInventory(MenuContext ctx, BattleContext bc, ulong inventory) =>
-		Roster.RecordOfInventory(bc, inventory) is { } on ? on
+		Roster.RecordOfInventory(bc, inventory) is { } rec ? rec
 		: BattleReader.SlotOfInventory(ctx.Mem, ctx.MainBase, bc.Layout, inventory) is { } slot
 			? BattleReader.RecordOfSlot(ctx.Mem, ctx.MainBase, bc.Layout, slot) : null;
 
@@ -93,9 +93,9 @@ internal static class RosterWords
 			numbers = UnitNumbers.OfRoster(bc, at);
 		}
 		else if (BattleReader.SlotOfInventory(ctx.Mem, ctx.MainBase, bc.Layout, inventory) is { } slot
-			&& BattleReader.RecordOfSlot(ctx.Mem, ctx.MainBase, bc.Layout, slot) is { } on)
+			&& BattleReader.RecordOfSlot(ctx.Mem, ctx.MainBase, bc.Layout, slot) is { } rec)
 		{
-			record = on;
+			record = rec;
 			numbers = UnitNumbers.Of(bc, slot);
 		}
 		else
@@ -105,8 +105,8 @@ internal static class RosterWords
 		// Without a person name the whole buffer is dropped, even when level and class read.
 		if (ctx.U16(record + unit.Fields["person"].Offset) is not { } person || bc.PersonName(person) is not { } name)
 			return null;
-		int? @class = ctx.U8(record + unit.Fields["class"].Offset) is { } c ? (int)c : null;
-		int? lv = ctx.U8(record + unit.Fields["level"].Offset) is { } level ? (int)level : null;
+		int? @class = ctx.U8(record + unit.Fields["class"].Offset) is { } c ? c : null;
+		int? lv = ctx.U8(record + unit.Fields["level"].Offset) is { } level ? level : null;
 		var words = new List<string>();
 		// The null entries stand for missing parts; InfoBuffers.Of receives them as they are.
 		words.Add(lv == null ? null! : string.Create(C, $"Level {lv}"));
@@ -150,8 +150,8 @@ internal static class RosterWords
 		if (ctx.Layout.Fields is not { } fields
 			|| ctx.Msg(fields.SpellNames.Plus(fields.SpellFrom + spell)) is not { } name)
 			return null;
-		var of = SpellUses(ctx, bc, record, spell, uses);
-		return of == null ? name : name + " " + of;
+		var usesText = SpellUses(ctx, bc, record, spell, uses);
+		return usesText == null ? name : name + " " + usesText;
 	}
 
 	/// <summary>The spell's uses, against the full count the unit's class and abilities give it.</summary>

@@ -19,13 +19,13 @@ internal static class SaintStatues
 		(int Spent, int Level, int? Next)? info = Statue(ctx, c, statue);
 		Fields f = c.Fields;
 		// The bonus list, when it has the focus, reads its selected bonus.
-		var lists = ctx.Widgets.FirstOrDefault(o => o.Class == f["bonusList"]);
+		var bonusList = ctx.Widgets.FirstOrDefault(o => o.Class == f["bonusList"]);
 		// The bonus list reads only while every bit of focusBits is set in its focus byte.
-		if (lists.Address != 0 && ctx.U8(lists.Address + f["focus"]) is { } bit
-			&& (bit & f.Int("focusBits")) == f.Int("focusBits")
-			&& ctx.ListState(lists.Address) is { } inner
+		if (bonusList.Address != 0 && ctx.U8(bonusList.Address + f["focus"]) is { } focus
+			&& (focus & f.Int("focusBits")) == f.Int("focusBits")
+			&& ctx.ListState(bonusList.Address) is { } inner
 			&& inner.Cursor >= 0 && inner.Cursor < inner.Ids.Count)
-			return new MenuView($"statueBonuses:{lists.Address:X}:{statue}", name, Row(ctx, c, statue, inner.Ids[inner.Cursor], info),
+			return new MenuView($"statueBonuses:{bonusList.Address:X}:{statue}", name, Row(ctx, c, statue, inner.Ids[inner.Cursor], info),
 				ctx.Layout.Fields is { } fieldsRule ? FieldBox.Help(ctx, fieldsRule)?.text : null)
 			{
 				Place = (inner.Cursor, inner.Ids.Count),
@@ -63,12 +63,12 @@ internal static class SaintStatues
 	{
 		if (Bonus(ctx, c, statue, k) is not { } bonus)
 			return null;
-		if (s is not { } i)
+		if (s is not { } st)
 			return bonus;
 		// Levels below the current one read as acquired, the current one as what it still needs,
 		// later ones as the bonus alone.
-		return k < i.Level ? (ctx.Msg(c.Texts["acquired"]) is { } acquired ? bonus + ", " + acquired : bonus)
-			: k == i.Level && i.Next is { } next ? bonus + ", " + Needed(ctx, c, next)
+		return k < st.Level ? (ctx.Msg(c.Texts["acquired"]) is { } acquired ? bonus + ", " + acquired : bonus)
+			: k == st.Level && st.Next is { } next ? bonus + ", " + Needed(ctx, c, next)
 			: bonus;
 	}
 
@@ -126,8 +126,8 @@ internal static class SaintStatues
 				|| r == 0)
 				continue;
 			// The first entry matching both statue and level wins.
-			if (ctx.U8(r + f["costStatue"]) is { } s && (int?)s == statue
-				&& ctx.U8(r + f["costLevel"]) is { } b && (int?)b == level)
+			if (ctx.U8(r + f["costStatue"]) is { } s && s == statue
+				&& ctx.U8(r + f["costLevel"]) is { } b && b == level)
 				return ctx.U16(r + f["costAt"]) is { } at ? at : null;
 		}
 		return null;

@@ -41,7 +41,7 @@ internal static class SceneScript
         string rest = s[(colon + 1)..];
         int dot = rest.IndexOf('.');
         string whole = dot < 0 ? rest : rest[..dot];
-        if (whole.Length != 2 || !int.TryParse(whole, NumberStyles.None, CultureInfo.InvariantCulture, out int s1) || s1 >= 60)
+        if (whole.Length != 2 || !int.TryParse(whole, NumberStyles.None, CultureInfo.InvariantCulture, out int secs) || secs >= 60)
             return false;
         double frac = 0;
         // A point with nothing after it fails, so "01:05." is rejected; "01:05.5" reads as 65.5
@@ -49,7 +49,7 @@ internal static class SceneScript
         if (dot >= 0 && (rest.Length == dot + 1 || !double.TryParse("0" + rest[dot..], NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out frac)))
             return false;
         // "02:07.25" gives 2 * 60 + 7 + 0.25 = 127.25 seconds.
-        seconds = minutes * 60 + s1 + frac;
+        seconds = minutes * 60 + secs + frac;
         return true;
     }
 }

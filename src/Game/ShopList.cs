@@ -54,19 +54,19 @@ internal static class ShopList
         // The list counts as the unit's own items only when it holds exactly the unit's held ids
         // in the same order. Such rows get prorated value, uses left and the equipped mark, and
         // are never treated as buy or sell rows.
-        bool eachSelected = held is { Count: var count } && count == ids.Count
+        bool ownItems = held is { Count: var count } && count == ids.Count
             && held.Select(x => x.Id).SequenceEqual(ids);
         var range = data.RangeOf(id);
         bool indexed = range is { Indexed: true };
         string help = indexed ? ctx.HelpText() : null;
         // A sell row is told apart by the help line matching the class's "sellHelp" message. This
         // is only tried for indexed ranges, and only when a help line exists.
-        bool sell = !eachSelected && indexed && help is not null
+        bool sell = !ownItems && indexed && help is not null
             && c.Texts.TryGetValue("sellHelp", out var sellHelp)
             && help == ctx.Msg(sellHelp);
         // For indexed ranges, a buy row needs the help line to match "buyHelp". Otherwise a list
         // longer than the unit's slot count is taken as a shop offer.
-        bool buy = !eachSelected && !sell
+        bool buy = !ownItems && !sell
             && (indexed ? help is not null
                 && c.Texts.TryGetValue("buyHelp", out var buyHelp)
                 && help == ctx.Msg(buyHelp) : ids.Count > f.Int("slots"));
@@ -79,15 +79,15 @@ internal static class ShopList
         string uses = null, stock = null, unavailable = null;
         uint? price = null;
         bool equipped = false;
-        if (eachSelected)
+        if (ownItems)
         {
-            var (_, n, used) = held[index];
-            uses = usesCounts ? FormattableString.Invariant($"{n} of {cap} uses") : null;
+            var (_, usesLeft, slot) = held[index];
+            uses = usesCounts ? FormattableString.Invariant($"{usesLeft} of {cap} uses") : null;
             if (cost?.Item2 is { } full && cap is > 0)
-                price = usesCounts ? (uint)((ulong)((long)full * n + cap.Value - 1) / (ulong)cap.Value) : full;
+                price = usesCounts ? (uint)((ulong)((long)full * usesLeft + cap.Value - 1) / (ulong)cap.Value) : full;
             // Equipped marks store the slot index plus one, so the held slot is shifted to match.
             // A missing mark reads as -1 and never matches.
-            equipped = Array.IndexOf(unit!.Value.EquippedIndex, used + 1) >= 0;
+            equipped = Array.IndexOf(unit!.Value.EquippedIndex, slot + 1) >= 0;
         }
         else if (buy)
         {
@@ -95,11 +95,11 @@ internal static class ShopList
             price = cost?.Item1;
             // A stock byte of 0 or 255 means no limit is spoken. Only 1 to 254 are read as a
             // limited count.
-            if (f.Has("stock") && ctx.U8(w.Address + f["stock"] + (ulong)index) is { } n3
-                && n3 is > 0 and < byte.MaxValue
+            if (f.Has("stock") && ctx.U8(w.Address + f["stock"] + (ulong)index) is { } stockLeft
+                && stockLeft is > 0 and < byte.MaxValue
                 && ctx.Layout.Texts.TryGetValue("limited", out var limited)
                 && ctx.Msg(limited) is { } limitedText)
-                stock = FormattableString.Invariant($"{limitedText.TrimEnd()} {n3}");
+                stock = FormattableString.Invariant($"{limitedText.TrimEnd()} {stockLeft}");
             // The rank check needs both a unit and a battle context. Reaching the held limit marks
             // the item unavailable even without them.
             if (unit is { Inventory: var invBuy } && ctx.BattleCtx() is { } bcBuy
@@ -112,16 +112,16 @@ internal static class ShopList
         {
             price = BoxSellPrice(ctx, f, id);
             // Stock beside a sell row is spoken at any value, including zero.
-            if (f.Has("stock") && ctx.U8(w.Address + f["stock"] + (ulong)index) is { } n4
+            if (f.Has("stock") && ctx.U8(w.Address + f["stock"] + (ulong)index) is { } stockCount
                 && c.Texts.TryGetValue("stock", out var sellStock)
                 && ctx.Msg(sellStock) is { } sellStockText)
-                stock = FormattableString.Invariant($"{sellStockText.Trim()} {n4}");
+                stock = FormattableString.Invariant($"{sellStockText.Trim()} {stockCount}");
         }
         var battle = ctx.BattleCtx();
         string bits = battle is not null ? ItemBox.Stats(ctx, battle, id) : null;
-        string stars = data.Stars(ctx, id) is { } n5
+        string stars = data.Stars(ctx, id) is { } starCount
             ? FormattableString.Invariant(
-                $"{(n5 == 1 ? "1 star" : $"{n5} stars")}") : null;
+                $"{(starCount == 1 ? "1 star" : $"{starCount} stars")}") : null;
         string p = price is { } v
             ? FormattableString.Invariant(
                 $"{v:N0} {(ctx.Msg(data.Gold) ?? "G")}") : null;
@@ -170,8 +170,8 @@ internal static class ShopList
         // An unknown weapon, a missing record, or a colour beyond the rank list all count as not
         // above rank.
         if (ItemBox.WeaponRank(ctx, bc, id) is not var (colour, length)
-            || RosterWords.RecordOfInventory(ctx, bc, inventory) is not { } details
-            || UnitRecord.SkillRanksAt(bc, details) is not { Count: var n }
+            || RosterWords.RecordOfInventory(ctx, bc, inventory) is not { } record
+            || UnitRecord.SkillRanksAt(bc, record) is not { Count: var n }
                 ranks || colour >= n)
             return false;
         // With a skill rank of 7, the unit's rank is 3, so an item needing length 4 is above it.

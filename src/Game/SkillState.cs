@@ -30,7 +30,7 @@ internal sealed record SkillState(byte[] Ranks, byte[] Arts, byte[] Abilities,
             return null;
         // The high ability bitset covers only the ids from abilityHighFrom up to abilityCount;
         // e.g. a count of 100 from 80 gives 20 bits in 3 bytes.
-        int basic = num.Int("abilityCount") - num.Int("abilityHighFrom");
+        int highCount = num.Int("abilityCount") - num.Int("abilityHighFrom");
         byte[] Bits(string field, int count)
         {
             var b = new byte[count];
@@ -45,7 +45,7 @@ internal sealed record SkillState(byte[] Ranks, byte[] Arts, byte[] Abilities,
         if (arts == null) return null;
         var abilities = Bits("abilitiesLearned", (num.Int("abilityHighFrom") + 7) / 8);
         if (abilities == null) return null;
-        var high = Bits("abilitiesLearnedHigh", (basic + 7) / 8);
+        var high = Bits("abilitiesLearnedHigh", (highCount + 7) / 8);
         if (high == null) return null;
         var spells = UnitRecord.SpellsAt(ctx, rec);
         if (spells == null)
@@ -71,9 +71,9 @@ internal sealed record SkillState(byte[] Ranks, byte[] Arts, byte[] Abilities,
         for (int r = 0; r < now.Ranks.Length && r < before.Ranks.Length; r++)
             if (now.Ranks[r] > before.Ranks[r]
                 && t.TryGetValue("skillNames", out var sk)
-                && ctx.Msg(sk.Plus(r)) is { } ability
-                && UnitRecord.RankName(now.Ranks[r]) is { } level)
-                say.Add($"{ability} {level}");
+                && ctx.Msg(sk.Plus(r)) is { } skill
+                && UnitRecord.RankName(now.Ranks[r]) is { } rank)
+                say.Add($"{skill} {rank}");
         var artsNew = NewBits(before.Arts, now.Arts,
             num.Int("artCount")).ToList();
         var abilitiesNew = NewBits(before.Abilities, now.Abilities,
@@ -88,9 +88,9 @@ internal sealed record SkillState(byte[] Ranks, byte[] Arts, byte[] Abilities,
             && (artSlot is not { } am || artsNew.Contains(am));
         // The mastery ability was newly learned but its art is not yet held, so the ability line
         // is held back.
-        bool compoundPlus = !paired && slot is { } compoundSlot
-            && abilitiesNew.Contains(compoundSlot)
-            && artSlot is { } compoundArt && !Has(now.Arts, compoundArt);
+        bool artPending = !paired && slot is { } ability
+            && abilitiesNew.Contains(ability)
+            && artSlot is { } art && !Has(now.Arts, art);
         string pair = paired && artSlot is { } pairedArt
             && Name(ctx, "abilityNames", slot.Value) is { } pairedAbility
             && Name(ctx, "artNames", pairedArt) is { } pairedArtName
@@ -113,7 +113,7 @@ internal sealed record SkillState(byte[] Ranks, byte[] Arts, byte[] Abilities,
         {
             if (pair != null && a == slot) continue;
             // the mastery ability is not told while its art is still unlearned
-            if (compoundPlus && a == slot) continue;
+            if (artPending && a == slot) continue;
             AddLearning(ctx, learned, "learnedAbility", "abilityNames", a);
         }
         return (say, learned, paired);

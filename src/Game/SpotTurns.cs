@@ -42,7 +42,7 @@ internal sealed class SpotTurns
         // near-zero distance.
         double ahead = distance < 1 ? 1 : (fx * dx + fz * dz) / distance;
         double lateral = distance < 1 ? 0 : (-fz * dx + fx * dz) / distance;
-        var channel = (float)BeaconVoice.Front((float)ahead);
+        var channel = BeaconVoice.Front((float)ahead);
         // Sound from behind keeps 60% of its loudness; straight ahead gets the full loudness.
         var gain = (float)(Loudness(distance) * (0.6 + 0.4 * channel));
         // The channel never drops below 0.05, so a spot directly behind is never fully silent on
@@ -56,7 +56,7 @@ internal sealed class SpotTurns
     internal static double Loudness(double d) => Math.Pow(10, -EdgeDecibels * Math.Clamp(d / Range, 0, 1) / 20);
     internal void Select(SpotKind kind, int key, double x, double z) => _select = (kind, key, x, z);
     internal bool Sounding(long now) => _select != null || _voices.Any(k => k.Any(v => v.Key >= 0 && v.End > now));
-    internal List<SpotCommand> Reset()//§意 Leaving the field stops the voices at once, not when their sentence would have run out.
+    internal List<SpotCommand> Reset()// Leaving the field stops the voices at once, not when their sentence would have run out.
     {
         var stops = new List<SpotCommand>();
         for (var k = 0; k < 2; k++)
@@ -99,7 +99,7 @@ internal sealed class SpotTurns
                     _voices[k][v] = (-1, 0);
                     continue;
                 }
-                if (v == SelectVoice) continue;//§意 Held: it keeps the frame it started with until it is done.
+                if (v == SelectVoice) continue;// Held: it keeps the frame it started with until it is done.
                 foreach (var s in taken)
                     if ((int)s.Kind == k && s.Key == key)//still near: it is followed
                     {
@@ -124,16 +124,16 @@ internal sealed class SpotTurns
         // Gives -1 when the last spoken spot has left the list, so the search starts at index 0.
         var last = taken.FindIndex(s => s.Kind == _last?.Kind && s.Key == _last.Value.Key);
         int index = -1;
-        for (var step = 1; step <= taken.Count && index < 0; step++)//§意 Fresh voices first: each says its name once before any repeats. People say together with items, not strictly before them.
+        for (var step = 1; step <= taken.Count && index < 0; step++)// Fresh voices first: each says its name once before any repeats. People say together with items, not strictly before them.
         {
             var i = (last + step) % taken.Count;
             if (!_played.TryGetValue((taken[i].Kind, taken[i].Key), out var at) || now - at >= RepeatMs)
                 index = i;
         }
         if (index < 0)
-            return commands;//§意 Everything is already being said or spoken for.
-        var chosen2 = taken[index];
-        var voices = _voices[(int)chosen2.Kind];
+            return commands;// Everything is already being said or spoken for.
+        var next = taken[index];
+        var voices = _voices[(int)next.Kind];
         var slot = -1;
         for (var v = 0; v < Voices && slot < 0; v++)
             if (voices[v].Key < 0)
@@ -146,11 +146,11 @@ internal sealed class SpotTurns
                 if (voices[v].End < voices[slot].End)
                     slot = v;
         }
-        var (g, p, c) = Place(chosen2.X - px, chosen2.Z - pz, fx, fz);
-        voices[slot] = (chosen2.Key, now + lengthMs(chosen2.Kind) + 50);
-        commands.Add(new SpotCommand(chosen2.Kind, slot, chosen2.Key, true, false, g, p, c));
-        _last = (chosen2.Kind, chosen2.Key);
-        _played[(chosen2.Kind, chosen2.Key)] = now;
+        var (g, p, c) = Place(next.X - px, next.Z - pz, fx, fz);
+        voices[slot] = (next.Key, now + lengthMs(next.Kind) + 50);
+        commands.Add(new SpotCommand(next.Kind, slot, next.Key, true, false, g, p, c));
+        _last = (next.Kind, next.Key);
+        _played[(next.Kind, next.Key)] = now;
         // Pruned only past 64 entries; entries younger than RepeatMs are kept, as they still block
         // repeats.
         if (_played.Count > 64)

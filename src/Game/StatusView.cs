@@ -229,20 +229,15 @@ internal static class StatusView
             // slot 3 with a stride of 4 sits at record + offset + 8. The address is only read
             // after the range check below.
             var at = record + inv.Offset + (ulong)(slot - 1) * inv.Stride;
-            ushort item;
-            byte uses;
             // Slot 0 would wrap the unsigned offset and a slot above the count reads outside the
             // inventory, so both are rejected before the item and uses bytes are read.
-            if ((slot < 1 || slot > inv.Slots || ctx.U16(at) is not { } itemId || ctx.U8(at + inv.Uses) is not { } left))
+            if ((slot < 1 || slot > inv.Slots || ctx.U16(at) is not { } item || ctx.U8(at + inv.Uses) is not { } uses))
             {
                 return (null, null);
             }
-            item = itemId;
-            uses = left;
             // An item id of 0 or 65535 marks a free inventory slot, so it is spoken as empty
             // rather than as an item.
-            bool free = item == 0 || item == 65535;
-            if (free)
+            if (item == 0 || item == 65535)
             {
                 return ("Empty", null);
             }
@@ -255,12 +250,10 @@ internal static class StatusView
         }
         if (selected.Class == f["magicPanel"] || selected.Class == f["classMagicPanel"])
         {
-            int spell;
-            if (id is not { } val || val == f.Int("noSpell"))
+            if (id is not { } spell || spell == f.Int("noSpell"))
             {
                 return ("Empty", null);
             }
-            spell = val;
             // With no matching learned spell the default record gives zero uses.
             var uses = RosterWords.Spells(ctx, bc, record).FirstOrDefault(s => s.Id == spell).Uses;
             var note = selected.Class == f["magicPanel"] ? RosterWords.SpellUses(ctx, bc, record, spell, uses) : null;
@@ -351,8 +344,8 @@ internal static class StatusView
             n?.MaxHp is { } mh ? $"HP {mh}" : null,
             n is not null && bc.Layout.Numbers is { } rules ? NumberWords.Stat(bc, n, rules.Int("moveStat"), true) : null,
         };
-        string? stats = Join(parts), block = n is null ? null : NumberWords.Stats(bc, n, NumberWords.BoxStats, false, true);
-        return new Parts(who, stats, block, Equipment(ctx, c, bc, record),
+        string? info = Join(parts), stats = n is null ? null : NumberWords.Stats(bc, n, NumberWords.BoxStats, false, true);
+        return new Parts(who, info, stats, Equipment(ctx, c, bc, record),
             RosterWords.Items(ctx, bc, record, false), DetailsView.Arts(ctx, c, record, true), ucls is { } ua ? DetailsView.Abilities(ctx, c, record, ua) : null, Battalion(ctx, record));
     }
 
@@ -451,9 +444,9 @@ internal static class StatusView
             {
                 // The class magic panel pads its list with the no-spell marker, which is skipped.
                 if (spell != f.Int("noSpell") && ctx.Layout.Fields is { } fr
-                    && ctx.Msg(fr.SpellNames.Plus(fr.SpellFrom + spell)) is { } mask)
+                    && ctx.Msg(fr.SpellNames.Plus(fr.SpellFrom + spell)) is { } spellName)
                 {
-                    magic.Add(mask);
+                    magic.Add(spellName);
                 }
             }
         }

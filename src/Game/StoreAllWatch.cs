@@ -18,8 +18,8 @@ sealed class StoreAllWatch {
         UiWidget? confirm = null;
         foreach (UiWidget w in ctx.Widgets) {
             if (w.Class != prep["menu"]) continue;
-            int? id = ctx.U16(w.Address + f["idCount"]);
-            if (id == prep.Int("menuIds")) confirm = w;
+            int? count = ctx.U16(w.Address + f["idCount"]);
+            if (count == prep.Int("menuIds")) confirm = w;
         }
         if (confirm is { } cw) {
             // Cleared every frame the confirmation shows, so moving the cursor off Store all

@@ -44,9 +44,9 @@ static class StorehouseView {
         Fields f = c.Fields;
         UiWidget box = ctx.Widgets.FirstOrDefault(o => o.Class == f["box"]);
         if (box.Address == 0 || !ctx.Mem.TryReadPointer(box.Address + f["nameAt"], out ulong nameAt)
-                              || nameAt == 0 || ctx.Text(nameAt, 1024) is not { } name) return null;
+                              || nameAt == 0 || ctx.Text(nameAt, GameText.MaxText) is not { } name) return null;
         string? desc = ctx.Mem.TryReadPointer(box.Address + f["descriptionAt"], out ulong descAt)
-                       && descAt != 0 ? ctx.Text(descAt, 1024) : null;
+                       && descAt != 0 ? ctx.Text(descAt, GameText.MaxText) : null;
         // Stars are stored 0 to 4 and spoken 1 to 5: 0 reads "1 star", 3 reads "4 stars".
         string? stars = ctx.I32(box.Address + f["starsAt"]) is { } s && s is >= 0 and < 5
             ? string.Create(C, $"{s + 1} {(s == 0 ? "star" : "stars")}") : null;

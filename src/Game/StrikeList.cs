@@ -17,9 +17,8 @@ static class StrikeList {
         StrikesRule? rule = ctx.Layout.Strikes;
         if (rule is null || !rule.Count.TryResolve(ctx.Mem, ctx.Main, out ulong counter))
             return null;
-        long? raw = BattleReader.Read(ctx.Mem, counter, FieldType.U32);
         // A negative count or one above rule.Max is rejected before it sizes the buffer.
-        if (raw is not { } n || n < 0 || n > rule.Max
+        if (BattleReader.Read(ctx.Mem, counter, FieldType.U32) is not { } n || n < 0 || n > rule.Max
             || !rule.List.TryResolve(ctx.Mem, ctx.Main, out ulong array))
             return null;
 

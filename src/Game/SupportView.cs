@@ -252,11 +252,11 @@ internal static class SupportView
         }
 
         // The total is read where the game keeps it; the panel's own field is the fallback.
-        PointerChain gold = ctx.Layout.Money?.Renown;
-        int? gp = gold != null && gold.TryResolve(ctx.Mem, ctx.MainBase, out ulong ga)
+        PointerChain renown = ctx.Layout.Money?.Renown;
+        int? renownHave = renown != null && renown.TryResolve(ctx.Mem, ctx.MainBase, out ulong ga)
             ? ctx.I32(ga)
             : ctx.I32(panel.Address + cf["panelAmount"]);
-        if (gp == null)
+        if (renownHave == null)
         {
             return null;
         }
@@ -304,7 +304,7 @@ internal static class SupportView
             {
                 parts.Add(text);
             }
-            else if (text != null && gp < cost)
+            else if (text != null && renownHave < cost)
             {
                 parts.Add(text + ", " + ctx.Msg(c.Texts["unavailable"]));
             }

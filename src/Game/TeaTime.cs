@@ -15,7 +15,7 @@ internal static class TeaTime
     internal static MenuView? Talk(MenuContext ctx, UiWidget w, WidgetClass c)
     {
         Fields f = c.Fields;
-        string text = ctx.Text(w.Address + f["textAt"], 1024);
+        string text = ctx.Text(w.Address + f["textAt"], GameText.MaxText);
         if (text is not { Length: > 0 }) return null;
 
         string name = ctx.Text(w.Address + f["nameAt"], 64);
@@ -83,12 +83,12 @@ internal static class TeaTime
         {
             // Each button is a record at buttonStride apart, while the reach flags are single
             // bytes side by side.
-            if (ctx.U8(w.Address + f["buttons"] + (ulong)i * f["buttonStride"] + f["setUpAt"]) is not { } set2 ||
+            if (ctx.U8(w.Address + f["buttons"] + (ulong)i * f["buttonStride"] + f["setUpAt"]) is not { } setUp ||
                 ctx.U8(w.Address + f["reachAt"] + (ulong)i) is not { } reach)
                 return null;
 
             // The menu counts as set up if any button is, whether or not it is reachable.
-            enabled |= set2 != 0;
+            enabled |= setUp != 0;
             if (reach == 0) continue;
 
             // The place counts only reachable choices before the cursor, so with choices 0 and 2

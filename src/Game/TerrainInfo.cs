@@ -50,10 +50,10 @@ internal static class TerrainInfo
             siege.Fields["mt"].Type) is not { } mt) return null;
 
         var inv = System.Globalization.CultureInfo.InvariantCulture;
-        var owner = NumberWords.Label(ctx, "mt") is { } name ? string.Create(inv, $"{name} {mt}") : null;
+        var might = NumberWords.Label(ctx, "mt") is { } name ? string.Create(inv, $"{name} {mt}") : null;
         var durability = ctx.Layout.Texts.TryGetValue("durability", out var word) && ctx.Msg(word) is { } dur
             ? string.Create(inv, $"{dur} {uses} of {n.Int("siegeUsesMax")}") : null;
-        return MenuView.Join(new[] { string.Join(", ", new[] { owner, durability }.Where(s => s != null)), Description(ctx, square.Terrain) });
+        return MenuView.Join(new[] { string.Join(", ", new[] { might, durability }.Where(s => s != null)), Description(ctx, square.Terrain) });
     }
 
     internal static string Description(BattleContext ctx, int terrain)

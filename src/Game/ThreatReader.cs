@@ -154,10 +154,10 @@ internal sealed class ThreatReader
                     // follows the arrows on this square.
                     _arrowsSaid = true;
                     _done = true;
-                    string? fromMenu = ArrowsLine(ctx, s, units, picked);
-                    if (fromMenu is not null)
+                    string? arrows = ArrowsLine(ctx, s, units, picked);
+                    if (arrows is not null)
                     {
-                        _say(fromMenu);
+                        _say(arrows);
                     }
                     return;
                 }
@@ -259,7 +259,7 @@ internal sealed class ThreatReader
                 // Any nonzero range bits count as in reach. Units without a readable name are left
                 // out. Repeated names are kept so that Counted can fold them.
                 if (u.OnMap && u.Team is BattleReader.TeamPlayer or BattleReader.TeamAlly
-                    && Range(ctx, s, u.X, u.Y) is { } unit and > 0)
+                    && Range(ctx, s, u.X, u.Y) is > 0)
                 {
                     string? nm = ctx.UnitName(u);
                     if (nm is not null)
@@ -482,8 +482,8 @@ internal sealed class ThreatReader
                 return null;
             }
 
-            if (AdjutantBonus.Of(ctx, enemy) is not { } airm
-                || AdjutantBonus.Of(ctx, target) is not { } drill)
+            if (AdjutantBonus.Of(ctx, enemy) is not { } attackerAid
+                || AdjutantBonus.Of(ctx, target) is not { } targetAid)
             {
                 return null;
             }
@@ -497,8 +497,8 @@ internal sealed class ThreatReader
 
             // The fight bonus is scaled together with the base; the adjutant bonus is added after
             // scaling.
-            atk = a.ScaleFight(atk + m.Atk) + airm.Mt;
-            hit = a.ScaleFight(hit + m.Hit) + airm.Hit;
+            atk = a.ScaleFight(atk + m.Atk) + attackerAid.Mt;
+            hit = a.ScaleFight(hit + m.Hit) + attackerAid.Hit;
             if (a.Gambit)
             {
                 if (a.ActionHit is not { } cast || a.Stats.Count < 9
@@ -512,12 +512,12 @@ internal sealed class ThreatReader
                 // Gambit hit replaces the weapon hit. For example, a charm of 20 against 14 with
                 // gambitHitPerCha 2 and a limit of 10 gives a change of 12, clamped to 10, so hit
                 // is cast + 10 plus the bonuses.
-                hit = cast + Math.Clamp((cha - wary) * r.Int("gambitHitPerCha"), -limit, limit) + m.Hit + airm.Hit;
+                hit = cast + Math.Clamp((cha - wary) * r.Int("gambitHitPerCha"), -limit, limit) + m.Hit + attackerAid.Hit;
             }
 
             // The target's adjutant avoid counts only against physical attacks. LaterAvoid is
             // added after scaling.
-            avo = d.ScaleFight(avo + m.OwnAvoid) + (a.Magic ? 0 : drill.Avo) + m.LaterAvoid;
+            avo = d.ScaleFight(avo + m.OwnAvoid) + (a.Magic ? 0 : targetAid.Avo) + m.LaterAvoid;
             guard = d.ScaleFight(guard + m.Guard);
             if (BattleReader.Square(ctx.Mem, ctx.Main, ctx.Layout, s, stand.x, stand.y)
                     is not { } square
@@ -743,12 +743,12 @@ internal sealed class ThreatReader
         internal static string? ArcLine (BattleContext ctx, BattleSnapshot s,
             IReadOnlyList<BattleUnit> units, BattleUnit mover)
         {
-            var atk = Attackers(ctx, s, units, mover);
+            var attackers = Attackers(ctx, s, units, mover);
             // For example, "Attackable by 2: <who>, <numbers>. <who>, <numbers>." An attacker
             // whose numbers cannot be predicted is listed with who it is alone.
-            return atk.Count == 0 ? null
-                : FormattableString.Invariant($"Attackable by {atk.Count}: {
-                    string.Join(". ", atk.Select(a => string.Join(", ",
+            return attackers.Count == 0 ? null
+                : FormattableString.Invariant($"Attackable by {attackers.Count}: {
+                    string.Join(". ", attackers.Select(a => string.Join(", ",
                         new[] { a.who }.Concat(a.numbers ?? []))))}.");
         }
 
@@ -816,9 +816,9 @@ internal sealed class ThreatReader
                 foreach ((BattleUnit atk, string who, string[]? numbers)
                          in Attackers(ctx, s, units, u))
                 {
-                    if (InfoBuffers.Of(who, [weapon(atk), ..numbers ?? []]) is { } hit)
+                    if (InfoBuffers.Of(who, [weapon(atk), ..numbers ?? []]) is { } buffer)
                     {
-                        yield return hit;
+                        yield return buffer;
                     }
                 }
             }

@@ -109,11 +109,9 @@ internal static class TournamentFights
     // Inventory slot, or a spell id.
     static string Weapon(MenuContext ctx, BattleContext bc, ulong rec)
     {
-        ushort slot;
         if (!bc.Layout.Tables["units"].Fields.TryGetValue("equippedWeapon", out var f)
-            || ctx.U16(rec + f.Offset) is not { } s)
+            || ctx.U16(rec + f.Offset) is not { } slot)
             return null;
-        slot = s;
         // 0 and the all-ones value both mean nothing equipped.
         if (slot == 0 || slot == ushort.MaxValue)
             return null;

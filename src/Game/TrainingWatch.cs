@@ -21,10 +21,10 @@ internal sealed class TrainingWatch
         WidgetClass? screen = ctx.Layout.Classes.FirstOrDefault(k => k.Kind == WidgetKind.TrainingResult);
         if (screen == null || ctx.BattleCtx() is not { } bc) return null;
         Fields f = screen.Fields;
-        ulong back = f["row"];
+        ulong rowClass = f["row"];
         UiWidget? row = null;
         // The last row widget of the class is the one read.
-        foreach (UiWidget w in ctx.Widgets) if (w.Class == back) row = w;
+        foreach (UiWidget w in ctx.Widgets) if (w.Class == rowClass) row = w;
         // The screen can be missing for a poll, so it takes the forget run to let it go.
         if (row is not { } r)
         {

@@ -12,8 +12,8 @@ internal static class UnitAbilities
         if (Forms(ctx, r, record) is not var (person, ability, plus)) return null;
         // With no plus form there is nothing to choose, so the chapter count is not read at all.
         if (plus == r.Record.Int("noAbility")) return ability;
-        if (!r.Chapter.TryResolve(ctx.Mem, ctx.MainBase, out var commands)
-            || ctx.U8(commands) is not { } count) return null;
+        if (!r.Chapter.TryResolve(ctx.Mem, ctx.MainBase, out var chapter)
+            || ctx.U8(chapter) is not { } count) return null;
         // The persons listed in byleth switch to their plus form at their own threshold; everyone
         // else uses the save's part-two threshold.
         var from = r.Byleth.Contains(person)
@@ -111,9 +111,9 @@ internal static class UnitAbilities
         var high = rec.Int("highFrom");
         var stride = skill.Int("stride");
         // Both personal forms are skipped below, whichever one the person has now.
-        if (Forms(ctx, r, record) is not var (_, equipping, plus)) return null;
-        if (ctx.U8(record + rec["class"]) is not { } holding) return null;
-        if (ClassAbilities(ctx, r, holding) is not { } classAbilities) return null;
+        if (Forms(ctx, r, record) is not var (_, basic, plus)) return null;
+        if (ctx.U8(record + rec["class"]) is not { } cls) return null;
+        if (ClassAbilities(ctx, r, cls) is not { } classAbilities) return null;
         if (Equipped(ctx, r, record) is not { } equipped) return null;
         // Learned bits come in two arrays: skills below highFrom use the first, the rest the
         // second, indexed from highFrom.
@@ -127,7 +127,7 @@ internal static class UnitAbilities
         var list = new List<int>();
         for (var i = 0; i < count; i++)
         {
-            if (i == equipping || i == plus
+            if (i == basic || i == plus
                 || (i < high ? !Bit(low, i) : !Bit(upper, i - high))) continue;
             var at = i * stride;
             var flags = bytes[at + skill.Int("flags")];
@@ -136,7 +136,7 @@ internal static class UnitAbilities
             // A class-ability skill is skipped when the current class already gives it; any other
             // skill with a class byte up to classLimit is kept only for that one class.
             if ((flags & skill.Int("classAbilityBit")) != 0
-                    ? classAbilities.Contains(i) : class_ <= skill.Int("classLimit") && class_ != holding)
+                    ? classAbilities.Contains(i) : class_ <= skill.Int("classLimit") && class_ != cls)
                 continue;
             if (equipped.Contains(i)) continue;
             list.Add(i);

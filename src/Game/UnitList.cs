@@ -20,8 +20,8 @@ internal static class UnitList
 
         int? viewing = ctx.I32(w.Address + o["army"]);
         // Maps the army field to a team number. The ally and third armies count only when the
-        // layout defines them, and any other value, such as the prep army, leaves arena null.
-        int? arena = viewing == o.Int("yourArmy") ? 0
+        // layout defines them, and any other value, such as the prep army, leaves team null.
+        int? team = viewing == o.Int("yourArmy") ? 0
             : viewing == o.Int("enemyArmy") ? 1
             : o.Has("allyArmy") && viewing == o.Int("allyArmy") ? 2
             : o.Has("thirdArmy") && viewing == o.Int("thirdArmy") ? 3
@@ -39,7 +39,7 @@ internal static class UnitList
         string list = MenuView.Join(head);
 
         string row = null;
-        if (arena is int ar)
+        if (team is int ar)
         {
             // Only on-map units of the viewed team are kept, in reader order. The list entry
             // indexes into this filtered list.
@@ -91,7 +91,7 @@ internal static class UnitList
         ushort? expV = lv.HasValue ? ctx.U16(record + units["exp"].Offset) : null;
         // Experience is read only when the level is known. If Joined gives no answer, the unit
         // counts as joined when its experience is above zero.
-        string spirit = lv is int m && expV is ushort x && (UnitRecord.Joined(bc, record) ?? x > 0)
+        string expWords = lv is int m && expV is ushort x && (UnitRecord.Joined(bc, record) ?? x > 0)
             && UnitRecord.Need(bc, m) is int nd && ctx.Msg(ctx.Layout.Text("exp")) is { } word
             ? string.Create(en, $"{word} {x} of {nd}")
             : null;
@@ -103,7 +103,7 @@ internal static class UnitList
             name,
             job is int cls ? bc.Msg(bc.Layout.Texts["class"].Plus(cls)) : null,
             lv is int lvv ? string.Create(en, $"level {lvv}") : null,
-            spirit,
+            expWords,
             health,
         }.Where(p => !string.IsNullOrEmpty(p)));
     }
@@ -115,12 +115,12 @@ internal static class UnitList
         // Both equipped fields must read, or nothing is said about equipment.
         if (bc.Layout.UnitRecord is not { } rule || ctx.U16(record + units["equippedWeapon"].Offset) is not ushort weapon
             || ctx.U16(record + units["equippedItem"].Offset) is not ushort item) return null;
-        ulong rec = record + bc.Layout.Inventory.Offset;
+        ulong inventory = record + bc.Layout.Inventory.Offset;
 
         // Stored ids are 1-based item slots, so id 3 reads inventory row 2. NoItem stands for an
         // empty slot.
         string itemName = item == rule.NoItem ? ctx.Msg(ctx.Layout.Text("noneEquipped"))
-            : DetailsView.Row(ctx, bc, rec, item - 1, false, false);
+            : DetailsView.Row(ctx, bc, inventory, item - 1, false, false);
         if (weapon == rule.NoItem) return itemName;
         // Ids from SpellFrom upward are spells. The spell index is the id minus SpellFrom, while
         // the name table is indexed by the raw id.
@@ -132,7 +132,7 @@ internal static class UnitList
             string name = ctx.Msg(ctx.Layout.Text("magicNames").Plus(weapon));
             return name is null || itemName is null ? null : string.Join(", ", new[] { name, RosterWords.SpellUses(ctx, bc, record, spell, uses), itemName }.Where(p => p is not null));
         }
-        string weaponName = DetailsView.Row(ctx, bc, rec, weapon - 1, false, false);
+        string weaponName = DetailsView.Row(ctx, bc, inventory, weapon - 1, false, false);
         // Weapon and item are read together. If either name fails, the whole line is null rather
         // than half-read.
         return weaponName is not null && itemName is not null ? weaponName + ", " + itemName : null;
@@ -154,9 +154,9 @@ internal static class UnitList
             body = Tab(Equipment(ctx, bc, u), name);
         else if (tab is int b && o.Has("battalionsTab") && b == o.Int("battalionsTab"))
             body = ctx.Layout.Battalions is { } rule
-                && UnitRecord.BattalionAttached(bc, u.Slot) is bool at
+                && UnitRecord.BattalionAttached(bc, u.Slot) is bool attached
                 && bc.Layout.Tables["units"].Chain.TryResolve(ctx.Mem, ctx.MainBase, out var ba)
-                ? Tab(BattalionsView.Short(ctx, rule, ba + (ulong)u.Slot * bc.Layout.Tables["units"].Stride + rule.Entry["atRecord"], at, false), name)
+                ? Tab(BattalionsView.Short(ctx, rule, ba + (ulong)u.Slot * bc.Layout.Tables["units"].Stride + rule.Entry["atRecord"], attached, false), name)
                 : null;
         else if (tab is int s && o.Has("skillsTab") && s == o.Int("skillsTab"))
             body = Tab(UnitRecord.SkillList(bc, u.Slot), name);
@@ -171,14 +171,14 @@ internal static class UnitList
         // No tab's words: the header again.
         string health = string.Create(en, $"HP {u.Hp} of {Math.Max(bc.MaxHp(u), u.Hp)}");
         string level = string.Create(en, $"level {u.Level}");
-        string spirit = null;
+        string expWords = null;
         // Experience is spoken only on the info tab, and only when the value, the amount needed
         // and the word all resolve.
         if (tab is int tb && o.Has("infoTab") && tb == o.Int("infoTab")
             && UnitRecord.Exp(bc, u) is int x && UnitRecord.Need(bc, u.Level) is int need
             && ctx.Msg(ctx.Layout.Text("exp")) is { } word)
-            spirit = string.Create(en, $"{word} {x} of {need}");
-        return string.Join(", ", new[] { name, bc.ClassName(u), level, spirit, health }.Where(p => !string.IsNullOrEmpty(p)));
+            expWords = string.Create(en, $"{word} {x} of {need}");
+        return string.Join(", ", new[] { name, bc.ClassName(u), level, expWords, health }.Where(p => !string.IsNullOrEmpty(p)));
     }
     private static string Equipment(MenuContext ctx, BattleContext bc, BattleUnit u)
     {
@@ -187,11 +187,11 @@ internal static class UnitList
         if (UnitRecord.Equipped(bc, u.Slot) is not (var weapon, var item)
             || bc.Layout.UnitRecord is not { } rule
             || !bc.Layout.Tables["units"].Chain.TryResolve(ctx.Mem, ctx.MainBase, out var ba)) return null;
-        ulong rec = ba + (ulong)u.Slot * bc.Layout.Tables["units"].Stride + bc.Layout.Inventory.Offset;
-        string itemName = item == rule.NoItem ? ctx.Msg(ctx.Layout.Text("noneEquipped")) : DetailsView.Row(ctx, bc, rec, item - 1, false, false);
+        ulong inventory = ba + (ulong)u.Slot * bc.Layout.Tables["units"].Stride + bc.Layout.Inventory.Offset;
+        string itemName = item == rule.NoItem ? ctx.Msg(ctx.Layout.Text("noneEquipped")) : DetailsView.Row(ctx, bc, inventory, item - 1, false, false);
         if (weapon == rule.NoItem) return itemName;
         string weaponName = weapon < rule.SpellFrom
-            ? DetailsView.Row(ctx, bc, rec, weapon - 1, false, false)
+            ? DetailsView.Row(ctx, bc, inventory, weapon - 1, false, false)
             : ctx.Msg(ctx.Layout.Text("magicNames").Plus(weapon)) is { } ml
                 ? string.Join(", ", new[] { ml, DetailsView.SpellUses(ctx, bc, u, weapon - rule.SpellFrom) }.Where(p => p is not null))
                 : null;

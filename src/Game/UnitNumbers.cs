@@ -20,8 +20,7 @@ internal static class UnitNumbers
         if (rule == null) return null;
         // Each call loads a fresh Calc, so the row memo and any action binding never carry over
         // between calls.
-        Calc c = Calc.Load(ctx, rule, slot);
-        return c?.Result();
+        return Calc.Load(ctx, rule, slot)?.Result();
     }
 
     /// <summary>
@@ -34,8 +33,7 @@ internal static class UnitNumbers
     {
         var rule = ctx.Layout.Numbers;
         if (rule == null) return null;
-        Calc c = Calc.LoadRoster(ctx, rule, record, classOverride);
-        return c?.Result();
+        return Calc.LoadRoster(ctx, rule, record, classOverride)?.Result();
     }
 
     /// <summary>
@@ -47,8 +45,7 @@ internal static class UnitNumbers
     {
         var rule = ctx.Layout.Numbers;
         if (rule == null) return null;
-        Calc c = Calc.Load(ctx, rule, slot);
-        return c?.ResultOnPlanned(planned);
+        return Calc.Load(ctx, rule, slot)?.ResultOnPlanned(planned);
     }
 
     /// <summary>
@@ -89,8 +86,7 @@ internal static class UnitNumbers
     {
         var rule = ctx.Layout.Numbers;
         if (rule == null) return null;
-        Calc c = Calc.Load(ctx, rule, slot);
-        return c?.Heal(spell);
+        return Calc.Load(ctx, rule, slot)?.Heal(spell);
     }
 
     /// <summary>
@@ -102,8 +98,7 @@ internal static class UnitNumbers
     {
         var rule = ctx.Layout.Numbers;
         if (rule == null) return null;
-        Calc c = Calc.Load(ctx, rule, slot);
-        return c?.Rallies();
+        return Calc.Load(ctx, rule, slot)?.Rallies();
     }
 
     /// <summary>
