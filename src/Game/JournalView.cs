@@ -206,7 +206,7 @@ internal static class JournalView
         // The cap is per person and skill, so without it the row gives the rank name alone.
         var state = SkillCap(ctx, c, person, skill) is { } cap ? LevelState(ctx, c, level, r, cap) : null;
         var detail = MenuView.Join(ctx.Msg(c.Title), ctx.PersonName(person), ctx.Msg(prep.Word("skillNames").Plus(skill))) ?? "";
-        // Position here is the list index, not the focus value used elsewhere.
+        // Position here is the list index, as in the other rows.
         return Row(ctx, w, c, $"skillranks:{w.Address:X}:{person}:{skill}", detail,
             Comma(row, state) ?? row, null, (at, ranks.Count), at);
     }
