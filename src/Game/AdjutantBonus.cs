@@ -23,7 +23,7 @@ internal static class AdjutantBonus
     internal static Bonus? Of(BattleContext ctx, BattleUnit host)
     {
         // Only team 0 hosts carry an adjutant; other teams always read as none.
-        if (host.Team != 0)
+        if (host.Team != BattleReader.TeamPlayer)
             return None;
         var units = ctx.Layout.Tables["units"];
         // A layout without adjutant slots or fields reads as none, not unknown.

@@ -54,7 +54,7 @@ internal static class BattleMap {
         }
 
         // Occupancy, from BattleUnit.OnMap (flags 0x2 and not 0x20), tested per square of each footprint.
-        var friendly = unit.Team is 0 or 2;
+        var friendly = unit.Team is BattleReader.TeamPlayer or BattleReader.TeamAlly;
         foreach (var o in units)
         {
             // The unit never blocks its own squares. Units with flag 0x2 clear or 0x20 set take no
@@ -69,7 +69,7 @@ internal static class BattleMap {
                     if (!cost.Inside(p)) continue;
                     // A unit on the same side as the selected one only marks the square as
                     // occupied, so it can be passed through. Anything else blocks the square.
-                    if (o.Team is 0 or 2 == friendly) cost.Occupied[p.X, p.Y] = true;
+                    if (o.Team is BattleReader.TeamPlayer or BattleReader.TeamAlly == friendly) cost.Occupied[p.X, p.Y] = true;
                     else cost.Blocked[p.X, p.Y] = true; // an enemy square never ends the unit's move
                 }
         }

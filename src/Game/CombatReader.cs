@@ -643,7 +643,7 @@ internal sealed class CombatReader
         foreach (BattleUnit u in BattleReader.AllUnits(ctx.Mem, ctx.Main, ctx.Layout))
         {
             // Only units on the player's side are taken, then every adjutant slot.
-            if (u.Team != 0
+            if (u.Team != BattleReader.TeamPlayer
                 || ctx.UnitName(u) is not { } name
                 || BattleReader.RecordOfSlot(ctx.Mem, ctx.Main, ctx.Layout, u.Slot) is not { } rec
                 || SkillState.OfRecord(ctx, rec) is not { } now) continue;
@@ -673,7 +673,7 @@ internal sealed class CombatReader
         foreach (Fighter f in new[] { _atk, _def })
         {
             // Only player-side fighters whose partner is an adjutant are looked at.
-            if (f.Unit.Team != 0
+            if (f.Unit.Team != BattleReader.TeamPlayer
                 || Roster.Record(ctx, f.Unit.Person) is not { } record
                 || Roster.Partner(ctx, record) is not { } partner
                 || Roster.Record(ctx, partner) is not { } partnerRecord
@@ -777,7 +777,7 @@ internal sealed class CombatReader
         _phaseStats.Clear();
         foreach (BattleUnit u in BattleReader.AllUnits(ctx.Mem, ctx.Main, ctx.Layout))
         {
-            if (u.Team != 0
+            if (u.Team != BattleReader.TeamPlayer
                 || InventoryAt(ctx, u.Slot) is not { } inv
                 || BattleReader.Stats(ctx.Mem, ctx.Main, ctx.Layout, u.Slot) is not { } stats) continue;
             _phaseStats[inv] = stats;
@@ -1213,7 +1213,7 @@ internal sealed class CombatReader
         bool pending = false;
         foreach (Fighter? f in new[] { _atk, _def })
         {
-            if (f == null || f.Unit.Team != 0 || f.Before is not { } before || f.Name == null) continue;
+            if (f == null || f.Unit.Team != BattleReader.TeamPlayer || f.Before is not { } before || f.Name == null) continue;
             if (BattleReader.Stats(ctx.Mem, ctx.Main, ctx.Layout, f.Unit.Slot) is not { } now)
             {
                 pending = true;

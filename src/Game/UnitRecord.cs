@@ -104,7 +104,7 @@ internal static class UnitRecord
     {
         // Only team 0 whose army byte has the rule's exp bit set carries exp. Everything else
         // returns null, even if an exp byte exists.
-        if (u.Team != 0 || ctx.Layout.UnitRecord is not { ExpBit: var m }
+        if (u.Team != BattleReader.TeamPlayer || ctx.Layout.UnitRecord is not { ExpBit: var m }
             || BattleReader.UnitField(ctx.Mem, ctx.Main, ctx.Layout, u.Slot, "army") is not { } army
             || (army & m) == 0
             || BattleReader.UnitField(ctx.Mem, ctx.Main, ctx.Layout, u.Slot, "exp") is not { } e)
