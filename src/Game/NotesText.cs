@@ -114,13 +114,17 @@ internal static class NotesText
     /// text gives an empty list.
     /// </summary>
     private static List<string> Split(MenuContext ctx, string? raw) =>
-        (raw ?? "").Split('\n').Select(l => Clean(ctx, l)?.Trim() ?? "").Where(l => l.Length > 0).ToList();
+        Lines(ctx, raw).Where(l => l.Length > 0).ToList();
+
+    // Every line, text codes stripped and trimmed, blank ones kept.
+    private static IEnumerable<string> Lines(MenuContext ctx, string? raw) =>
+        (raw ?? "").Split('\n').Select(l => Clean(ctx, l)?.Trim() ?? "");
 
     private static List<string> History(MenuContext ctx, PrepRule p, int i)
     {
         // Blank history lines are dropped only after pairing with years, and years keep their
         // blank lines, so each year pairs by position with the text on its own line.
-        var texts = (ctx.RawMsg(p.Notes["history"].Plus(i)) ?? "").Split('\n').Select(l => Clean(ctx, l)?.Trim() ?? "").ToList();
+        var texts = Lines(ctx, ctx.RawMsg(p.Notes["history"].Plus(i))).ToList();
         var years = (ctx.RawMsg(p.Notes["years"].Plus(i)) ?? "").Split('\n').Select(y => y.Trim()).ToList();
         var list = new List<string>();
         for (int c = 0; c < texts.Count; c++)
